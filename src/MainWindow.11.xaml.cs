@@ -1,0 +1,41 @@
+/*
+ * Declares two immutable positional records nested in MainWindow; being records, two instances
+ * with equal field values compare equal.
+ */
+using System.IO.Compression;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Interop;
+using Microsoft.Data.Sqlite;
+using LorneRo.Controls;
+using LorneRo.Models;
+using LorneRo.Services;
+using WinForms = System.Windows.Forms;
+
+namespace LorneRo;
+
+public partial class MainWindow : Window
+{
+    /// <summary>
+    /// Private, so only MainWindow code can create or read it.
+    /// </summary>
+    private sealed record GatewayInput(
+        string Name,
+        string HostName,
+        int Port,
+        string Description,
+        string DefaultCredentialName,
+        bool UseOverrideCredential);
+
+    /// <summary>
+    /// Public, so code outside the window can use it; every field is a string, so a numeric value
+    /// must become text first.
+    /// </summary>
+    public sealed record MetricRow(string Name, string Value, string Description);
+
+}
