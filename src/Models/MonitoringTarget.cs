@@ -391,7 +391,7 @@ public sealed class MonitoringTarget(
         // Generic.
         get => Enum.TryParse<HostType>(_nodeType.ToString(), out var h) ? h : HostType.Generic;
         // Writes go through NodeType, so its setter raises the notifications for both properties.
-        set => NodeType = Enum.TryParse<NodeType>(value.ToString(), out var n) ? n : NodeType.Hypervisor;
+        set => NodeType = Enum.TryParse<NodeType>(value.ToString(), out var n) ? n : NodeType.Generic;
     }
 
     public CredentialPolicy CredentialPolicy { get; set; } = credentialPolicy;

@@ -15,9 +15,9 @@ public static class TargetIconDefaults
 	};
 
 	/// <summary>
-	/// Matches by enum name; a HostType name absent from NodeType becomes Other and so gets the
+	/// Matches by enum name; a HostType name absent from NodeType becomes Generic and so gets the
 	/// Server icon.
 	/// </summary>
 	public static TargetIcon ForHostType(HostType hostType)
-		=> ForNodeType(Enum.TryParse<NodeType>(hostType.ToString(), out var nodeType) ? nodeType : NodeType.Other);
+		=> ForNodeType(Enum.TryParse<NodeType>(hostType.ToString(), out var nodeType) ? nodeType : NodeType.Generic);
 }
