@@ -57,11 +57,4 @@ public partial class MainWindow : Window
     private sealed record CredentialInput(string Name, string UserName, string Password);
     private sealed record MonitoringEventRow(DateTime Timestamp, string Source, string Status, string Details);
     private sealed record FavoriteTerminalTile(MonitoringTarget Target, string SessionKey);
-    private sealed partial record GatewayInput(
-        string Name,
-        string HostName,
-        int Port,
-        string Description,
-        string DefaultCredentialName,
-        bool UseOverrideCredential);
 }

@@ -18,7 +18,6 @@ using Renci.SshNet;
 using Renci.SshNet.Common;
 using MicrosoftWebView2 = Microsoft.Web.WebView2.Wpf.WebView2;
 using MicrosoftWebView2CoreStatusException = Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException;
-using LorneRo.Infrastructure;
 using LorneRo.Models;
 using LorneRo.Services;
 
@@ -31,7 +30,7 @@ public partial class MainWindow : Window
     /// the cluster. If node discovery fails, the children already saved are kept, and the failure
     /// is logged.
     /// </summary>
-    private async Task DiscoverClusterChildrenAsync(MonitoringTarget cluster)
+    private async Task DiscoverClusterChildrenCoreAsync(MonitoringTarget cluster)
     {
         if (!CanMonitorTarget(cluster))
         {

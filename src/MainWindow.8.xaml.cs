@@ -10,7 +10,6 @@ using System.Windows.Threading;
 using Renci.SshNet;
 using LorneRo.Models;
 using LorneRo.Services;
-using LorneRo.Terminals;
 using Microsoft.Win32;
 using Forms = System.Windows.Forms;
 using WebViewControl = Microsoft.Web.WebView2.Wpf.WebView2;

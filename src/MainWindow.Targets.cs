@@ -5,7 +5,6 @@ using Microsoft.Win32;
 using LorneRo.Controls;
 using LorneRo.Models;
 using LorneRo.Services;
-using LorneRo.Views;
 using WpfClipboard = System.Windows.Clipboard;
 using WpfMessageBox = System.Windows.MessageBox;
 using WpfHorizontalAlignment = System.Windows.HorizontalAlignment;

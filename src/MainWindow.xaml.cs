@@ -29,10 +29,8 @@ public partial class MainWindow : Window
     private readonly HashSet<System.Threading.Tasks.Task> _historyWrites = [];
     private readonly SubnetDiscoveryService _subnetDiscovery = new();
     private readonly Dictionary<MonitoringTarget, string> _subnetScanMessages = new();
-    private readonly ObservableCollection<MonitoringTarget> _targets = [];
     private readonly ObservableCollection<FavoriteTerminalGrid> _favoriteTerminalGrids = [];
     private readonly ObservableCollection<FavoriteTreeNode> _favoriteTreeRoots = [];
-    private readonly ObservableCollection<MetricRow> _metricRows = [];
     private readonly ObservableCollection<CredentialSummary> _credentials = [];
     private readonly ObservableCollection<RdsGateway> _gateways = [];
     private readonly ObservableCollection<SessionInfo> _sessionRows = [];
@@ -55,7 +53,6 @@ public partial class MainWindow : Window
     private readonly Dictionary<string, string> _clusterDiscoveryErrors = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _clusterDiscoveryPolls = new(StringComparer.OrdinalIgnoreCase);
     private readonly ClusterDiscoveryService _clusterDiscovery = new();
-    private readonly KeePassCredentialService _keepass = new();
     private readonly RdsGatewayPersistenceService _gatewayPersistence = new();
     private readonly VelraLinSettingsService _settingsService = new();
     private readonly PingMonitorService _pingMonitorService = new();
