@@ -119,7 +119,7 @@ public sealed class EmbeddedVncControl : UserControl, IDisposable, IAuthenticati
         {
             // The connect call runs off the UI thread. If the control was disposed meanwhile, the
             // new connection is closed and the caller sees a cancellation.
-            var connection = await Task.Run(() => RfbConnection.Connect(host, port));
+            var connection = await Task.Run(() => RfbConnection.Connect(host, port, this, _framebuffer));
             if (_disposed)
             {
                 await Task.Run(connection.Dispose);
