@@ -23,7 +23,7 @@ public partial class WebLoginProfileWindow : Wpf.Window
     private static readonly HttpClient AiClient = new() { Timeout = TimeSpan.FromSeconds(90) };
     private const string SelectorSystemPrompt = "Suggest CSS selectors for a web login form using only the provided metadata. Return JSON with usernameSelector, passwordSelector, realmSelector, realmValue, submitSelector, successSelector, and rationale. Selectors must be concise CSS selectors. Never invent a password, username, or form field values. Do not suggest auto-submit. If uncertain, return empty selectors.";
 
-    public WebLoginProfileWindow(string host, Uri uri, WebLoginProfile? profile, TargetCredential credential, VelraLinSettings settings)
+    public WebLoginProfileWindow(string host, Uri uri, WebLoginProfile? profile, TargetCredential? credential, VelraLinSettings settings)
     {
         _settings = settings;
         _geminiApiKey = new LorneRo.Services.AiApiKeyStore().Load();
@@ -81,7 +81,7 @@ public partial class WebLoginProfileWindow : Wpf.Window
         {
             // Only the sanitized page metadata and the fixed prompt leave the machine. Credentials
             // are never part of the request.
-            var metadata = await _preview.GetSanitizedAiMetadataAsync();
+            var metadata = await _preview.CaptureLoginFormMetadataAsync();
             response = string.Equals(_settings.AiProvider, "Gemini", StringComparison.OrdinalIgnoreCase)
                 ? await CallGeminiAsync(metadata, chat.Token)
                 : await CallOllamaAsync(metadata, chat.Token);

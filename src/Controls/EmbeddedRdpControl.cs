@@ -74,7 +74,7 @@ public sealed class EmbeddedRdpControl : Forms.Integration.WindowsFormsHost
         }
     }
 
-    public void ConnectHyperVConsole(string hostName, Guid vmId, string? userName, string? password)
+    public void ConnectHyperVConsole(string hostName, Guid vmId, string? userName = null, string? password = null)
     {
         if (vmId == Guid.Empty) throw new ArgumentException("A Hyper-V VM ID is required.", nameof(vmId));
         if (_disposed || _client is null) throw new ObjectDisposedException(nameof(EmbeddedRdpControl));
