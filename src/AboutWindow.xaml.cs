@@ -26,10 +26,14 @@ This software is provided as-is, without warranties of any kind. To the maximum 
     public AboutWindow(
         bool autoClose = false,
         Action<DateTimeOffset>? updateCheckCompleted = null,
-        bool hideActivationButtons = false)
+        bool hideActivationButtons = false,
+        bool checkForUpdate = false,
+        bool checkMayUpdateSettings = false)
     {
         InitializeComponent();
-        _updateCheckCompleted = updateCheckCompleted;
+        // The callback records the check's time in the settings, so it is kept only for a caller
+        // that lets the check update them.
+        _updateCheckCompleted = checkMayUpdateSettings ? updateCheckCompleted : null;
         // Limits the window to the screen's work area. MinHeight is then lowered to that limit, so
         // it never exceeds MaxHeight on small screens.
         MaxHeight = SystemParameters.WorkArea.Height;
@@ -42,7 +46,16 @@ This software is provided as-is, without warranties of any kind. To the maximum 
             ?.Copyright ?? "";
         // Activation status is fetched only after the window is shown, so the constructor never
         // waits on ActivationClient.
-        Loaded += async (_, _) => await RefreshStatusAsync();
+        // A startup About checks for an update by itself once the status is shown, through the
+        // same path as the button.
+        Loaded += async (_, _) =>
+        {
+            await RefreshStatusAsync();
+            if (checkForUpdate)
+            {
+                UpdateClick(UpdateButton, new RoutedEventArgs());
+            }
+        };
         if (hideActivationButtons)
         {
             DeactivateButton.Visibility = Visibility.Collapsed;
@@ -113,7 +126,7 @@ This software is provided as-is, without warranties of any kind. To the maximum 
         catch (Exception exception) when (
             exception is HttpRequestException or IOException or InvalidOperationException or
             CryptographicException or UnauthorizedAccessException or
-            System.ComponentModel.Win32Exception)
+            System.ComponentModel.Win32Exception or InvalidDataException or OperationCanceledException)
         {
             ActivationStatusText.Text = $"The update could not be installed: {exception.Message}";
         }
@@ -126,7 +139,18 @@ This software is provided as-is, without warranties of any kind. To the maximum 
 
     private async Task RefreshStatusAsync()
     {
-        var status = await new ActivationClient().GetStatusAsync();
+        string status;
+        try
+        {
+            status = await new ActivationClient().GetStatusAsync();
+        }
+        catch (Exception exception) when (
+            exception is InvalidOperationException or CryptographicException or IOException or
+            UnauthorizedAccessException)
+        {
+            // A missing or bad key file, or an unreadable token, leaves this PC unactivated.
+            status = "Free — " + exception.Message;
+        }
         ActivationStatusText.Text = status;
         // The button label is the only record of activation state. Any status starting with
         // "Activated", in any letter case, switches the toggle to Deactivate.

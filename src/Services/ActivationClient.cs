@@ -94,14 +94,8 @@ public sealed class ActivationClient
                 RecordCheck(lastCheckFingerprint);
             }
         }
-        // A missing entitlement name means that feature is off. Names match with ordinal
-        // comparison.
-        return new MonitoringEntitlements
-        {
-            Tcp = claims.Entitlements.Contains(ActivationEntitlement.Tcp, StringComparer.Ordinal),
-            Https = claims.Entitlements.Contains(ActivationEntitlement.Https, StringComparer.Ordinal),
-            Smb = claims.Entitlements.Contains(ActivationEntitlement.Smb, StringComparer.Ordinal)
-        };
+        // The licensed product decides what may be monitored.
+        return MonitoringEntitlements.FromClaims(claims);
     }
 
     /// <summary>
@@ -317,4 +311,11 @@ public sealed class ActivationClient
     }
 
     private sealed record DeactivationError(string Error);
+    private sealed record ActivationRequest(string LicenseKey, string HardwareId);
+    private sealed record ActivationResponse(string Token);
+    private sealed record ActivationStatusRequest(string Token, string HardwareId);
+    /// <summary>
+    /// A reply without "active" reads as null, which keeps the local verdict.
+    /// </summary>
+    private sealed record ActivationStatusResponse(bool? Active);
 }

@@ -8,6 +8,11 @@ public readonly record struct MonitoringEntitlements(bool CanMonitorRemote, bool
 {
     public static MonitoringEntitlements LocalOnly => new(false, false);
 
+    /// <summary>
+    /// Why the activation gives no rights; set only on LocalOnly results.
+    /// </summary>
+    public string? Error { get; init; }
+
     public static MonitoringEntitlements FromClaims(VelraLin.Licensing.ActivationClaims claims)
     {
         // Null or unknown products fall back to LocalOnly; case and surrounding spaces are
@@ -36,5 +41,5 @@ public readonly record struct MonitoringEntitlements(bool CanMonitorRemote, bool
         && target.OperatingSystem == HostOperatingSystem.Windows;
 
     public static bool IsClusterTarget(MonitoringTarget target) =>
-        target.IsCluster || target.HostType is HostType.WindowsCluster or HostType.ProxmoxVECluster;
+        target.IsCluster || target.HostType is HostType.HyperVCluster or HostType.ProxmoxVECluster;
 }

@@ -57,7 +57,7 @@ public static class UpdateChecker
         typeof(UpdateChecker).Assembly.GetName().Version ?? new Version(0, 0);
 
     /// <summary>Fetches the feed and compares it to the installed version.</summary>
-    public static async Task<UpdateCheckResult> CheckAsync(CancellationToken cancellationToken)
+    public static async Task<UpdateCheckResult> CheckAsync(CancellationToken cancellationToken = default)
     {
         try
         {
@@ -129,7 +129,7 @@ public static class UpdateChecker
     /// </summary>
     public static async Task InstallUpdateAsync(
         UpdateCheckResult update,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         // Only a result that CheckAsync built for a newer version carries all four values.
         if (!update.UpdateAvailable || update.Latest is null ||
