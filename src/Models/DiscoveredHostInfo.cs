@@ -5,7 +5,7 @@ namespace LorneRo.Models;
 /// </summary>
 public sealed record DiscoveredHostInfo(
     string Address,
-    string ResolvedHostName,
-    string MacAddress,
+    string? ResolvedHostName,
+    string? MacAddress,
     int? VlanId,
     DateTimeOffset LastSeen);
