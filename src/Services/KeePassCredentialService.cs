@@ -528,8 +528,7 @@ public sealed class KeePassCredentialService : IDisposable
             _ = Enum.TryParse(ReadString(entry, "Type"), true, out TargetKind kind);
             _ = Enum.TryParse(ReadString(entry, "OperatingSystem"), true, out HostOperatingSystem operatingSystem);
             // "NodeType" is read first and "HostType" is the fallback key. With neither parseable,
-            // clusters become ProxmoxCluster and everything else becomes
-            // RouterOrNetworkActivePort.
+            // clusters become ProxmoxVECluster and everything else becomes NetworkSwitch.
             string nodeTypeValue = ReadString(entry, "NodeType");
             if (string.IsNullOrWhiteSpace(nodeTypeValue))
             {
@@ -537,7 +536,7 @@ public sealed class KeePassCredentialService : IDisposable
             }
             if (!Enum.TryParse(nodeTypeValue, true, out HostType nodeType))
             {
-                nodeType = kind == TargetKind.Cluster ? HostType.ProxmoxCluster : HostType.RouterOrNetworkActivePort;
+                nodeType = kind == TargetKind.Cluster ? HostType.ProxmoxVECluster : HostType.NetworkSwitch;
             }
             if (!Enum.TryParse(ReadString(entry, "Icon"), true, out TargetIcon icon))
             {
@@ -548,13 +547,13 @@ public sealed class KeePassCredentialService : IDisposable
                 : ReadString(entry, "Hostname");
             string ownerNode = ReadString(entry, "OwnerNode");
             string virtualMachineState = ReadString(entry, "VirtualMachineState");
-            // When no policy is stored, an entry with its own user name counts as Override and one
-            // without counts as Inherit.
+            // When no policy is stored, an entry with its own user name counts as HostCredentials
+            // and one without counts as Inherit.
             CredentialPolicy credentialPolicy = Enum.TryParse(ReadString(entry, "CredentialPolicy"), true, out CredentialPolicy parsedPolicy)
                 ? parsedPolicy
                 : string.IsNullOrWhiteSpace(entry.UserName)
                     ? CredentialPolicy.Inherit
-                    : CredentialPolicy.Override;
+                    : CredentialPolicy.HostCredentials;
             bool allowUntrustedCertificate = bool.TryParse(ReadString(entry, "AllowUntrustedCertificate"), out bool trusted) && trusted;
             string proxmoxVmId = ReadString(entry, "ProxmoxVmId");
             string proxmoxVmType = ReadString(entry, "ProxmoxVmType");
@@ -564,17 +563,6 @@ public sealed class KeePassCredentialService : IDisposable
             string applicationPath = ReadString(entry, "ApplicationPath");
             string applicationArguments = ReadString(entry, "ApplicationArguments");
             string applicationIconData = ReadString(entry, "ApplicationIconData");
-            // The raw type text is parsed again as NodeType. For the two guest VM kinds, ping,
-            // live counters and the file explorer are forced off on load whatever the entry
-            // stores.
-            bool isVirtualMachine = Enum.TryParse(nodeTypeValue, true, out NodeType parsedNodeType)
-                && parsedNodeType is NodeType.KvmGuestVirtualMachine or NodeType.ProxmoxVirtualMachine;
-            if (isVirtualMachine)
-            {
-                pingMonitorEnabled = false;
-                livePerformanceCountersEnabled = false;
-                enableFileExplorer = false;
-            }
             KeePassNode node = new(
                 entry.Title,
                 displayName,
