@@ -6,4 +6,4 @@ public sealed record KeePassTargetDefinition(string Name, string Type, string Cr
 /// <summary>
 /// Record equality compares TargetEntryIds by list reference, not contents.
 /// </summary>
-public sealed record StoredFavoriteGrid(FavoriteTerminalGrid Grid, IReadOnlyList<string> TargetEntryIds);
+public sealed record StoredFavoriteGrid(FavoriteTerminalGrid? Grid, IReadOnlyList<string> TargetEntryIds);
