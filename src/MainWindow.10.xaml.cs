@@ -25,7 +25,7 @@ public partial class MainWindow : Window
     /// match the values captured when this poll started, and the target is still in the flattened
     /// list. Any mismatch means the result is stale.
     /// </summary>
-    private bool IsPerformanceMonitoringCurrent(MonitoringTarget target, int monitoringVersion, string hostName) => !this._pollingCancellation.IsCancellationRequested && MainWindow.CanMonitorTarget(target) && target.LivePerformanceCountersEnabled && target.PerformanceMonitoringVersion == monitoringVersion && target.HostName == hostName && this.FlattenTargets().Contains(target);
+    private bool IsPerformanceMonitoringCurrent(MonitoringTarget target, int monitoringVersion, string hostName) => !this._pollingCancellation.IsCancellationRequested && CanMonitorTarget(target) && target.LivePerformanceCountersEnabled && target.PerformanceMonitoringVersion == monitoringVersion && target.HostName == hostName && this.FlattenTargets().Contains(target);
     private sealed record CredentialPolicyOption(string DisplayName, CredentialPolicy Value);
     private static readonly CredentialPolicyOption[] CredentialPolicyOptions =
     [

@@ -40,7 +40,7 @@ public partial class MainWindow : Window
         // Proxmox VE clusters take their own discovery path and skip everything below.
         if (cluster.HostType == HostType.ProxmoxVECluster)
         {
-            await DiscoverProxmoxClusterChildrenAsync(cluster).ConfigureAwait(false);
+            await RefreshClusterTreeAsync(cluster);
             return;
         }
 
@@ -53,8 +53,7 @@ public partial class MainWindow : Window
         try
         {
             RefreshEffectiveCredential(cluster);
-            IReadOnlyList<MonitoringTarget> nodes = await _clusterDiscovery.DiscoverNodesAsync(cluster)
-                .ConfigureAwait(false);
+            IReadOnlyList<MonitoringTarget> nodes = await _clusterDiscovery.DiscoverNodesAsync(cluster);
 
             // The target may have stopped being monitorable during the await, so nothing is
             // changed once that happens.
@@ -160,8 +159,7 @@ public partial class MainWindow : Window
             try
             {
                 guests = await ClusterGuestDiscoveryService.DiscoverAsync(
-                        cluster, _pollingCancellation.Token)
-                    .ConfigureAwait(false);
+                        cluster, _pollingCancellation.Token);
             }
             catch (Exception guestEx)
             {

@@ -245,12 +245,11 @@ namespace LorneRo
                 {
                     // Uses the cached VM's name when known, else the guest's own name.
                     var vmName = _virtualMachines.TryGetValue(sessionKey, out var cachedVm)
-                        ? cachedVm.Vm.Name : target.Name;
+                        ? cachedVm.Inventory.Name : target.Name;
                     // Runs on a worker thread so the UI stays responsive while the viewer session
                     // is handled.
-                    await Task.Run(() => RemoteViewerChildProcessService
-                        .StopEmbeddedViewer(RemoteViewerChildProcessService
-                            .CreateHyperVSession(ownerNode, vmName, credential)));
+                    await Task.Run(() => HyperVConsoleProcessService.LaunchVmConnect(vmConnectPath,
+                        HyperVConsoleProcessService.CreateHyperVSession(ownerNode, vmName, credential)));
                     // Tears down any embedded session for this guest and redraws the favourite
                     // tiles so none still shows it.
                     RemoveEmbeddedTerminalSession(sessionKey);
@@ -283,9 +282,9 @@ namespace LorneRo
                 ShowTerminalSession(target);
                 TerminalStatusText.Text = $"Preparing Hyper-V console for {target.Name} on {ownerNode}...";
 
-                // For a missing key, GetValueOrDefault yields a default tuple whose Vm is null,
+                // For a missing key, GetValueOrDefault yields a default tuple whose Inventory is null,
                 // which triggers a fresh inventory lookup.
-                var vm = _virtualMachines.GetValueOrDefault(sessionKey).Vm;
+                var vm = _virtualMachines.GetValueOrDefault(sessionKey).Inventory;
                 if (vm is null)
                 {
                     var inventory = await _hyperVInventoryService.GetAsync(
@@ -318,9 +317,9 @@ namespace LorneRo
                         TerminalStatusText.Text =
                             $"Opening a separate Hyper-V console window using {authenticationDescription}...";
                     }
-                    await Task.Run(() => RemoteViewerChildProcessService.LaunchHyperVViewer(
-                        RemoteViewerChildProcessService.CreateHyperVSession(
-                            ownerNode, vm.Id, credential)));
+                    await Task.Run(() => HyperVConsoleProcessService.LaunchHyperVViewer(
+                        HyperVConsoleProcessService.CreateHyperVSession(
+                            ownerNode, vm.Id, vm.Name, credential)));
                     // The final message appears only if the guest is still selected and no new
                     // embedded session has appeared during the launch.
                     if (ReferenceEquals(_selectedTarget, target) &&
@@ -332,7 +331,7 @@ namespace LorneRo
 
                 // Without a credential, the embedded control connects as the current Windows user
                 // and addresses the VM by its Id rather than its name.
-                console.ConnectHyperVConsole(ownerNode, vm.Id, proxmoxVmId: null, siteNode: null);
+                console.ConnectHyperVConsole(ownerNode, vm.Id);
                 if (ReferenceEquals(_selectedTarget, target))
                     TerminalStatusText.Text =
                         $"Connecting to Hyper-V console for {target.Name} on {ownerNode}:2179 using {authenticationDescription}...";

@@ -166,7 +166,7 @@ public partial class MainWindow : Window
                 };
                 // Typed input is forwarded so the favourite grid can broadcast it to other
                 // sessions.
-                terminal.InputSent += (source, data) => BroadcastFavoriteGridInput(source, data);
+                terminal.InputSent += (source, data) => BroadcastFavoriteGridInput(sessionKey, source, data);
                 _sshTerminalSessions.Add(sessionKey, terminal);
                 // The control stays hidden until ShowTerminalSession selects it.
                 terminal.Visibility = Visibility.Collapsed;

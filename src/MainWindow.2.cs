@@ -62,7 +62,7 @@ public partial class MainWindow
     /// </summary>
     private void UpdateProxmoxHostUi(NodeType? nodeType)
     {
-        var isProxmoxHost = nodeType is NodeType.ProxmoxHypervisor or NodeType.ProxmoxVirtualMachine or NodeType.ProxmoxContainer;
+        var isProxmoxHost = nodeType is NodeType.ProxmoxVECluster or NodeType.ProxmoxVEHostNode or NodeType.ProxmoxVEGuest;
         ProxmoxApiOptionsPanel.Visibility = isProxmoxHost ? Visibility.Visible : Visibility.Collapsed;
         GeneralUsernameLabel.Text = isProxmoxHost ? "API token ID:" : "Username:";
         GeneralPasswordLabel.Text = isProxmoxHost ? "API token secret:" : "Password:";
@@ -81,7 +81,7 @@ public partial class MainWindow
             ? "Full website URL, including http:// or https:// and any path."
             : isApplication
                 ? "Application executable path. Use Browse to select an executable."
-                : nodeType is NodeType.ProxmoxHypervisor or NodeType.ProxmoxVirtualMachine or NodeType.ProxmoxContainer
+                : nodeType is NodeType.ProxmoxVECluster or NodeType.ProxmoxVEHostNode or NodeType.ProxmoxVEGuest
                     ? "Proxmox API hostname or URL; the default API port is 8006."
                     : null;
         ApplicationPropertiesPanel.Visibility = isApplication ? Visibility.Visible : Visibility.Collapsed;
@@ -299,7 +299,8 @@ public partial class MainWindow
                 return;
             }
             var subnetCidr = target.SubnetCidr;
-            if (target.IsSubnet)
+            // A CIDR typed for a plain group makes it a subnet.
+            if (target.IsSubnet || !string.IsNullOrWhiteSpace(SubnetCidrBox.Text))
             {
                 if (!IpSubnet.TryParse(SubnetCidrBox.Text, out var subnet, out var subnetError))
                 {
@@ -395,7 +396,7 @@ public partial class MainWindow
         // Websites and applications never get file explorer or untrusted-certificate flags,
         // whatever state the hidden checkboxes are in.
         target.EnableFileExplorer = nodeType is not (NodeType.Website or NodeType.Application) && EnableFileExplorerCheckBox.IsChecked == true;
-        target.AllowUntrustedCertificate = (nodeType is NodeType.ProxmoxHypervisor or NodeType.ProxmoxVirtualMachine or NodeType.ProxmoxContainer) && AllowUntrustedProxmoxCertificateCheckBox.IsChecked == true;
+        target.AllowUntrustedCertificate = (nodeType is NodeType.ProxmoxVECluster or NodeType.ProxmoxVEHostNode or NodeType.ProxmoxVEGuest) && AllowUntrustedProxmoxCertificateCheckBox.IsChecked == true;
         target.Icon = TargetIconComboBox.SelectedValue is TargetIcon icon ? icon : TargetIconDefaults.ForNodeType(nodeType);
         target.OperatingSystem = operatingSystem;
         target.HostName = hostName;
@@ -475,179 +476,20 @@ public partial class MainWindow
         UpdatePerformanceTabVisibility();
         // Discovery is started without awaiting, so saving returns at once; each branch picks the
         // discovery that fits the host kind.
-        if (target.HostType == HostType.HyperVHost)
+        if (target.HostType == HostType.HyperVCluster)
         {
             StatusText.Text = $"Discovering nodes for {target.Name}...";
-            _ = DiscoverClustersInBackgroundAsync(target);
+            _ = DiscoverClustersInBackgroundAsync([target]);
         }
         else if (target.HostType == HostType.ProxmoxVECluster)
         {
             StatusText.Text = $"Discovering Proxmox nodes for {target.Name}...";
-            _ = DiscoverClustersInBackgroundAsync(target);
+            _ = DiscoverClustersInBackgroundAsync([target]);
         }
         else if (IsStandaloneHyperVHost(target))
             _ = DiscoverStandaloneGuestsAsync(target);
         else if (IsStandaloneProxmoxHost(target))
             _ = DiscoverStandaloneProxmoxGuestsAsync(target);
-    }
-
-    private async void LaunchRdpClick(object sender, RoutedEventArgs e)
-    {
-        // Only RDS hosts and cluster nodes launch here; any other selection is ignored.
-        if (_selectedTarget is not { HostType: HostType.RemoteDesktopHost or HostType.ClusterNode } target)
-        {
-            return;
-        }
-
-        // Unsaved form settings take precedence over the ones stored on the target.
-        var connectionSettings = _connectionSettings ?? target.GetConnectionSettings();
-        Debug.Assert(connectionSettings.GatewayHostName is null);
-        var effectiveHostName = target.ComputerName;
-        var isClusterHyperVNode = false;
-        var ownerNode = target.OwnerNode ?? string.Empty;
-        if (target.HostType == HostType.ClusterNode)
-        {
-            var resolvedHostName = ResolveClusterNodeHostNameFromTarget(target);
-            Debug.Assert(!string.IsNullOrWhiteSpace(resolvedHostName));
-            effectiveHostName = resolvedHostName;
-            ownerNode = resolvedHostName;
-            isClusterHyperVNode = true;
-        }
-        ApplyConnectionSettings(target, connectionSettings);
-        // With no credential there is nothing to store for cmdkey, so the client starts on its
-        // own, with no file and no target.
-        if (target.Credential is null)
-        {
-            StatusText.Text = "No Windows credentials are configured. Opening mstsc.exe directly.";
-            Process.Start(new ProcessStartInfo
-            {
-                FileName = "mstsc.exe",
-                UseShellExecute = false,
-            });
-            return;
-        }
-
-        var resolvedGateway = ResolveGatewayForTarget(target);
-        RdsGateway? gatewayToUse = null;
-        // The gateway catalogue entry is written twice, first with the NTLM-exempt flag and then
-        // with the certificate-name override turned off. The result is referenced from the current
-        // group.
-        var confirmedExemptGateway = resolvedGateway with { NtlmAuthenticationExempt = true };
-        if (_keepass.IsOpen)
-        {
-            var withUpdatedCatalogue = _keepass.EnsureGatewayCatalogueEntry(confirmedExemptGateway);
-            var certificateUpdatedGateway = withUpdatedCatalogue with { OverrideCertificateNameForIpAddress = false };
-            var updatedGateway = _keepass.EnsureGatewayCatalogueEntry(certificateUpdatedGateway);
-            var refreshedGateway = _keepass.CreateTargetGatewayReference(_keepass.CurrentGroupPath ?? Array.Empty<string>(), updatedGateway);
-            gatewayToUse = refreshedGateway;
-        }
-        var updatedSettings = UpdateGatewayCredentialName(connectionSettings, confirmedExemptGateway);
-        RdpGatewaySynchronizer synchronizer = isClusterHyperVNode ? new RdpHyperVSynchronizer() : new RdpCentralManagerSynchronizer();
-        try
-        {
-            // The current external RDP settings become the baseline that
-            // RestoreExternalRdpOnExitAsync works from. If loading fails, the baseline is cleared
-            // so a value from an earlier session is not reused.
-            var current = await synchronizer.LoadCurrentSettingsAsync(target, effectiveHostName, ownerNode, updatedSettings, CancellationToken.None);
-            _externalRdpSettingsBaseline = CaptureExternalRdpSyncBaseline(target, effectiveHostName, ownerNode, current);
-        }
-        catch
-        {
-            _externalRdpSettingsBaseline = null;
-        }
-        // Polling is paused for five minutes while the session starts.
-        SuppressPolling(TimeSpan.FromMinutes(5));
-
-        var filePath = BuildRdpFile(target, gatewayToUse, updatedSettings);
-
-        var credential = target.Credential!;
-        // Awaited before the client starts, so the TERMSRV entry for the resolved host exists
-        // before the connection reads it.
-        await SaveCredentialForCmdKeyAsync(effectiveHostName, credential);
-
-        var startInfo = new ProcessStartInfo
-        {
-            FileName = filePath,
-            Arguments = "/prompt",
-            UseShellExecute = true,
-        };
-        var process = Process.Start(startInfo);
-        // Exited is raised only once EnableRaisingEvents is true, which the next line sets.
-        process!.Exited += (_, _) => _ = RestoreExternalRdpOnExitAsync(target, effectiveHostName, ownerNode);
-        process.EnableRaisingEvents = true;
-        // Runs off the UI thread so waiting for the credential prompt does not block the window.
-        _ = Task.Run(() => WaitForRdpCredentialPromptAsync(credential));
-        StatusText.Text = OperatingSystemComboBox.SelectedItem is HostOperatingSystem.Windows
-            ? $"Launched Remote Desktop session to {target.Name} via {effectiveHostName} using mstsc.exe."
-            : $"Launched Remote Desktop session to {target.Name} via {target.ComputerName} using mstsc.exe.";
-    }
-
-    private async void LaunchHyperVConsoleClick(object sender, RoutedEventArgs e)
-    {
-        if (_selectedTarget is not { HostType: HostType.ClusterNode } target)
-        {
-            return;
-        }
-
-        var connectionSettings = _connectionSettings ?? target.GetConnectionSettings();
-        Debug.Assert(connectionSettings.GatewayHostName is null);
-        var resolvedHostName = ResolveClusterNodeHostNameFromTarget(target);
-        Debug.Assert(!string.IsNullOrWhiteSpace(resolvedHostName));
-        var effectiveHostName = resolvedHostName;
-        var ownerNode = resolvedHostName;
-        ApplyConnectionSettings(target, connectionSettings);
-        if (target.Credential is null)
-        {
-            StatusText.Text = "No Hyper-V credentials are configured. Opening vmconnect.exe directly.";
-            Process.Start(new ProcessStartInfo
-            {
-                FileName = "vmconnect.exe",
-                WorkingDirectory = Environment.SystemDirectory,
-                UseShellExecute = false,
-                CreateNoWindow = false,
-            });
-            return;
-        }
-
-        // Same gateway catalogue and baseline steps as LaunchRdpClick, always using the Hyper-V
-        // synchronizer.
-        var resolvedGateway = ResolveGatewayForTarget(target);
-        RdsGateway? gatewayToUse = null;
-        var confirmedExemptGateway = resolvedGateway with { NtlmAuthenticationExempt = true };
-        if (_keepass.IsOpen)
-        {
-            var withUpdatedCatalogue = _keepass.EnsureGatewayCatalogueEntry(confirmedExemptGateway);
-            var certificateUpdatedGateway = withUpdatedCatalogue with { OverrideCertificateNameForIpAddress = false };
-            var updatedGateway = _keepass.EnsureGatewayCatalogueEntry(certificateUpdatedGateway);
-            var refreshedGateway = _keepass.CreateTargetGatewayReference(_keepass.CurrentGroupPath ?? Array.Empty<string>(), updatedGateway);
-            gatewayToUse = refreshedGateway;
-        }
-        var updatedSettings = UpdateGatewayCredentialName(connectionSettings, confirmedExemptGateway);
-        try
-        {
-            var current = await new RdpHyperVSynchronizer().LoadCurrentSettingsAsync(target, effectiveHostName, ownerNode, updatedSettings, CancellationToken.None);
-            _externalRdpSettingsBaseline = CaptureExternalRdpSyncBaseline(target, effectiveHostName, ownerNode, current);
-        }
-        catch
-        {
-            _externalRdpSettingsBaseline = null;
-        }
-        SuppressPolling(TimeSpan.FromMinutes(5));
-
-        var filePath = BuildRdpFile(target, gatewayToUse, updatedSettings);
-        var credential = target.Credential!;
-        await SaveCredentialForCmdKeyAsync(effectiveHostName, credential);
-
-        var process = Process.Start(new ProcessStartInfo
-        {
-            FileName = filePath,
-            Arguments = "/prompt",
-            UseShellExecute = true,
-        });
-        process!.Exited += (_, _) => _ = RestoreExternalRdpOnExitAsync(target, effectiveHostName, ownerNode);
-        process.EnableRaisingEvents = true;
-        _ = Task.Run(() => WaitForRdpCredentialPromptAsync(credential));
-        StatusText.Text = $"Launched Hyper-V connection to {target.Name} via {effectiveHostName}.";
     }
 
     private string ResolveClusterNodeHostNameFromTarget(MonitoringTarget target)
@@ -717,7 +559,7 @@ public partial class MainWindow
             "devicestoredirect:s:" + (settings.RedirectDevices ? "*" : string.Empty),
         };
 
-        if (settings.DesktopSize == DesktopSizeOption.FullScreen)
+        if (settings.DesktopSize == DesktopSizeOption.AutoExpandFullScreen)
         {
             lines.Add("screen mode id:i:2");
             lines.Add("smart sizing:i:1");
@@ -771,71 +613,4 @@ public partial class MainWindow
         File.WriteAllLines(filePath, lines);
         return filePath;
     }
-
-    private async void LaunchSshClick(object sender, RoutedEventArgs e)
-    {
-        if (_selectedTarget is not { HostType: HostType.WindowsPowershellServer or HostType.RemoteLinuxCommandServer } target)
-        {
-            return;
-        }
-
-        SuppressPolling(TimeSpan.FromMinutes(5));
-        var connectionSettings = _connectionSettings ?? target.GetConnectionSettings();
-        ApplyConnectionSettings(target, connectionSettings);
-        var protocol = target.HostType == HostType.RemoteLinuxCommandServer
-            ? ConnectionProtocol.Ssh
-            : target.HostType == HostType.WindowsPowershellServer
-                ? ConnectionProtocol.Winrm
-                : target.ConnectionProtocol;
-        // A missing or zero port falls back to the default port for the chosen protocol.
-        var argumentsPrefix = protocol == ConnectionProtocol.Winrm
-            ? $"--mode winrm --address {target.ComputerName} --port {((connectionSettings.SshPort is > 0 and <= 65535) ? connectionSettings.SshPort : MonitoringTarget.DefaultWinRmPort)}"
-            : $"--mode ssh --address {target.ComputerName} --port {((connectionSettings.SshPort is > 0) ? connectionSettings.SshPort : MonitoringTarget.DefaultSshPort)}";
-        // Custom arguments may be separated by newlines or semicolons. Each trimmed, non-empty
-        // piece becomes its own escaped --arg, so "-v; -C" gives two arguments.
-        foreach (var customArgument in String.IsNullOrWhiteSpace(connectionSettings.SshArguments) ? Array.Empty<string>() :
-            connectionSettings.SshArguments.Split(new[] { '\r', '\n', ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-        {
-            argumentsPrefix += $" --arg \"{SshTerminalWindow.EscapeWrapperArgument(customArgument)}\"";
-        }
-        if (target.Credential is not null)
-        {
-            // The command line carries only the variable name, never the password itself. The
-            // variable is removed in the finally block once the window has been shown.
-            var environmentVariable = protocol == ConnectionProtocol.Winrm ? "RABMON_WINRM_PASSWORD" : "RABMON_SSH_PASSWORD";
-            Environment.SetEnvironmentVariable(environmentVariable, target.Credential.GetPlainText());
-            argumentsPrefix += $" --username \"{SshTerminalWindow.EscapeWrapperArgument(target.Credential.UserName)}\" --password-env {environmentVariable}";
-        }
-        var workingDirectory = AppContext.BaseDirectory;
-        var wrapperPath = Path.Combine(workingDirectory, "VelraLin.SshConsoleWrapper.dll");
-        if (!File.Exists(wrapperPath))
-        {
-            StatusText.Text = $"Unable to locate {Path.GetFileName(wrapperPath)} in {workingDirectory}.";
-            return;
-        }
-
-        try
-        {
-            new SshTerminalWindow(target, connectionSettings, workingDirectory, "dotnet", $"\"{wrapperPath}\" {argumentsPrefix}")
-            {
-                Owner = this,
-            }.Show();
-        }
-        finally
-        {
-            if (target.Credential is not null)
-            {
-                ClearSshSecret(protocol == ConnectionProtocol.Winrm ? "RABMON_WINRM_PASSWORD" : "RABMON_SSH_PASSWORD");
-            }
-        }
-        StatusText.Text = $"Launched {(protocol == ConnectionProtocol.Winrm ? "WinRM" : "SSH")} connection to {target.Name} via {target.ComputerName}.";
-    }
-
-    private void ClearSshSecret(string environmentVariable)
-    {
-        var value = Environment.GetEnvironmentVariable(environmentVariable);
-        if (!string.IsNullOrEmpty(value)) Array.Clear(value.ToCharArray());
-        Environment.SetEnvironmentVariable(environmentVariable, null);
-    }
-
 }

@@ -30,7 +30,8 @@ namespace LorneRo
         {
             // Edits go to this copy so that cancelling the dialog leaves the live settings
             // untouched. The terminal settings are new objects, so editing them in the dialog
-            // cannot reach the live ones.
+            // cannot reach the live ones. The dialog saves the copy whole, so it also carries the
+            // values that the dialog doesn't show.
             var draft = new VelraLinSettings
             {
                 UseVmConnectForHyperVConsole = _settings.UseVmConnectForHyperVConsole,
@@ -49,6 +50,10 @@ namespace LorneRo
                 OllamaEndpoint = _settings.OllamaEndpoint,
                 OllamaModel = _settings.OllamaModel,
                 CloudAiModel = _settings.CloudAiModel,
+                DefaultEditorPath = _settings.DefaultEditorPath,
+                FolderExpansionStates = _settings.FolderExpansionStates,
+                FavoriteHostPaths = _settings.FavoriteHostPaths,
+                FavoriteTerminalGrids = _settings.FavoriteTerminalGrids,
                 Ssh = new ExternalTerminalSettings
                 {
                     ExecutablePath = _settings.Ssh.ExecutablePath,
@@ -176,6 +181,30 @@ namespace LorneRo
             }
         }
 
+        /// <summary>
+        /// The vault entry's id keeps a target's history through renames and moves; a target with
+        /// no entry uses its path.
+        /// </summary>
+        private string GetHistoryTargetId(MonitoringTarget target) =>
+            (_keepass.IsOpen ? _keepass.GetTargetHistoryId(target.ParentPath, target.Name) : null) ?? GetTerminalSessionKey(target);
+
+        /// <summary>
+        /// Not awaited by the pollers; a failed write is only traced.
+        /// </summary>
+        private void QueueHistorySample(MonitoringSample sample)
+        {
+            var write = _history.AppendAsync(sample);
+            _historyWrites.Add(write);
+            write.ContinueWith(task =>
+            {
+                _historyWrites.Remove(task);
+                if (task.Exception is { } failure)
+                {
+                    Trace.WriteLine($"History write: {failure.GetBaseException().Message}");
+                }
+            }, TaskScheduler.FromCurrentSynchronizationContext());
+        }
+
         private void IntervalChanged(object sender, SelectionChangedEventArgs e)
         {
             // The selection event can fire before the refresh timer exists. A missing item or tag
@@ -220,7 +249,7 @@ namespace LorneRo
                         _keepass.FindCredential(null, new[] { Environment.MachineName }), null, null, null,
                         HostOperatingSystem.Windows);
                     _targets.Add(localHost);
-                    if (_keepass.IsOpen) _keepass.UpsertTarget(localHost.Name, localHost.Kind);
+                    if (_keepass.IsOpen) _keepass.UpsertTarget(localHost.Name, localHost.Kind, null);
                 }
                 else
                 {
@@ -502,7 +531,7 @@ namespace LorneRo
                 match = children.FirstOrDefault(target =>
                     (target.IsGroup || target.IsCluster || IsClusterTarget(target)
                         || target.HostType is HostType.HyperVHostNode
-                            or HostType.ProxmoxHostNode or HostType.ProxmoxNodeVM)
+                            or HostType.ProxmoxVEHostNode)
                     && string.Equals(target.Name, segment, StringComparison.OrdinalIgnoreCase));
                 if (match is null)
                 {

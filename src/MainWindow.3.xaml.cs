@@ -223,14 +223,14 @@ namespace LorneRo
         {
             // A target is a cluster through either its IsCluster flag or its host type.
             return target.IsCluster ||
-                   (target.HostType is HostType.WindowsFailoverCluster or HostType.ProxmoxVECluster);
+                   (target.HostType is HostType.HyperVCluster or HostType.ProxmoxVECluster);
         }
 
         private static bool IsProxmoxTarget(LorneRo.Models.MonitoringTarget target)
         {
             return target.HostType is HostType.ProxmoxVECluster
                 or HostType.ProxmoxVEHostNode
-                or HostType.ProxmoxVEGuestVm;
+                or HostType.ProxmoxVEGuest;
         }
 
         private static bool IsClusterInventoryFolder(LorneRo.Models.MonitoringTarget target)
@@ -353,6 +353,108 @@ namespace LorneRo
                 .Where(child => child.Kind == TargetKind.Host)
                 .OrderBy(child => child.Name, StringComparer.CurrentCultureIgnoreCase)
                 .ToArray();
+        }
+
+        /// <summary>
+        /// Any group can be given a CIDR, which makes it a subnet; only a subnet can be scanned.
+        /// </summary>
+        private void LoadSubnetProperties(LorneRo.Models.MonitoringTarget target)
+        {
+            SubnetPropertiesPanel.Visibility = target.IsGroup ? WpfVisibility.Visible : WpfVisibility.Collapsed;
+            SubnetCidrBox.Text = target.SubnetCidr ?? string.Empty;
+            SubnetScanStatusText.Text = _subnetScanMessages.GetValueOrDefault(target) ?? string.Empty;
+            ScanSubnetButton.IsEnabled = target.IsSubnet && _scanningSubnet is null;
+            CancelSubnetScanButton.IsEnabled = ReferenceEquals(_scanningSubnet, target);
+            DiscoveryDetailsText.Text = target.DiscoveryDetails;
+            DiscoveryDetailsText.Visibility = target.DiscoveryInfo is null ? WpfVisibility.Collapsed : WpfVisibility.Visible;
+        }
+
+        /// <summary>
+        /// Wired to the Scan button and the node menu; the menu item carries its subnet. Live
+        /// addresses become hosts under the subnet, or refresh the host already there, and are
+        /// stored with their discovery data.
+        /// </summary>
+        private async void ScanSubnetClick(object sender, System.Windows.RoutedEventArgs e)
+        {
+            var subnet = (sender as System.Windows.FrameworkElement)?.DataContext as LorneRo.Models.MonitoringTarget ?? _selectedTarget;
+            if (subnet is not { IsSubnet: true } || _scanningSubnet is not null)
+            {
+                return;
+            }
+
+            if (!IpSubnet.TryParse(subnet.SubnetCidr, out var range, out var error))
+            {
+                ShowSubnetScanMessage(subnet, error);
+                return;
+            }
+
+            using var cancellation = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(_pollingCancellation.Token);
+            _scanningSubnet = subnet;
+            _subnetScanCancellation = cancellation;
+            ShowSubnetScanMessage(subnet, $"Scanning {range}...");
+            try
+            {
+                var found = await _subnetDiscovery.ScanAsync(range!, new Progress<(int Done, int Total)>(progress =>
+                    ShowSubnetScanMessage(subnet, $"Scanning {range}: {progress.Done} of {progress.Total} address(es)...")), cancellation.Token);
+                var subnetPath = subnet.ParentPath.Append(subnet.Name).ToArray();
+                var hosts = new List<LorneRo.Models.MonitoringTarget>();
+                foreach (var info in found)
+                {
+                    var host = subnet.Children.FirstOrDefault(child => !child.IsGroup &&
+                        (child.DiscoveryInfo?.Address == info.Address || string.Equals(child.HostName, info.Address, StringComparison.OrdinalIgnoreCase)));
+                    if (host is null)
+                    {
+                        var name = info.ResolvedHostName is { } resolved && !IsNameTaken(subnet.Children, resolved) ? resolved : info.Address;
+                        host = new LorneRo.Models.MonitoringTarget(name, info.Address, TargetKind.Host, subnet.Credential, subnetPath,
+                            operatingSystem: HostOperatingSystem.Other, hostType: HostType.Generic);
+                        subnet.Children.Add(host);
+                    }
+
+                    host.DiscoveryInfo = info;
+                    host.LastSeenAtUtc = info.LastSeen;
+                    hosts.Add(host);
+                }
+
+                if (_keepass.IsOpen)
+                {
+                    _keepass.SaveDiscoveredHosts(subnetPath, hosts);
+                }
+
+                ShowSubnetScanMessage(subnet, $"Found {found.Count} live host(s) in {range} at {DateTime.Now:g}.");
+            }
+            catch (OperationCanceledException)
+            {
+                ShowSubnetScanMessage(subnet, $"Scan of {range} cancelled.");
+            }
+            catch (Exception ex)
+            {
+                ShowSubnetScanMessage(subnet, $"Scan of {range} failed: {ex.Message}");
+            }
+            finally
+            {
+                _scanningSubnet = null;
+                _subnetScanCancellation = null;
+            }
+
+            if (ReferenceEquals(_selectedTarget, subnet))
+            {
+                RefreshSubnetHosts(subnet);
+                LoadSubnetProperties(subnet);
+            }
+        }
+
+        private void CancelSubnetScanClick(object sender, System.Windows.RoutedEventArgs e) => _subnetScanCancellation?.Cancel();
+
+        private void ShowSubnetScanMessage(LorneRo.Models.MonitoringTarget subnet, string message)
+        {
+            _subnetScanMessages[subnet] = message;
+            StatusText.Text = message;
+            if (ReferenceEquals(_selectedTarget, subnet))
+            {
+                SubnetScanStatusText.Text = message;
+                ScanSubnetButton.IsEnabled = _scanningSubnet is null;
+                CancelSubnetScanButton.IsEnabled = ReferenceEquals(_scanningSubnet, subnet);
+            }
         }
 
         private void UpdateMonitoringEventsVisibility()

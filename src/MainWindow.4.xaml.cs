@@ -464,7 +464,7 @@ public partial class MainWindow : Window
         var isRds = ConnectionTypeRdsCheckBox.IsChecked == true;
         RdsOptionsPanel.Visibility = isRds ? Visibility.Visible : Visibility.Collapsed;
         // The gateway panel appears only for RDS on a Windows computer target.
-        GatewayPanel.Visibility = isRds && _selectedTarget?.Kind == MonitoringTargetKind.Computer
+        GatewayPanel.Visibility = isRds && _selectedTarget?.Kind == TargetKind.Host
             && _selectedTarget.OperatingSystem == HostOperatingSystem.Windows
             ? Visibility.Visible : Visibility.Collapsed;
         SshOptionsPanel.Visibility = ConnectionTypeSshCheckBox.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;

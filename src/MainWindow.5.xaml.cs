@@ -82,7 +82,7 @@ namespace LorneRo
                 DockerSshHostKeyFingerprint = _selectedTarget is { IsGroup: false } ? GetTargetConnectionSettings(_selectedTarget).DockerSshHostKeyFingerprint : null,
                 ConnectionType = _defaultConnectionType,
                 EnabledConnectionTypes = GetConnectionMethodControls()
-                    .Where(method => method.Check.IsChecked == true)
+                    .Where(method => method.CheckBox.IsChecked == true)
                     .Select(method => method.Type)
                     .ToList(),
                 EmbedInPane = EmbedTerminalCheckBox.IsChecked == true,
@@ -92,7 +92,7 @@ namespace LorneRo
                 ScaleFactor = (ScaleFactorCombo.SelectedItem as ComboBoxItem)?.Content as string ?? "Automatic",
                 DesktopSize = Enum.TryParse((DesktopSizeCombo.SelectedItem as ComboBoxItem)?.Tag as string, out DesktopSizeOption desktopSize)
                     ? desktopSize
-                    : DesktopSizeOption.Full,
+                    : DesktopSizeOption.AutoExpandFullScreen,
                 CustomWidth = int.TryParse(CustomWidthBox.Text, out int customWidth) ? customWidth : 1024,
                 CustomHeight = int.TryParse(CustomHeightBox.Text, out int customHeight) ? customHeight : 768,
                 RedirectPrinters = RedirectPrintersCheckBox.IsChecked == true,
@@ -223,10 +223,10 @@ namespace LorneRo
                 switch (selectedMethod)
                 {
                     case ConnectionType.Rds:
-                        LaunchRdpClick(this, new RoutedEventArgs());
+                        LaunchRdpSession();
                         break;
                     case ConnectionType.Ssh:
-                        LaunchSshClick(this, new RoutedEventArgs());
+                        LaunchSshSession();
                         break;
                     case ConnectionType.Telnet:
                         LaunchTelnetClick(this, new RoutedEventArgs());
@@ -235,10 +235,10 @@ namespace LorneRo
                         LaunchBrowserClick(this, new RoutedEventArgs());
                         break;
                     case ConnectionType.HyperVConsole:
-                        LaunchHyperVConsoleClick(this, new RoutedEventArgs());
+                        LaunchHyperVConsole_Click(this, new RoutedEventArgs());
                         break;
                     case ConnectionType.Vnc:
-                        LaunchVnc(target, settings);
+                        ConnectEmbeddedVnc(target, settings);
                         break;
                 }
             }
@@ -292,7 +292,7 @@ namespace LorneRo
             LoadSubnetProperties(target);
             bool isGroup = target.IsGroup;
             bool isClusterGuest = IsClusterGuest(target);
-            bool isWindows = target.Kind == NodeKind.Computer && target.OperatingSystem == HostOperatingSystem.Windows;
+            bool isWindows = target.Kind == TargetKind.Host && target.OperatingSystem == HostOperatingSystem.Windows;
             HostOnlyPropertiesPanel.Visibility = isGroup ? Visibility.Collapsed : Visibility.Visible;
             HostCredentialPropertiesPanel.Visibility = isGroup ? Visibility.Collapsed : Visibility.Visible;
             OwnerNodePanel.Visibility = isClusterGuest ? Visibility.Visible : Visibility.Collapsed;
@@ -358,6 +358,51 @@ namespace LorneRo
             GeneralPasswordVisibleBox.Visibility = Visibility.Collapsed;
             GeneralPasswordBox.Visibility = Visibility.Visible;
             _isUpdatingPasswordVisibility = false;
+        }
+
+        /// <summary>
+        /// The two boxes hold the same password at all times, so hiding only swaps them back.
+        /// </summary>
+        private void HideGeneralPassword()
+        {
+            _generalPasswordHideTimer.Stop();
+            _isPasswordVisible = false;
+            GeneralPasswordVisibleBox.Visibility = Visibility.Collapsed;
+            GeneralPasswordBox.Visibility = Visibility.Visible;
+            if (_generalPasswordVisibilityButton is not null)
+            {
+                _generalPasswordVisibilityButton.Content = "\uE890";
+            }
+        }
+
+        private void GeneralPasswordChanged(object sender, RoutedEventArgs e)
+        {
+            if (_isUpdatingPasswordVisibility)
+            {
+                return;
+            }
+
+            _isUpdatingPasswordVisibility = true;
+            GeneralPasswordVisibleBox.Text = GeneralPasswordBox.Password;
+            _isUpdatingPasswordVisibility = false;
+        }
+
+        private void GeneralPasswordVisibleChanged(object sender, TextChangedEventArgs e)
+        {
+            if (_isUpdatingPasswordVisibility)
+            {
+                return;
+            }
+
+            _isUpdatingPasswordVisibility = true;
+            GeneralPasswordBox.Password = GeneralPasswordVisibleBox.Text;
+            _isUpdatingPasswordVisibility = false;
+            // Typing in the shown password restarts its five seconds.
+            if (_isPasswordVisible)
+            {
+                _generalPasswordHideTimer.Stop();
+                _generalPasswordHideTimer.Start();
+            }
         }
 
         private void SelectAllTextOnFocus(object sender, RoutedEventArgs e)
@@ -492,8 +537,8 @@ namespace LorneRo
             UpdateWebsiteNodeUi(nodeType);
             // `is` binds tighter than `&&`, so both guest types are tested before the OS check. A
             // guest with an unspecified OS defaults to Linux.
-            if (nodeType is NodeType.HyperVGuest or NodeType.VmwareGuest &&
-                OperatingSystemComboBox.SelectedItem is HostOperatingSystem.Unspecified)
+            if (nodeType is NodeType.ProxmoxVEGuest &&
+                OperatingSystemComboBox.SelectedItem is HostOperatingSystem.Other)
             {
                 OperatingSystemComboBox.SelectedItem = HostOperatingSystem.Linux;
             }

@@ -75,47 +75,6 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void LaunchVnc(MonitoringTarget target, ConnectionSettings settings)
-    {
-        RefreshEffectiveCredential(target);
-
-        // Embedding follows _launchConnectionSettings, not the settings argument; when it is null
-        // the external viewer is used.
-        if (_launchConnectionSettings?.UseEmbeddedVnc == true)
-        {
-            var sessionKey = GetTerminalSessionKey(target);
-            // Only one embedded session of any kind exists per key, so an older one is torn down
-            // first.
-            RemoveEmbeddedTerminalSession(sessionKey);
-
-            var embeddedVnc = new EmbeddedVncControl
-            {
-                Visibility = Visibility.Collapsed
-            };
-            // Registered and marked connected before ConnectAsync, so the connection state and
-            // favorite grid see the session while it connects. The control stays collapsed until
-            // ShowTerminalSession.
-            _embeddedVncSessions[sessionKey] = embeddedVnc;
-            UpdateTargetTerminalConnectionState(sessionKey, true);
-            TerminalEmbedContainer.Children.Add(embeddedVnc);
-            if (RightPaneTabControl.SelectedItem == FavoriteGridTabItem && _selectedFavoriteGrid?.HostPaths.Contains(sessionKey, StringComparer.OrdinalIgnoreCase) == true) RefreshFavoriteGridTiles();
-            if (await embeddedVnc.ConnectAsync(target, settings))
-            {
-                ShowTerminalSession(target);
-                TerminalStatusText.Text = $"VNC session connected for {target.ComputerName}:{settings.VncPort}.";
-            }
-            else
-            {
-                TerminalStatusText.Text = $"VNC connection failed for {target.ComputerName}:{settings.VncPort}.";
-                UpdateConnectButton(target);
-            }
-
-            return;
-        }
-
-        LaunchExternalVnc(target, settings);
-    }
-
     private bool LaunchExternalVnc(MonitoringTarget target, ConnectionSettings settings)
     {
         try
@@ -288,6 +247,56 @@ public partial class MainWindow : Window
             UpdateConnectButton(target);
         }
     }
+
+    private void UpdateEmbeddedSessionState(MonitoringTarget target, string sessionKey, string status)
+    {
+        if (ReferenceEquals(_selectedTarget, target))
+        {
+            TerminalStatusText.Text = status;
+        }
+
+        UpdateFavoriteTileStatus(sessionKey, status);
+    }
+
+    /// <summary>
+    /// Only the console that opened the session closes it; a newer session under the key stays.
+    /// </summary>
+    private void CloseEmbeddedSession(MonitoringTarget target, string sessionKey, EmbeddedRdpControl? console)
+    {
+        if (ReferenceEquals(_embeddedRdpSessions.GetValueOrDefault(sessionKey), console))
+        {
+            HandleRdpSessionClosed(sessionKey, target);
+        }
+    }
+
+    /// <summary>
+    /// The vault keeps at most one last-seen write a minute per target. A target with no vault
+    /// entry, such as the local host added in memory, is only updated on screen.
+    /// </summary>
+    private void MarkTargetSeen(MonitoringTarget target)
+    {
+        target.LastSeenAtUtc = DateTimeOffset.UtcNow;
+        if (_keepass.IsOpen)
+        {
+            try
+            {
+                _keepass.SaveTargetLastSeen(target.ParentPath, target.Name, target.LastSeenAtUtc.Value);
+            }
+            catch (Exception ex) when (ex is InvalidOperationException or IOException)
+            {
+                Trace.WriteLine($"Last seen {target.Name}: {ex.Message}");
+            }
+        }
+
+        if (ReferenceEquals(_selectedTarget, target))
+        {
+            UpdateGeneralTimestampFields(target);
+        }
+    }
+
+    private void RecordPerformanceHistory(MonitoringTarget target, string historyId, MetricSnapshot snapshot) =>
+        QueueHistorySample(new MonitoringSample(historyId, target.Name, target.HostName, snapshot.Timestamp, "Performance",
+            !snapshot.HasError, null, snapshot.HasError ? null : snapshot, snapshot.Error, (int)_refreshTimer.Interval.TotalSeconds));
 
     private void UpdateTargetTerminalConnectionState(string sessionKey, bool isConnected)
     {
@@ -508,7 +517,7 @@ public partial class MainWindow : Window
         try
         {
             RefreshEffectiveCredential(target);
-            var collection = IsProxmoxTarget(target) ? CollectProxmoxSnapshotAsync(target) : _counterService.CollectAsync(target, _pollingCancellation.Token);
+            var collection = IsProxmoxTarget(target) ? CollectProxmoxSnapshotAsync(target) : _counterService.CollectAsync(target, _pollingCancellation.Token, GetTargetConnectionSettings(target).SshPort);
             // On timeout an error snapshot is published, but the same collection task is still
             // awaited below. The key stays in _counterPolls until finally runs, so no duplicate
             // request starts while the slow one is outstanding.

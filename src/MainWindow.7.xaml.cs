@@ -215,6 +215,25 @@ public partial class MainWindow
             operatingSystemBox.SelectedItem is HostOperatingSystem operatingSystem ? operatingSystem : HostOperatingSystem.Windows);
     }
 
+    /// <summary>
+    /// One text box; null when the dialog is cancelled.
+    /// </summary>
+    private string? PromptForText(string title, string label)
+    {
+        var dialog = new Window { Title = title, Width = 360, Height = 150, Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner, ResizeMode = ResizeMode.NoResize };
+        var textBox = new TextBox { Margin = new Thickness(0, 6, 0, 10) };
+        var ok = new Button { Content = "OK", Width = 75, IsDefault = true, Margin = new Thickness(0, 0, 6, 0) };
+        var cancel = new Button { Content = "Cancel", Width = 75, IsCancel = true };
+        ok.Click += (_, _) => dialog.DialogResult = true;
+        var panel = new StackPanel { Margin = new Thickness(12) };
+        panel.Children.Add(new TextBlock { Text = label });
+        panel.Children.Add(textBox);
+        panel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Children = { ok, cancel } });
+        dialog.Content = panel;
+        dialog.Loaded += (_, _) => textBox.Focus();
+        return dialog.ShowDialog() == true ? textBox.Text : null;
+    }
+
     private CredentialInput? PromptCredential(CredentialSummary? existing = null)
     {
         var dialog = new Window { Title = existing is null ? "Add shared credential" : $"Edit shared credential - {existing.Name}", Width = 400, Height = 340, Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner, ResizeMode = ResizeMode.NoResize };

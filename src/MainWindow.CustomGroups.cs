@@ -24,7 +24,7 @@ namespace LorneRo
                 return;
             }
 
-            var groupName = PromptGroupName();
+            var groupName = PromptForText("Add group", "Group name:")?.Trim();
             if (string.IsNullOrWhiteSpace(groupName))
                 return;
             // The reserved names are checked only after the blank check, so cancelling the prompt
@@ -108,31 +108,18 @@ namespace LorneRo
             // The name is picked against the in-memory siblings, so the KeePass record created
             // below gets the same name as the tree node.
             var baseName = GetNewHostName(siblings);
-            Guid nodeId;
-            string[] parentPath;
+            string? nodeId = null;
+            string[] parentPath = parent is null
+                ? []
+                : parent.ParentPath.Concat(new[] { parent.Name }).ToArray();
             try
             {
                 if (_keepass.IsOpen)
                 {
-                    EnsureCredentialsGroup(createInKeePass: true);
-                    parentPath = parent is null
-                        ? []
-                        : parent.ParentPath.Concat(new[] { parent.Name }).ToArray();
-                    await _keepass.CreateTargetRecordAsync(parentPath, baseName, TargetKind.Host, CredentialPolicy.Inherit, 0,
-                        nodeType: (byte)NodeType.Host);
-                    // The new record is found again by exact name to read the NodeId KeePass gave
-                    // it. Last takes the most recent match; with no match it throws, the catch
-                    // reports it, and nothing is added to the tree.
-                    var record = _keepass.ListRecords(parentPath)
-                        .Last(r => string.Equals(r.Name, baseName, StringComparison.Ordinal));
-                    nodeId = record.NodeId;
-                }
-                else
-                {
-                    // With KeePass closed, the node exists only in memory and gets a fresh Guid as
-                    // its id.
-                    parentPath = [];
-                    nodeId = Guid.NewGuid();
+                    _keepass.UpsertTarget(parentPath, baseName, TargetKind.Host, null, hostType: HostType.Generic, hostName: baseName);
+                    // The new entry's id is read back by its exact name. With KeePass closed, the
+                    // node exists only in memory and has no entry id.
+                    nodeId = _keepass.GetTargetEntryId(parentPath, baseName);
                 }
             }
             catch (Exception ex)
@@ -143,8 +130,8 @@ namespace LorneRo
 
             // The tree node is added only after the KeePass record exists, so a failed save leaves
             // the tree unchanged.
-            var target = new MonitoringTarget(baseName, baseName, TargetKind.Host, nodeId: nodeId, parentPath: parentPath,
-                nodeType: NodeType.Host, modifiedAt: DateTimeOffset.UtcNow);
+            var target = new MonitoringTarget(baseName, baseName, TargetKind.Host, keepassEntryId: nodeId, parentPath: parentPath,
+                nodeType: NodeType.Generic, lastUpdatedAt: DateTime.Now);
             siblings.Add(target);
             SelectTargetAndShowProperties(target);
             StatusText.Text = $"Added '{baseName}'. Configure it on the right side.";
@@ -158,27 +145,17 @@ namespace LorneRo
             // The URL field starts with just the scheme, so the user only has to type the rest of
             // the address.
             const string urlDefault = "https://";
-            Guid nodeId;
-            string[] parentPath;
+            string? nodeId = null;
+            string[] parentPath = parent is null
+                ? []
+                : parent.ParentPath.Concat(new[] { parent.Name }).ToArray();
             try
             {
                 if (_keepass.IsOpen)
                 {
-                    parentPath = parent is null
-                        ? []
-                        : parent.ParentPath.Concat(new[] { parent.Name }).ToArray();
-                    await _keepass.CreateTargetRecordAsync(parentPath, baseName, TargetKind.Host, CredentialPolicy.Inherit, 0,
-                        nodeType: (byte)NodeType.Website, nodeTarget: urlDefault);
-                    // The record is found by exact name to read back its NodeId. If none matches,
-                    // Last throws and the catch below reports it.
-                    var record = _keepass.ListRecords(parentPath)
-                        .Last(r => string.Equals(r.Name, baseName, StringComparison.Ordinal));
-                    nodeId = record.NodeId;
-                }
-                else
-                {
-                    parentPath = [];
-                    nodeId = Guid.NewGuid();
+                    _keepass.UpsertTarget(parentPath, baseName, TargetKind.Host, null, hostType: HostType.Website, hostName: urlDefault);
+                    // The entry's id is read back by its exact name.
+                    nodeId = _keepass.GetTargetEntryId(parentPath, baseName);
                 }
             }
             catch (Exception ex)
@@ -189,8 +166,8 @@ namespace LorneRo
 
             // For a website, the display name stays the generated name and the host field holds
             // the URL.
-            var target = new MonitoringTarget(baseName, urlDefault, TargetKind.Host, nodeId: nodeId, parentPath: parentPath,
-                nodeType: NodeType.Website, modifiedAt: DateTimeOffset.UtcNow);
+            var target = new MonitoringTarget(baseName, urlDefault, TargetKind.Host, keepassEntryId: nodeId, parentPath: parentPath,
+                nodeType: NodeType.Website, lastUpdatedAt: DateTime.Now);
             siblings.Add(target);
             SelectTargetAndShowProperties(target);
             StatusText.Text = $"Added website '{baseName}'. Set the URL on the Properties tab.";
@@ -201,27 +178,17 @@ namespace LorneRo
             var siblings = parent?.Children ?? _targets;
 
             var baseName = GetNewTargetName(siblings, "New application");
-            Guid nodeId;
-            string[] parentPath;
+            string? nodeId = null;
+            string[] parentPath = parent is null
+                ? []
+                : parent.ParentPath.Concat(new[] { parent.Name }).ToArray();
             try
             {
                 if (_keepass.IsOpen)
                 {
-                    parentPath = parent is null
-                        ? []
-                        : parent.ParentPath.Concat(new[] { parent.Name }).ToArray();
-                    await _keepass.CreateTargetRecordAsync(parentPath, baseName, TargetKind.Host, CredentialPolicy.Inherit, 0,
-                        nodeType: (byte)NodeType.Application);
-                    // The record is found by exact name to read back its NodeId. If none matches,
-                    // Last throws and the catch below reports it.
-                    var record = _keepass.ListRecords(parentPath)
-                        .Last(r => string.Equals(r.Name, baseName, StringComparison.Ordinal));
-                    nodeId = record.NodeId;
-                }
-                else
-                {
-                    parentPath = [];
-                    nodeId = Guid.NewGuid();
+                    _keepass.UpsertTarget(parentPath, baseName, TargetKind.Host, null, hostType: HostType.Application, hostName: baseName);
+                    // The entry's id is read back by its exact name.
+                    nodeId = _keepass.GetTargetEntryId(parentPath, baseName);
                 }
             }
             catch (Exception ex)
@@ -230,8 +197,8 @@ namespace LorneRo
                 return;
             }
 
-            var target = new MonitoringTarget(baseName, baseName, TargetKind.Host, nodeId: nodeId, parentPath: parentPath,
-                nodeType: NodeType.Application, modifiedAt: DateTimeOffset.UtcNow);
+            var target = new MonitoringTarget(baseName, baseName, TargetKind.Host, keepassEntryId: nodeId, parentPath: parentPath,
+                nodeType: NodeType.Application, lastUpdatedAt: DateTime.Now);
             siblings.Add(target);
             SelectTargetAndShowProperties(target);
             StatusText.Text = $"Added application '{baseName}'. Configure credentials on Properties, then run it from its tab.";
@@ -340,59 +307,6 @@ namespace LorneRo
             return null;
         }
 
-        private async Task AddContextTargetAsync(MonitoringTarget? parent, TargetKind kind)
-        {
-            var isHost = kind == TargetKind.Host;
-            var input = PromptTarget(
-                isHost ? "Add host" : "Add group",
-                isHost ? "Computer name:" : $"Group name for {CurrentOrganizationName}:");
-            // A null result means the dialog was cancelled.
-            if (input is null)
-                return;
-
-            var siblings = parent?.Children ?? _targets;
-            if (IsNameTaken(siblings, input.Name, exclude: null))
-            {
-                StatusText.Text = $"An item named '{input.Name}' already exists at this level.";
-                return;
-            }
-            try
-            {
-                if (_keepass.IsOpen)
-                {
-                    string[] parentPath = parent is null
-                        ? []
-                        : parent.ParentPath.Concat(new[] { parent.Name }).ToArray();
-                    if (kind == TargetKind.Group)
-                        _keepass.AddGroup(parentPath, input.Name);
-                    else
-                    {
-                        // The reserved-name check sits inside the try, so returning here skips
-                        // both the KeePass write and the tree update.
-                        if (IsReservedGroupName(input.Name))
-                        {
-                            StatusText.Text = "The host names 'Credentials' and 'RDS Gateways' are reserved.";
-                            return;
-                        }
-                        // The record is created first and its node type is set by a second call on
-                        // the same path and name.
-                        await _keepass.CreateTargetRecordAsync(parentPath, input.Name, kind, CredentialPolicy.Inherit, 0);
-                        _keepass.SetNodeTypeProperty(parentPath, input.Name, (int)NodeType.Host);
-                    }
-                }
-                // Groups carry no node type, and only hosts are marked as Host.
-                var nodeType = kind == TargetKind.Host ? NodeType.Host : (NodeType?)null;
-                var target = new MonitoringTarget(input.Name, input.Name, kind, parentPath: parent?.ParentPath.Concat(new[] { parent.Name }).ToArray() ?? [],
-                    nodeType: nodeType, modifiedAt: DateTimeOffset.UtcNow);
-                siblings.Add(target);
-                StatusText.Text = $"Added '{input.Name}'.";
-            }
-            catch (Exception ex)
-            {
-                StatusText.Text = $"Could not add item: {ex.Message}";
-            }
-        }
-
         private async void RescanTargetClick(object sender, RoutedEventArgs e)
         {
             var target = GetContextTarget(sender);
@@ -483,7 +397,7 @@ namespace LorneRo
                         target.HostType,
                         target.Credential?.UserName,
                         target.Credential?.GetPlainText(),
-                        computerName: newHostName);
+                        hostName: newHostName);
                 }
                 target.Name = input.Name;
                 target.HostName = newHostName;
@@ -662,6 +576,18 @@ namespace LorneRo
             return null;
         }
 
+        private static T? FindVisualChild<T>(DependencyObject parent) where T : DependencyObject
+        {
+            for (var i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(parent); i++)
+            {
+                var child = System.Windows.Media.VisualTreeHelper.GetChild(parent, i);
+                if ((child as T ?? FindVisualChild<T>(child)) is { } found)
+                    return found;
+            }
+
+            return null;
+        }
+
         private void RenameTextBoxLostFocus(object sender, RoutedEventArgs e)
         {
             // Every exit from CommitRename clears IsRenaming. The focus loss that follows Enter or
@@ -733,7 +659,7 @@ namespace LorneRo
                                 target.HostType,
                                 target.Credential?.UserName,
                                 target.Credential?.GetPlainText(),
-                                computerName: newName);
+                                hostName: newName);
                     }
                 }
 

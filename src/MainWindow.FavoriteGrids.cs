@@ -184,13 +184,9 @@ public partial class MainWindow
             return;
         }
 
-        // The dictionaries are searched in this order; if a key were in more than one, the first
-        // match wins.
-        var terminal = (UIElement?)_sshTerminalSessions.GetValueOrDefault(tile.SessionKey) ??
-                       _embeddedRdpSessions.GetValueOrDefault(tile.SessionKey) ??
-                       _embeddedVncSessions.GetValueOrDefault(tile.SessionKey) ??
-                       _webConsoleSessions.GetValueOrDefault(tile.SessionKey) ??
-                       _embeddedConsoleSessions.GetValueOrDefault(tile.SessionKey);
+        // The dictionaries are searched in GetEmbeddedTerminal's order; if a key were in more than
+        // one, the first match wins.
+        var terminal = GetEmbeddedTerminal(tile.SessionKey);
 
         var panel = new DockPanel();
         var status = new TextBlock
@@ -481,7 +477,7 @@ public partial class MainWindow
 
         var hostPaths = _selectedFavoriteGrid?.HostPaths.ToArray() ?? [];
         var hostsBySessionKey = new Dictionary<string, MonitoringTarget>(StringComparer.OrdinalIgnoreCase);
-        foreach (var target in FlattenFavoriteTargets(_targets).Where(target => !target.IsGroup))
+        foreach (var target in FlattenTargets(_targets).Where(target => !target.IsGroup))
         {
             // TryAdd keeps the first host for a duplicate key, compared case-insensitively.
             hostsBySessionKey.TryAdd(GetTerminalSessionKey(target), target);

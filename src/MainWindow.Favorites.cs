@@ -110,7 +110,7 @@ public partial class MainWindow
     {
         _favoriteTreeRoots.Clear();
         var root = new FavoriteTreeNode { Name = "Favorites", IsRoot = true };
-        var allHosts = FlattenFavoriteTargets(_targets).Where(target => !target.IsGroup).ToArray();
+        var allHosts = FlattenTargets(_targets).Where(target => !target.IsGroup).ToArray();
         var grids = _settings.FavoriteTerminalGrids;
 
         foreach (var target in allHosts)
@@ -179,7 +179,7 @@ public partial class MainWindow
             _settings.FavoriteHostPaths.Clear();
             _settings.FavoriteTerminalGrids.Clear();
             _favoriteTerminalGrids.Clear();
-            var allHosts = FlattenFavoriteTargets(_targets).Where(target => !target.IsGroup).ToArray();
+            var allHosts = FlattenTargets(_targets).Where(target => !target.IsGroup).ToArray();
             foreach (var stored in _keepass.LoadFavorites())
             {
                 var targets = _keepass.FindTargetsByIds(stored.TargetEntryIds, allHosts);
@@ -205,13 +205,29 @@ public partial class MainWindow
 
     private void MigrateFavoritesToKeePass()
     {
-        var allHosts = FlattenFavoriteTargets(_targets).Where(target => !target.IsGroup).ToArray();
         _favoriteTerminalGrids.Clear();
         foreach (var grid in _settings.FavoriteTerminalGrids)
         {
             _favoriteTerminalGrids.Add(grid);
         }
 
+        SaveFavoriteGrids();
+        BuildFavoriteTree();
+    }
+
+    /// <summary>
+    /// Persists favourites after every change: the settings file always, and the vault too while it
+    /// is open, since the vault is their source then.
+    /// </summary>
+    private void SaveFavoriteGrids()
+    {
+        _settingsService.Save(_settings);
+        if (!_keepass.IsOpen)
+        {
+            return;
+        }
+
+        var allHosts = FlattenTargets(_targets).ToArray();
         // Case-insensitive, so a host listed in a grid is not also stored as loose.
         var gridPaths = _settings.FavoriteTerminalGrids
             .SelectMany(grid => grid.HostPaths)
@@ -222,7 +238,6 @@ public partial class MainWindow
                 !gridPaths.Contains(GetTerminalSessionKey(target)))
             .ToArray();
         _keepass.SaveFavorites(_settings.FavoriteTerminalGrids, ungroupedHosts, allHosts);
-        BuildFavoriteTree();
     }
 
     /// <summary>
@@ -264,6 +279,9 @@ public partial class MainWindow
         }
     }
 
+    private void UpdateFavoriteReferencePaths(string oldPath, string newPath) =>
+        UpdateFavoriteReferencePaths([oldPath], [newPath]);
+
     private void RemoveFavoriteHostClick(object sender, RoutedEventArgs e)
     {
         if (FavoritesTree.SelectedItem is not FavoriteTreeNode { Target: { } target })
@@ -301,7 +319,7 @@ public partial class MainWindow
     private void FavoriteTreeMouseDown(object sender, MouseButtonEventArgs e)
     {
         _favoriteTreeDragStart = e.GetPosition(FavoritesTree);
-        var item = FindAncestor<TreeViewItem>(e.OriginalSource as DependencyObject);
+        var item = FindTreeViewItem(e.OriginalSource as DependencyObject);
         // A press outside any item leaves the node null, so no drag can start from it.
         _favoriteTreeDragNode = (item as FrameworkElement)?.DataContext as FavoriteTreeNode;
     }
@@ -514,7 +532,7 @@ public partial class MainWindow
     /// </summary>
     private void MoveFavoriteHost(string hostPath, FavoriteTreeNode? destination, double dropPosition = 0)
     {
-        var target = FlattenFavoriteTargets(_targets).FirstOrDefault(candidate =>
+        var target = FlattenTargets(_targets).FirstOrDefault(candidate =>
             !candidate.IsGroup && string.Equals(GetTerminalSessionKey(candidate), hostPath, StringComparison.OrdinalIgnoreCase));
         if (target == null)
         {

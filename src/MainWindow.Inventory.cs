@@ -17,7 +17,7 @@ public partial class MainWindow
         return _hyperVInventoryErrors.ContainsKey(key)
             ? (_virtualMachines.ContainsKey(key) ? "Hyper-V stale (details)" : "Hyper-V failed (details)")
             : _virtualMachines.TryGetValue(key, out var i)
-                ? $"Hyper-V {i.Updated:T}"
+                ? $"Hyper-V {i.LastSeenAtUtc:T}"
                 : "Waiting for Hyper-V...";
     }
 
@@ -40,9 +40,9 @@ public partial class MainWindow
             try
             {
                 RefreshEffectiveCredential(node);
-                // A host set to override uses its own credential. Otherwise the cluster credential
+                // A host with its own credentials uses them. Otherwise the cluster credential
                 // wins, falling back to the node's.
-                var credential = node.CredentialPolicy == CredentialPolicy.OverrideForThisHost
+                var credential = node.CredentialPolicy == CredentialPolicy.HostCredentials
                     ? node.Credential
                     : cluster.Credential ?? node.Credential;
                 var hostName = node.ComputerName;
@@ -146,7 +146,7 @@ public partial class MainWindow
         if (!CanMonitorTarget(target)) return;
         var key = GetTerminalSessionKey(target);
         // Proxmox targets have no CIM query, so the row is only redrawn from cached data.
-        if (target.HostType is HostType.ProxmoxNode or HostType.ProxmoxCluster or HostType.ProxmoxVEGuest)
+        if (target.HostType is HostType.ProxmoxVEHostNode or HostType.ProxmoxVECluster or HostType.ProxmoxVEGuest)
         {
             UpdateInventoryRow(target);
             return;
@@ -158,7 +158,7 @@ public partial class MainWindow
         {
             return;
         }
-        if (target.OperatingSystem != OperatingSystemKind.Windows)
+        if (target.OperatingSystem != HostOperatingSystem.Windows)
         {
             _inventoryErrors[target.Name] =
                 "Windows CIM guest details are not queried for this operating system. Hyper-V inventory " +

@@ -452,7 +452,7 @@ public partial class MainWindow
             }
             if (item.Tag as string == "CopyHost")
             {
-                item.Visibility = target != null && target.Kind == MonitoringTargetKind.Node && !target.IsProtectedClusterFolder ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+                item.Visibility = target != null && target.Kind == TargetKind.Host && !target.IsProtectedClusterFolder ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
                 item.IsEnabled = true;
             }
         }
@@ -484,7 +484,7 @@ public partial class MainWindow
             return;
         }
 
-        ConnectSelectedTarget(forceReconnect: true);
+        ConnectSelectedTarget(useSavedSettings: true);
     }
 
     private void ContextHostPropertiesClick(object sender, RoutedEventArgs e)
@@ -526,6 +526,35 @@ public partial class MainWindow
             return null;
         return FindParentGroup(_targets, target);
     }
+
+    /// <summary>
+    /// Depth-first: the list (the roots or a node's Children) that directly holds the target, or
+    /// null when none does.
+    /// </summary>
+    private static System.Collections.ObjectModel.ObservableCollection<MonitoringTarget>? FindOwningCollection(System.Collections.ObjectModel.ObservableCollection<MonitoringTarget> items, MonitoringTarget target)
+    {
+        if (items.Contains(target))
+            return items;
+        foreach (var item in items)
+        {
+            if (FindOwningCollection(item.Children, target) is { } owner)
+                return owner;
+        }
+
+        return null;
+    }
+
+    /// <summary>
+    /// Names compare ignoring case and node kind; exclude is the item being renamed or moved.
+    /// </summary>
+    private static bool IsNameTaken(IEnumerable<MonitoringTarget> siblings, string name, MonitoringTarget? exclude = null) =>
+        siblings.Any(sibling => !ReferenceEquals(sibling, exclude) && string.Equals(sibling.Name, name, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>
+    /// The vault keeps credentials and gateways in groups of these names.
+    /// </summary>
+    private static bool IsReservedGroupName(string name) =>
+        name.Trim().Equals("Credentials", StringComparison.OrdinalIgnoreCase) || name.Trim().Equals("RDS Gateways", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// The search stops at the first collection holding the target. If that owner is not a group,

@@ -364,7 +364,7 @@ public partial class MainWindow
                     { OwnerNode = host.ComputerName, VirtualMachineState = vm.State };
                 if (_keepass.IsOpen)
                 {
-                    _keepass.UpsertTarget(hostPath, guest.Name, guest.Kind, operatingSystem: HostOperatingSystem.Windows,
+                    _keepass.UpsertTarget(hostPath, guest.Name, guest.Kind, null, operatingSystem: HostOperatingSystem.Windows,
                         hostType: guest.HostType, hostName: guest.HostName, ownerNode: guest.OwnerNode, virtualMachineState: guest.VirtualMachineState);
                     // The Hyper-V console default is written only when no connection settings
                     // exist, so a saved choice is never overwritten.

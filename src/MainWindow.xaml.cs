@@ -84,6 +84,59 @@ public partial class MainWindow : Window
     private readonly Dictionary<string, EmbeddedRdpControl> _embeddedRdpSessions = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, EmbeddedVncControl> _embeddedVncSessions = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, WebConsoleControl> _webConsoleSessions = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>
+    /// The favourite grid on screen, or the loose favourite host shown as a single tile.
+    /// </summary>
+    private FavoriteTerminalGrid? _selectedFavoriteGrid;
+    private MonitoringTarget? _selectedFavoriteHost;
+    /// <summary>
+    /// Key of the maximised favourite tile; null while every tile shows.
+    /// </summary>
+    private string? _maximizedFavoriteTileKey;
+    private ResponsiveTerminalGridPanel? _favoriteTerminalGridPanel;
+    private bool _favoriteTileDragAllowed;
+    private Point _favoriteTileDragStart;
+    private Point _favoriteTreeDragStart;
+    private FavoriteTreeNode? _favoriteTreeDragNode;
+    /// <summary>
+    /// While set, TargetSelected keeps the connection form instead of reloading it.
+    /// </summary>
+    private bool _connectingFromFavorite;
+    private bool _isLoadingTargets;
+    private MonitoringTarget? _draggedTarget;
+    private Point _dragStartPoint;
+    private MonitoringTarget? _dropTarget;
+    private DropPosition _dropPosition = DropPosition.After;
+    /// <summary>
+    /// Set while code fills the forms, so their change handlers ignore those changes.
+    /// </summary>
+    private bool _isLoadingConnectionSettings;
+    private bool _isLoadingMonitoringSettings;
+    private ConnectionType _defaultConnectionType;
+    /// <summary>
+    /// The settings of the launch in progress; ConnectSelectedTarget sets it and resets it to null.
+    /// </summary>
+    private ConnectionSettings? _launchConnectionSettings;
+    private WebLoginProfile? _webLoginProfile;
+    private string? _activeTerminalSessionKey;
+    private const string NoGatewayConfigured = "(No gateway)";
+    private bool _sessionsRefreshInProgress;
+    private CancellationTokenSource? _pingCancellation;
+    private MonitoringHistoryService _history = null!;
+    private MonitoringTarget? _scanningSubnet;
+    private CancellationTokenSource? _subnetScanCancellation;
+    private string? _keepassInitializationMessage;
+    private bool _isPasswordVisible;
+    private bool _isUpdatingPasswordVisibility;
+    private Button? _generalPasswordVisibilityButton;
+    /// <summary>
+    /// Raised by every file request and selection change, so a listing that finishes late is
+    /// dropped.
+    /// </summary>
+    private int _remoteFilesRequestVersion;
+    private RemoteFileEntry? _remoteFileDragEntry;
+    private Point _remoteFileDragStartPoint;
+    private bool _remoteFileDragInProgress;
 
     public MainWindow()
     {
@@ -172,6 +225,20 @@ public partial class MainWindow : Window
             _pollingCancellation.Cancel();
             DisposeEmbeddedTerminalSessions();
             _keepass.Dispose();
+            // The history store has closed by now (InitializeMonitoringHistory), so the backup takes
+            // all three files at rest.
+            if (_settings.BackupOnExit)
+            {
+                try
+                {
+                    new BackupService(null).CreateAsync(string.IsNullOrWhiteSpace(_settings.BackupDirectory)
+                        ? BackupService.DefaultBackupDirectory : _settings.BackupDirectory).GetAwaiter().GetResult();
+                }
+                catch (Exception ex)
+                {
+                    System.Diagnostics.Trace.WriteLine($"Backup on exit failed: {ex.Message}");
+                }
+            }
         };
 
         _refreshTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
@@ -268,6 +335,236 @@ public partial class MainWindow : Window
     private void SaveGateways()
     {
         // Gateway configuration metadata is persisted in the encrypted KeePass database.
+    }
+
+    /// <summary>
+    /// Opens the vault before anything reads it. A wrong password or a damaged file asks again;
+    /// Skip leaves the vault closed.
+    /// </summary>
+    private async Task InitializeKeePassAsync()
+    {
+        while (PromptMasterPassword(File.Exists(_keepass.DatabasePath)) is { } password)
+        {
+            try
+            {
+                await Task.Run(() => _keepass.OpenOrCreate(password));
+                _keepassInitializationMessage = null;
+                return;
+            }
+            catch (Exception ex)
+            {
+                _keepassInitializationMessage = $"KeePass could not be opened ({ex.Message}); using current Windows credentials.";
+                MessageBox.Show(this, $"Could not open the KeePass database: {ex.Message}", "KeePass", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+        }
+    }
+
+    private void CredentialsListViewMouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e) => EditCredentialClick(sender, e);
+
+    /// <summary>
+    /// Any failure leaves only the local Windows host monitorable, as without an activation.
+    /// Ping monitoring is rebuilt when the rights change.
+    /// </summary>
+    private async Task RefreshMonitoringEntitlementsAsync()
+    {
+        var previous = _monitoringEntitlements;
+        try
+        {
+            _monitoringEntitlements = await _activationClient.GetMonitoringEntitlementsAsync();
+        }
+        catch (Exception ex)
+        {
+            _monitoringEntitlements = MonitoringEntitlements.LocalOnly with { Error = ex.Message };
+        }
+
+        if (previous.CanMonitorRemote != _monitoringEntitlements.CanMonitorRemote || previous.CanUseClusters != _monitoringEntitlements.CanUseClusters)
+        {
+            RestartPingMonitoring();
+        }
+    }
+
+    /// <summary>
+    /// The licence gate: a target inside a cluster's folders counts as a cluster target.
+    /// </summary>
+    private bool CanMonitorTarget(MonitoringTarget target) =>
+        _monitoringEntitlements.Allows(target, FindClusterForTarget(target) is { } cluster && MonitoringEntitlements.IsClusterTarget(cluster));
+
+    /// <summary>
+    /// The next automatic check is due a full interval after the latest one. A DispatcherTimer
+    /// can't wait much longer than 24 days, so a later check is looked at again after a day.
+    /// </summary>
+    private void ScheduleNextUpdateCheck()
+    {
+        _updateCheckTimer.Stop();
+        var due = (_settings.LastUpdateCheckUtc ?? DateTimeOffset.UtcNow).AddDays(7 * _settings.UpdateCheckIntervalWeeks) - DateTimeOffset.UtcNow;
+        _updateCheckTimer.Interval = due < TimeSpan.FromSeconds(1) ? TimeSpan.FromSeconds(1) : due > TimeSpan.FromDays(1) ? TimeSpan.FromDays(1) : due;
+        _updateCheckTimer.Start();
+    }
+
+    private async void UpdateCheckTimerTick(object? sender, EventArgs e)
+    {
+        _updateCheckTimer.Stop();
+        if (_settings.LastUpdateCheckUtc is { } last && DateTimeOffset.UtcNow < last.AddDays(7 * _settings.UpdateCheckIntervalWeeks))
+        {
+            ScheduleNextUpdateCheck();
+            return;
+        }
+
+        var checkedAtUtc = DateTimeOffset.UtcNow;
+        UpdateCheckResult result;
+        try
+        {
+            result = await UpdateChecker.CheckAsync(_pollingCancellation.Token);
+        }
+        catch (OperationCanceledException)
+        {
+            return;
+        }
+
+        RecordUpdateCheckCompleted(checkedAtUtc, automatic: true);
+        // Installing restarts the program, so it is left to the About window's own prompt.
+        if (result.UpdateAvailable)
+        {
+            StatusText.Text = $"{result.Message} Open Help > About to install it.";
+        }
+    }
+
+    private void RecordUpdateCheckCompleted(DateTimeOffset checkedAtUtc, bool automatic)
+    {
+        _settings.LastUpdateCheckUtc = checkedAtUtc;
+        _settingsService.Save(_settings);
+        System.Diagnostics.Trace.WriteLine($"{(automatic ? "Automatic" : "Manual")} update check at {checkedAtUtc:u}.");
+        ScheduleNextUpdateCheck();
+    }
+
+    /// <summary>
+    /// Adds to the open accordion section: a grid, a credential or a gateway, and otherwise a
+    /// target at the top of the tree through the tree's own menu.
+    /// </summary>
+    private void AddToolbarButtonClick(object sender, RoutedEventArgs e)
+    {
+        if (FavoritesExpander.IsExpanded)
+            CreateFavoriteGridClick(sender, e);
+        else if (CredentialsExpander.IsExpanded)
+            AddCredentialClick(sender, e);
+        else if (GatewaysExpander.IsExpanded)
+            AddGatewayClick(sender, e);
+        else
+        {
+            TargetsTree.ContextMenu.PlacementTarget = AddToolbarButton;
+            TargetsTree.ContextMenu.IsOpen = true;
+        }
+    }
+
+    /// <summary>
+    /// The store keeps the retention settings of the start; Settings applies later changes. It
+    /// closes with the window after writing the samples still queued.
+    /// </summary>
+    private void InitializeMonitoringHistory()
+    {
+        _history = new MonitoringHistoryService(null, _settings.HistoryRetentionDays, _settings.HistoryRawRetentionDays, _settings.HistoryHourlyRetentionDays);
+        Closed += (_, _) => _history.DisposeAsync().AsTask().GetAwaiter().GetResult();
+    }
+
+    private Task ApplyHistoryRetentionAsync() =>
+        _history.SetRetentionPolicyAsync(_settings.HistoryRetentionDays, _settings.HistoryRawRetentionDays, _settings.HistoryHourlyRetentionDays);
+
+    private void ShowMonitoringRegion(bool show)
+    {
+        MonitoringHistoryView.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
+        RightPaneTabControl.Visibility = show ? Visibility.Collapsed : Visibility.Visible;
+        if (show)
+        {
+            RefreshMonitoringTargets();
+        }
+    }
+
+    /// <summary>
+    /// Lists the permitted targets with ping or live counters on, filtered by the search box.
+    /// </summary>
+    private void RefreshMonitoringTargets()
+    {
+        var query = MonitoringTargetSearchBox.Text.Trim();
+        _activeMonitors.Clear();
+        foreach (var target in FlattenTargets().Where(target => (target.PingMonitorEnabled || target.LivePerformanceCountersEnabled) && CanMonitorTarget(target)))
+        {
+            if (query.Length > 0 && !target.Name.Contains(query, StringComparison.OrdinalIgnoreCase) && !target.HostName.Contains(query, StringComparison.OrdinalIgnoreCase))
+            {
+                continue;
+            }
+
+            var monitors = string.Join(", ", new[] { target.PingMonitorEnabled ? "Ping" : null, target.LivePerformanceCountersEnabled ? "Performance" : null }.OfType<string>());
+            _activeMonitors.Add(new ActiveMonitorItem(target, GetHistoryTargetId(target), monitors));
+        }
+
+        MonitoringTargetsCountText.Text = $"{_activeMonitors.Count} monitored target(s)";
+    }
+
+    private void MonitoringTargetSearchChanged(object sender, TextChangedEventArgs e) => RefreshMonitoringTargets();
+
+    private async void MonitoringTargetSelected(object sender, SelectionChangedEventArgs e) => await LoadMonitoringHistoryAsync();
+
+    private async void HistoryRangeChanged(object sender, SelectionChangedEventArgs e) => await LoadMonitoringHistoryAsync();
+
+    /// <summary>
+    /// Reads the selected target's samples over the chosen range (the combo's tags are hours).
+    /// A read that finishes after the selection moved on is dropped.
+    /// </summary>
+    private async Task LoadMonitoringHistoryAsync()
+    {
+        var item = MonitoringTargetsList.SelectedItem as ActiveMonitorItem;
+        PurgeHistoryButton.IsEnabled = item is not null;
+        HistoryHeadingText.Text = item?.Target.Name ?? "Select a monitored target";
+        HistoryErrorText.Text = string.Empty;
+        var to = DateTimeOffset.UtcNow;
+        var from = to.AddHours(-int.Parse((HistoryRangeBox.SelectedItem as ComboBoxItem)?.Tag as string ?? "24", System.Globalization.CultureInfo.InvariantCulture));
+        if (item is null)
+        {
+            MonitoringHistoryGrid.ItemsSource = null;
+            HistorySummaryText.Text = string.Empty;
+            HistoryPingGraph.SetSamples([], from, to);
+            return;
+        }
+
+        try
+        {
+            var page = await _history.ReadAsync(item.TargetId, from, to);
+            if (!ReferenceEquals(MonitoringTargetsList.SelectedItem, item))
+            {
+                return;
+            }
+
+            MonitoringHistoryGrid.ItemsSource = page.Samples;
+            HistoryPingGraph.SetSamples(page.Samples, from, to);
+            var pings = page.Samples.Where(sample => sample.MonitorType == "Ping").ToArray();
+            HistorySummaryText.Text = $"{page.Samples.Count} sample(s){(page.HasMore ? ", the newest shown" : string.Empty)}; "
+                + $"{pings.Sum(sample => sample.FailureCount)} of {pings.Sum(sample => sample.SampleCount)} ping(s) failed.";
+        }
+        catch (Exception ex)
+        {
+            HistoryErrorText.Text = $"Could not read the history: {ex.Message}";
+        }
+    }
+
+    private async void PurgeHistoryClick(object sender, RoutedEventArgs e)
+    {
+        if (MonitoringTargetsList.SelectedItem is not ActiveMonitorItem item
+            || MessageBox.Show(this, $"Delete all recorded history of '{item.Target.Name}'?", "Purge history", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
+        {
+            return;
+        }
+
+        try
+        {
+            var deleted = await _history.DeleteTargetHistoryAsync(item.TargetId);
+            StatusText.Text = $"Deleted {deleted} history record(s) of '{item.Target.Name}'.";
+        }
+        catch (Exception ex)
+        {
+            HistoryErrorText.Text = $"Could not purge the history: {ex.Message}";
+        }
+
+        await LoadMonitoringHistoryAsync();
     }
 
     private void AccordionExpanderExpanded(object sender, RoutedEventArgs e)
@@ -422,7 +719,7 @@ public partial class MainWindow : Window
             if (removeMembersFromFavorites)
             {
                 _settings.FavoriteHostPaths.RemoveAll(path => string.Equals(path, hostPath, StringComparison.OrdinalIgnoreCase));
-                var target = FlattenFavoriteTargets(_targets).FirstOrDefault(candidate => !candidate.IsGroup &&
+                var target = FlattenTargets(_targets).FirstOrDefault(candidate => !candidate.IsGroup &&
                     string.Equals(GetTerminalSessionKey(candidate), hostPath, StringComparison.OrdinalIgnoreCase));
                 if (target is not null)
                 {
