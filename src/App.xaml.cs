@@ -8,6 +8,13 @@ namespace LorneRo;
 
 public class App : Application
 {
+    /// <summary>
+    /// App has no XAML, so the start is written here. Run returns the exit code, 1 after a failed
+    /// start.
+    /// </summary>
+    [STAThread]
+    public static int Main() => new App().Run();
+
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);

@@ -88,39 +88,47 @@ public partial class WebLoginProfileWindow : Wpf.Window
         }
         catch (OperationCanceledException) { StatusText.Text = "AI analysis timed out."; return; }
         catch (Exception ex) { StatusText.Text = ex.GetBaseException().Message; return; }
-        using (response)
+        // A reply that isn't the JSON shape asked for is reported, not thrown out of the handler.
+        try
         {
-            if (!response.IsSuccessStatusCode) { StatusText.Text = "AI analysis failed. Review the selected model, account/quota, and endpoint."; return; }
-            await using var stream = await response.Content.ReadAsStreamAsync();
-            using var document = await JsonDocument.ParseAsync(stream);
-            // Both providers can put an "error" object in the body. It is checked before the
-            // provider-specific shape is read.
-            if (document.RootElement.TryGetProperty("error", out var error))
+            using (response)
             {
-                StatusText.Text = error.TryGetProperty("message", out var message) ? "AI analysis failed: " + message.GetString() : "AI analysis failed.";
-                return;
+                if (!response.IsSuccessStatusCode) { StatusText.Text = "AI analysis failed. Review the selected model, account/quota, and endpoint."; return; }
+                await using var stream = await response.Content.ReadAsStreamAsync();
+                using var document = await JsonDocument.ParseAsync(stream);
+                // Both providers can put an "error" object in the body. It is checked before the
+                // provider-specific shape is read.
+                if (document.RootElement.TryGetProperty("error", out var error))
+                {
+                    StatusText.Text = error.TryGetProperty("message", out var message) ? "AI analysis failed: " + message.GetString() : "AI analysis failed.";
+                    return;
+                }
+                // Gemini returns the JSON text in the first part of the first candidate. Ollama
+                // returns it in message.content.
+                string? text = string.Equals(_settings.AiProvider, "Gemini", StringComparison.OrdinalIgnoreCase)
+                    ? document.RootElement.GetProperty("candidates")[0].GetProperty("content").GetProperty("parts")[0].GetProperty("text").GetString()
+                    : document.RootElement.TryGetProperty("message", out var msg) ? msg.GetProperty("content").GetString() : null;
+                if (string.IsNullOrWhiteSpace(text)) { StatusText.Text = "The AI response did not contain selector suggestions."; return; }
+                // Web defaults match property names case-insensitively, so camelCase keys such as
+                // usernameSelector bind.
+                var options = new JsonSerializerOptions(JsonSerializerDefaults.Web) { NumberHandling = JsonNumberHandling.AllowReadingFromString };
+                var suggestion = System.Text.Json.JsonSerializer.Deserialize<ProfileSuggestion>(text, options);
+                if (suggestion is null) { StatusText.Text = "No valid selector suggestions were returned."; return; }
+                // Every field is overwritten, so an empty or null suggestion clears the current value.
+                // Values are trimmed of surrounding whitespace.
+                Profile.UsernameSelector = suggestion.UsernameSelector?.Trim() ?? string.Empty;
+                Profile.PasswordSelector = suggestion.PasswordSelector?.Trim() ?? string.Empty;
+                Profile.RealmSelector = suggestion.RealmSelector?.Trim() ?? string.Empty;
+                Profile.RealmValue = suggestion.RealmValue?.Trim() ?? string.Empty;
+                Profile.SubmitSelector = suggestion.SubmitSelector?.Trim() ?? string.Empty;
+                Profile.SuccessSelector = suggestion.SuccessSelector?.Trim() ?? string.Empty;
+                // Suggestions only change the in-memory copy. Nothing persists until Save.
+                StatusText.Text = $"{_settings.AiProvider} AI suggestion loaded — review it before saving. {suggestion.Rationale}";
             }
-            // Gemini returns the JSON text in the first part of the first candidate. Ollama
-            // returns it in message.content.
-            string? text = string.Equals(_settings.AiProvider, "Gemini", StringComparison.OrdinalIgnoreCase)
-                ? document.RootElement.GetProperty("candidates")[0].GetProperty("content").GetProperty("parts")[0].GetProperty("text").GetString()
-                : document.RootElement.TryGetProperty("message", out var msg) ? msg.GetProperty("content").GetString() : null;
-            if (string.IsNullOrWhiteSpace(text)) { StatusText.Text = "The AI response did not contain selector suggestions."; return; }
-            // Web defaults match property names case-insensitively, so camelCase keys such as
-            // usernameSelector bind.
-            var options = new JsonSerializerOptions(JsonSerializerDefaults.Web) { NumberHandling = JsonNumberHandling.AllowReadingFromString };
-            var suggestion = System.Text.Json.JsonSerializer.Deserialize<ProfileSuggestion>(text, options);
-            if (suggestion is null) { StatusText.Text = "No valid selector suggestions were returned."; return; }
-            // Every field is overwritten, so an empty or null suggestion clears the current value.
-            // Values are trimmed of surrounding whitespace.
-            Profile.UsernameSelector = suggestion.UsernameSelector?.Trim() ?? string.Empty;
-            Profile.PasswordSelector = suggestion.PasswordSelector?.Trim() ?? string.Empty;
-            Profile.RealmSelector = suggestion.RealmSelector?.Trim() ?? string.Empty;
-            Profile.RealmValue = suggestion.RealmValue?.Trim() ?? string.Empty;
-            Profile.SubmitSelector = suggestion.SubmitSelector?.Trim() ?? string.Empty;
-            Profile.SuccessSelector = suggestion.SuccessSelector?.Trim() ?? string.Empty;
-            // Suggestions only change the in-memory copy. Nothing persists until Save.
-            StatusText.Text = $"{_settings.AiProvider} AI suggestion loaded — review it before saving. {suggestion.Rationale}";
+        }
+        catch (Exception ex) when (ex is JsonException or KeyNotFoundException or InvalidOperationException or IndexOutOfRangeException or IOException or HttpRequestException)
+        {
+            StatusText.Text = "The AI response could not be read: " + ex.Message;
         }
     }
 
