@@ -494,6 +494,14 @@ public partial class MainWindow
                 entry.FullPath,
                 localPath);
 
+            // A button released during the download ends the drag here, rather than dropping the
+            // file wherever the pointer is.
+            if (System.Windows.Input.Mouse.LeftButton != System.Windows.Input.MouseButtonState.Pressed)
+            {
+                RemoteFilesStatusText.Text = "Downloaded " + entry.Name + " to " + localPath + ".";
+                return;
+            }
+
             // FileDrop needs a real local path, so the file is fully downloaded before the drag
             // begins. DoDragDrop blocks until the drop ends.
             var data = new System.Windows.DataObject(System.Windows.DataFormats.FileDrop, new[] { localPath });
@@ -617,7 +625,7 @@ public partial class MainWindow
         _remoteFileDragEntry = null;
     }
 
-    private static string MakeSafeLocalFileName(string fileName)
+    internal static string MakeSafeLocalFileName(string fileName)
     {
         var invalidCharacters = Path.GetInvalidFileNameChars();
         var safeName = new string(fileName.Select(character => invalidCharacters.Contains(character) ? '_' : character).ToArray());

@@ -452,8 +452,14 @@ public partial class MainWindow
         _generalPasswordHideTimer.Start();
     }
 
-    private void AboutClick(object sender, RoutedEventArgs e) =>
-        new AboutWindow(updateCheckCompleted: checkedAtUtc => RecordUpdateCheckCompleted(checkedAtUtc, automatic: false)) { Owner = this }.ShowDialog();
+    /// <summary>
+    /// An activation or deactivation made in the dialog applies as soon as it closes.
+    /// </summary>
+    private async void AboutClick(object sender, RoutedEventArgs e)
+    {
+        new AboutWindow(updateCheckCompleted: checkedAtUtc => RecordUpdateCheckCompleted(checkedAtUtc, automatic: false), checkMayUpdateSettings: true) { Owner = this }.ShowDialog();
+        await RefreshMonitoringEntitlementsAsync();
+    }
 
     private void AddCredentialClick(object sender, RoutedEventArgs e) => SaveCredential(null);
 
@@ -510,7 +516,8 @@ public partial class MainWindow
             ChangeVault($"Deleted RDS gateway '{gateway.Name}'.", () =>
             {
                 _keepass.DeleteGateway(gateway.Name);
-                LoadGateways();
+                // Not LoadGateways: with the vault empty of gateways it would import the legacy file again.
+                _gateways.Remove(gateway);
             });
     }
 

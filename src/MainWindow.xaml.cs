@@ -421,7 +421,20 @@ public partial class MainWindow : Window
             return;
         }
 
-        RecordUpdateCheckCompleted(checkedAtUtc, automatic: true);
+        // A check cut short by closing the window is not recorded.
+        if (_pollingCancellation.IsCancellationRequested)
+        {
+            return;
+        }
+
+        try
+        {
+            RecordUpdateCheckCompleted(checkedAtUtc, automatic: true);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            StatusText.Text = $"Could not save the update check time: {ex.Message}";
+        }
         // Installing restarts the program, so it is left to the About window's own prompt.
         if (result.UpdateAvailable)
         {

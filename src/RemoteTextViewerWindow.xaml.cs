@@ -38,7 +38,7 @@ public partial class RemoteTextViewerWindow : Window
         _editorPath = string.IsNullOrWhiteSpace(editorPath) ? "notepad.exe" : editorPath;
         // The GUID prefix gives each window its own temp copy, even for the same remote file. Only
         // the file-name part of the remote path is used.
-        _localPath = Path.Combine(Path.GetTempPath(), "VelraLin", $"{Guid.NewGuid():N}-{Path.GetFileName(remotePath)}");
+        _localPath = Path.Combine(Path.GetTempPath(), "VelraLin", $"{Guid.NewGuid():N}-{MainWindow.MakeSafeLocalFileName(Path.GetFileName(remotePath))}");
         FilePathText.Text = remotePath;
 
         // Loading starts once the window is shown. Failures appear in the status line rather than

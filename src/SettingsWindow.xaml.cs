@@ -302,6 +302,10 @@ public partial class SettingsWindow : Window
         {
             OllamaModelStatusText.Text = "Ollama model list request timed out. Check that Ollama is running.";
         }
+        catch (System.Text.Json.JsonException)
+        {
+            OllamaModelStatusText.Text = "The endpoint's model list could not be read. Check that it is Ollama.";
+        }
     }
 
     private sealed class OllamaTagsResponse
