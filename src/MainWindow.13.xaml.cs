@@ -334,6 +334,7 @@ public partial class MainWindow : Window
                 });
             }
 
+            _clusterDiscoveryErrors[GetTerminalSessionKey(cluster)] = ex.Message;
             RecordMonitoringEvent(cluster, "Cluster discovery", "Failed",
                 !hadSavedChildren
                     ? $"Cannot connect to cluster '{cluster.Name}'. {ex.Message}"

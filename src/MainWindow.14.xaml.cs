@@ -152,9 +152,10 @@ namespace LorneRo
                     guestError = ex.Message;
                     RecordMonitoringEvent(cluster, "Guest discovery", "Failed", ex.Message);
                 }
-                // Shows the Guests inventory if that group is selected, otherwise the cluster's.
-                UpdateClusterInventory(ReferenceEquals(_selectedTarget, guestsGroup)
-                    ? guestsGroup : cluster);
+                // Only an inventory of this cluster that is on screen is redrawn: a selected Nodes
+                // or Guests folder shows its own rows, any other target of the cluster the whole.
+                if (FindClusterForTarget(_selectedTarget ?? cluster) is { } selectedCluster && ReferenceEquals(selectedCluster, cluster))
+                    UpdateClusterInventory(_selectedTarget is not null && IsClusterInventoryFolder(_selectedTarget) ? _selectedTarget : cluster);
                 RefreshAsync();
                 StatusText.Text = guestError is null
                     ? $"Discovered {nodes.Count} Proxmox node(s) and {guestsGroup.Children.Count} guest(s) in {cluster.Name}."
@@ -221,7 +222,7 @@ namespace LorneRo
                     monitoringGroup?.Children.FirstOrDefault(child => child.IsGroup &&
                         string.Equals(child.Name, "Nodes", StringComparison.OrdinalIgnoreCase))
                     ?.Children.FirstOrDefault(node =>
-                        string.Equals(node.Name, ownerNode, StringComparison.OrdinalIgnoreCase))
+                        HostNamesMatch(node.Name, ownerNode) || HostNamesMatch(node.ComputerName, ownerNode))
                     ?? monitoringGroup ?? target;
                 if (monitoringGroup is not null) RefreshEffectiveCredential(monitoringGroup);
                 RefreshEffectiveCredential(credentialSource);

@@ -78,15 +78,9 @@ public partial class MainWindow : Window
                         TerminalStatusText.Text = status;
                     }
                 };
-                rdpControl.SessionClosed += (_, _) =>
-                {
-                    // This removes only if the key still maps to this control, so a replaced
-                    // session cannot tear down its successor.
-                    if (_embeddedRdpSessions.GetValueOrDefault(sessionKey) == rdpControl)
-                    {
-                        RemoveEmbeddedTerminalSession(sessionKey);
-                    }
-                };
+                // This removes only if the key still maps to this control, so a replaced session
+                // cannot tear down its successor.
+                rdpControl.SessionClosed += (_, _) => CloseEmbeddedSession(target, sessionKey, rdpControl);
                 _embeddedRdpSessions.Add(sessionKey, rdpControl);
                 UpdateTargetTerminalConnectionState(sessionKey, true);
                 TerminalEmbedContainer.Children.Add(rdpControl);
@@ -103,7 +97,10 @@ public partial class MainWindow : Window
 
                 // Only the user name is passed here.
                 rdpControl.Connect(target.ComputerName, settings.RdsPort, target.Credential?.UserName);
-                ShowTerminalSession(target);
+                if (_selectedTarget == target)
+                {
+                    ShowTerminalSession(target);
+                }
                 return;
             }
 
@@ -161,7 +158,7 @@ public partial class MainWindow : Window
                 {
                     if (_sshTerminalSessions.GetValueOrDefault(sessionKey) == terminal)
                     {
-                        RemoveEmbeddedTerminalSession(sessionKey);
+                        HandleSshSessionClosed(sessionKey, target);
                     }
                 };
                 // Typed input is forwarded so the favourite grid can broadcast it to other
@@ -271,6 +268,11 @@ public partial class MainWindow : Window
             if (_embeddedVncSessions.GetValueOrDefault(sessionKey) == terminal)
             {
                 RemoveEmbeddedTerminalSession(sessionKey);
+                if (_selectedTarget == target)
+                {
+                    TerminalEmbedBorder.Visibility = Visibility.Collapsed;
+                    UpdateConnectButton(target);
+                }
             }
         };
         _embeddedVncSessions.Add(sessionKey, terminal);

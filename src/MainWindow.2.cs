@@ -601,7 +601,7 @@ public partial class MainWindow
 
         if (gateway is not null)
         {
-            lines.Add($"gatewayhostname:s:{gateway.HostName}");
+            lines.Add($"gatewayhostname:s:{gateway.HostName}:{gateway.Port}");
             lines.Add("gatewayusagemethod:i:1");
             lines.Add("gatewaycredentialssource:i:0");
             lines.Add("gatewayprofileusagemethod:i:1");

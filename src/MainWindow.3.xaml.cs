@@ -439,7 +439,12 @@ namespace LorneRo
             if (ReferenceEquals(_selectedTarget, subnet))
             {
                 RefreshSubnetHosts(subnet);
-                LoadSubnetProperties(subnet);
+            }
+
+            // The Scan button of whichever group is on screen is usable again.
+            if (_selectedTarget is { IsGroup: true } shown)
+            {
+                LoadSubnetProperties(shown);
             }
         }
 

@@ -105,18 +105,19 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Terminals go back into the embed container hidden. Ones already parented there are left
-    /// alone.
+    /// Terminals go back into their embed container hidden, web consoles into the browser's. Ones
+    /// already parented there are left alone.
     /// </summary>
     private void RestoreFavoriteTileSessions()
     {
         foreach (var tile in _favoriteTiles)
         {
             var terminal = GetEmbeddedTerminal(tile.SessionKey);
-            if (terminal is not null && (terminal as FrameworkElement)?.Parent != TerminalEmbedContainer)
+            var home = terminal is WebConsoleControl ? BrowserEmbedContainer : TerminalEmbedContainer;
+            if (terminal is not null && (terminal as FrameworkElement)?.Parent != home)
             {
                 DetachTerminalFromParent(terminal);
-                TerminalEmbedContainer.Children.Add(terminal);
+                home.Children.Add(terminal);
                 terminal.Visibility = Visibility.Collapsed;
             }
         }
@@ -270,6 +271,10 @@ public partial class MainWindow : Window
         // Session kinds are checked in this order, and the first match returns. The web console
         // branch switches the right pane to the Browser tab and reclaims the browser control if a
         // favourite tile had taken it.
+        TerminalTargetText.Visibility = Visibility.Visible;
+        ConnectButton.Visibility = Visibility.Visible;
+        TerminalTabItem.Header = "Terminal";
+        BrowserTabItem.Visibility = Visibility.Collapsed;
         if (_embeddedVncSessions.TryGetValue(sessionKey, out var vnc))
         {
             vnc.Visibility = Visibility.Visible;
@@ -301,10 +306,6 @@ public partial class MainWindow : Window
             return;
         }
 
-        TerminalTargetText.Visibility = Visibility.Visible;
-        ConnectButton.Visibility = Visibility.Visible;
-        TerminalTabItem.Header = "Terminal";
-        BrowserTabItem.Visibility = Visibility.Collapsed;
         if (_sshTerminalSessions.TryGetValue(sessionKey, out var terminal))
         {
             terminal.Visibility = Visibility.Visible;
@@ -372,13 +373,13 @@ public partial class MainWindow : Window
             : new ConnectionSettings());
         if (!_keepass.IsOpen || !_keepass.HasConnectionSettings(target.ParentPath, target.Name))
         {
-            // Precedence: Website gives Browser, DockerHost gives Ssh, a target with an OwnerNode
-            // gives HyperVConsole, Linux gives Ssh, and anything else gives Rds.
+            // Precedence: Website gives Browser, DockerHost gives Ssh, a Hyper-V target with an
+            // OwnerNode gives HyperVConsole, Linux gives Ssh, and anything else gives Rds.
             settings.ConnectionType = target.NodeType == NodeType.Website
                 ? ConnectionType.Browser
                 : target.NodeType == NodeType.DockerHost
                     ? ConnectionType.Ssh
-                : target.OwnerNode is not null
+                : target.OwnerNode is not null && !IsProxmoxTarget(target)
                     ? ConnectionType.HyperVConsole
                 : target.OperatingSystem == HostOperatingSystem.Linux
                     ? ConnectionType.Ssh

@@ -149,7 +149,17 @@ public partial class MainWindow : Window
             UpdateTargetTerminalConnectionState(sessionKey, true);
             TerminalEmbedContainer.Children.Add(host);
             if (RightPaneTabControl.SelectedItem == FavoriteGridTabItem && _selectedFavoriteGrid?.HostPaths.Contains(sessionKey, StringComparer.OrdinalIgnoreCase) == true) RefreshFavoriteGridTiles();
-            host.Start(fileName, arguments);
+            try
+            {
+                host.Start(fileName, arguments);
+            }
+            catch
+            {
+                // A client that can't start leaves no session behind.
+                RemoveEmbeddedTerminalSession(sessionKey);
+                throw;
+            }
+
             ShowTerminalSession(_selectedTarget);
             TerminalStatusText.Text = $"{launchedMessage} (embedded)";
         }

@@ -276,7 +276,9 @@ namespace LorneRo
 
         private void SelectTreeItem(MonitoringTarget target)
         {
-            var treeViewItem = FindTreeViewItem(TargetsTree, target);
+            // A target inside a collapsed folder has no container yet; the expanding search opens
+            // the folders on its way.
+            var treeViewItem = FindTreeViewItem(TargetsTree, target) ?? FindTargetTreeViewItem(TargetsTree, target);
             if (treeViewItem is null)
                 return;
 

@@ -461,6 +461,8 @@ public partial class MainWindow
         }
 
         ConnectSelectedTarget(method, true, true, settings);
+        // A session that its launcher registered is given its tile now.
+        RefreshFavoriteGridTiles();
         // All the work above runs synchronously, so the returned task is always already complete.
         return Task.CompletedTask;
     }
@@ -484,6 +486,7 @@ public partial class MainWindow
         }
 
         _favoriteTileStatuses.Clear();
+        RestoreFavoriteTileSessions();
         _favoriteTiles.Clear();
         foreach (var hostPath in hostPaths)
         {

@@ -232,10 +232,10 @@ public partial class MainWindow
         var gridPaths = _settings.FavoriteTerminalGrids
             .SelectMany(grid => grid.HostPaths)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
-        // Only paths that still match a current host are written to the vault.
-        var ungroupedHosts = allHosts.Where(target =>
-                _settings.FavoriteHostPaths.Contains(GetTerminalSessionKey(target), StringComparer.OrdinalIgnoreCase) &&
-                !gridPaths.Contains(GetTerminalSessionKey(target)))
+        // Only paths that still match a current host are written to the vault, in their order.
+        var ungroupedHosts = _settings.FavoriteHostPaths.Where(path => !gridPaths.Contains(path))
+            .Select(path => allHosts.FirstOrDefault(target => string.Equals(GetTerminalSessionKey(target), path, StringComparison.OrdinalIgnoreCase)))
+            .OfType<MonitoringTarget>()
             .ToArray();
         _keepass.SaveFavorites(_settings.FavoriteTerminalGrids, ungroupedHosts, allHosts);
     }
@@ -370,6 +370,7 @@ public partial class MainWindow
         _selectedFavoriteHost = node.Target;
         FavoriteGridTabItem.Visibility = _selectedFavoriteHost == null ? Visibility.Collapsed : Visibility.Visible;
         FavoriteGridTitleText.Text = _selectedFavoriteHost?.Name ?? string.Empty;
+        RestoreFavoriteTileSessions();
         _favoriteTiles.Clear();
         if (_selectedFavoriteHost != null)
         {
@@ -391,9 +392,11 @@ public partial class MainWindow
         FavoriteGridTitleText.Text = _selectedFavoriteGrid?.Name ?? string.Empty;
         FavoriteGridAutomaticLayoutCheckBox.IsChecked = grid.AutomaticLayout;
         // Stored sizes map to combo indexes 0..5, with values outside 1..6 clamped first. Example:
-        // 0 rows gives index 0 and 9 rows gives index 5.
-        FavoriteGridRowsComboBox.SelectedIndex = Math.Clamp(grid.LayoutRows, 1, 6) - 1;
-        FavoriteGridColumnsComboBox.SelectedIndex = Math.Clamp(grid.LayoutColumns, 1, 6) - 1;
+        // 0 rows gives index 0 and 9 rows gives index 5. Both are read first: setting the rows
+        // combo saves both combos into the grid while the columns combo still shows the last grid.
+        var (rows, columns) = (grid.LayoutRows, grid.LayoutColumns);
+        FavoriteGridRowsComboBox.SelectedIndex = Math.Clamp(rows, 1, 6) - 1;
+        FavoriteGridColumnsComboBox.SelectedIndex = Math.Clamp(columns, 1, 6) - 1;
         FavoriteGridRowsComboBox.IsEnabled = !grid.AutomaticLayout;
         FavoriteGridColumnsComboBox.IsEnabled = !grid.AutomaticLayout;
         ApplyFavoriteGridLayout();

@@ -272,6 +272,11 @@ public partial class MainWindow
             && !ReferenceEquals(RightPaneTabControl.SelectedItem, FavoriteGridTabItem))
         {
             RestoreFavoriteTileSessions();
+            // The sessions came back hidden, so the selected target's one is shown again.
+            if (ReferenceEquals(RightPaneTabControl.SelectedItem, TerminalTabItem) && _selectedTarget is { IsGroup: false } shownTarget)
+            {
+                ShowTerminalSession(shownTarget);
+            }
         }
 
         if (ReferenceEquals(e.Source, RightPaneTabControl)

@@ -97,11 +97,24 @@ public partial class MainWindow
         renameBox.AddHandler(LoadedEvent, new RoutedEventHandler(RenameTextBoxLoaded));
         renameBox.AddHandler(LostFocusEvent, new RoutedEventHandler(RenameTextBoxLostFocus));
         targetRow.AppendChild(renameBox);
+        // The ping dot: green while the host answers, red when it doesn't, empty when not pinged.
+        var pingDot = new FrameworkElementFactory(typeof(Shapes.Ellipse), "PingDot");
+        pingDot.SetValue(WidthProperty, 8.0);
+        pingDot.SetValue(HeightProperty, 8.0);
+        pingDot.SetValue(MarginProperty, new Thickness(6, 0, 0, 0));
+        pingDot.SetBinding(ToolTipProperty, new Binding(nameof(MonitoringTarget.PingTooltip)));
+        targetRow.AppendChild(pingDot);
         var targetTemplate = new HierarchicalDataTemplate(typeof(MonitoringTarget)) { ItemsSource = new Binding(nameof(MonitoringTarget.Children)), VisualTree = targetRow };
         var renaming = new DataTrigger { Binding = new Binding(nameof(MonitoringTarget.IsRenaming)), Value = true };
         renaming.Setters.Add(new Setter(VisibilityProperty, Visibility.Collapsed, "Text"));
         renaming.Setters.Add(new Setter(VisibilityProperty, Visibility.Visible, "RenameBox"));
         targetTemplate.Triggers.Add(renaming);
+        foreach (var (responding, brush) in new[] { (true, Brushes.LimeGreen), (false, Brushes.Firebrick) })
+        {
+            var ping = new DataTrigger { Binding = new Binding(nameof(MonitoringTarget.PingResponding)), Value = responding };
+            ping.Setters.Add(new Setter(Shapes.Shape.FillProperty, brush, "PingDot"));
+            targetTemplate.Triggers.Add(ping);
+        }
         TargetsTree = new TreeView { AllowDrop = true, ItemContainerStyle = targetItemStyle, ItemTemplate = targetTemplate, ContextMenu = rootMenu };
         TargetsTree.AddHandler(TreeViewItem.ExpandedEvent, new RoutedEventHandler(TargetFolderExpandedChanged));
         TargetsTree.AddHandler(TreeViewItem.CollapsedEvent, new RoutedEventHandler(TargetFolderExpandedChanged));
@@ -197,12 +210,14 @@ public partial class MainWindow
                 ("Source", nameof(SessionInfo.Source)), ("Logon time", nameof(SessionInfo.LogonTime)))));
         SubnetHostsTabItem = Tab("Subnet hosts", SubnetHostsGrid = Table(Col("Name", nameof(MonitoringTarget.Name)), Col("Host", nameof(MonitoringTarget.HostName)),
             Col("Operating system", nameof(MonitoringTarget.OperatingSystem)), Col("Discovery", nameof(MonitoringTarget.DiscoveryDetails))), visible: false);
-        // UpdateClusterInventory finds the owner column by its exact header "Owner node".
+        // UpdateClusterInventory finds the owner column by its exact header "Owner node". A row's
+        // tooltip holds the inventory error that its status points to.
         ClusterListTabItem = Tab("Inventory", ClusterInventoryGrid = Table(
             Col("Name", nameof(ClusterInventoryRow.Name)), Col("Kind", nameof(ClusterInventoryRow.Kind)), Col("VM UID", nameof(ClusterInventoryRow.VmUid)),
             Col("Host / IP", nameof(ClusterInventoryRow.HostOrIpAddress)), Col("OS", nameof(ClusterInventoryRow.OperatingSystem)), Col("CPUs", nameof(ClusterInventoryRow.CpuCount)),
             InventoryTotalMemoryColumn = Col("Total RAM", nameof(ClusterInventoryRow.TotalMemory)), InventoryUsedMemoryColumn = Col("Used RAM", nameof(ClusterInventoryRow.UsedMemory)),
             Col("Status", nameof(ClusterInventoryRow.Status)), Col("Owner node", nameof(ClusterInventoryRow.OwnerNode)), Col("Inventory", nameof(ClusterInventoryRow.InventoryStatus))), visible: false);
+        ClusterInventoryGrid.RowStyle = new Style(typeof(DataGridRow)) { Setters = { new Setter(ToolTipProperty, new Binding(nameof(ClusterInventoryRow.InventoryError))) } };
 
         // Properties > General. The password box's parent grid holds the show/hide button as its
         // first Button; the constructor looks it up there.

@@ -380,6 +380,8 @@ public partial class MainWindow : Window
         if (previous.CanMonitorRemote != _monitoringEntitlements.CanMonitorRemote || previous.CanUseClusters != _monitoringEntitlements.CanUseClusters)
         {
             RestartPingMonitoring();
+            // Clusters skipped under the old rights are discovered now.
+            _ = DiscoverClustersInBackgroundAsync(FlattenTargets().Where(target => IsClusterTarget(target) && CanMonitorTarget(target)).ToArray());
         }
     }
 

@@ -129,8 +129,11 @@ public sealed class KeePassCredentialService : IDisposable
                 SetString(item, "LayoutColumns", grid.LayoutColumns.ToString(CultureInfo.InvariantCulture));
             });
 
-            // Grid members are matched by "parent/…/name" path, ignoring case.
-            foreach (MonitoringTarget target in allTargets.Where(target => grid.HostPaths.Contains(GetTargetPath(target), StringComparer.OrdinalIgnoreCase)))
+            // Grid members are matched by "parent/…/name" path, ignoring case, and kept in the
+            // grid's order, which is its tiles' order.
+            foreach (MonitoringTarget target in grid.HostPaths
+                .Select(path => allTargets.FirstOrDefault(target => string.Equals(GetTargetPath(target), path, StringComparison.OrdinalIgnoreCase)))
+                .OfType<MonitoringTarget>())
             {
                 string? targetEntryId = GetTargetEntryId(target.ParentPath, target.Name);
                 if (!string.IsNullOrWhiteSpace(targetEntryId))
@@ -214,8 +217,11 @@ public sealed class KeePassCredentialService : IDisposable
     {
         // The lookup ignores case. A target with no entry id matches only if an empty id was
         // requested.
-        HashSet<string> wanted = entryIds.ToHashSet(StringComparer.OrdinalIgnoreCase);
-        return targets.Where(target => wanted.Contains(target.KeePassEntryId ?? string.Empty)).ToArray();
+        // Targets come back in the order of the ids, which is the stored favourites' order.
+        return entryIds
+            .Select(id => targets.FirstOrDefault(target => string.Equals(target.KeePassEntryId ?? string.Empty, id, StringComparison.OrdinalIgnoreCase)))
+            .OfType<MonitoringTarget>()
+            .ToArray();
     }
 
     public bool HasFavoritesMarker

@@ -110,7 +110,7 @@ namespace LorneRo.Services
                         ReadString(item, "name"),
                         type,
                         ReadString(item, "status"),
-                        ReadInt32(item, "maxcpu"),
+                        ReadInt32(item, "cpus") ?? ReadInt32(item, "maxcpu"),
                         ReadInt64(item, "maxmem"),
                         ReadInt64(item, "mem"))).Where(guest => !string.IsNullOrWhiteSpace(guest.Id)));
                 }

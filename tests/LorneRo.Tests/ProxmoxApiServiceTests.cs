@@ -57,7 +57,7 @@ public sealed class ProxmoxApiServiceTests : IDisposable
     [Fact]
     public async Task ListsQemuAndLxcGuestsAndKeepsTheErrorOfAFailedKind()
     {
-        Route("nodes/pve1/qemu", """[{"vmid":101,"name":"web","status":"running","maxcpu":2,"maxmem":4294967296,"mem":1073741824}]""");
+        Route("nodes/pve1/qemu", """[{"vmid":101,"name":"web","status":"running","cpus":2,"maxmem":4294967296,"mem":1073741824}]""");
         Route("nodes/pve1/lxc", """[{"vmid":"200","name":"dns","status":"stopped","maxmem":536870912,"mem":0}]""");
 
         var result = await new ProxmoxApiService().GetGuestsAsync(_cluster, "pve1");
