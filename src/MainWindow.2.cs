@@ -272,6 +272,12 @@ public partial class MainWindow
         {
             return;
         }
+        // Nodes, Guests and Docker folders are built from discovery, not stored.
+        if (target.IsProtectedClusterFolder)
+        {
+            StatusText.Text = "Cluster folders are managed automatically.";
+            return;
+        }
 
         var name = GeneralDisplayNameBox.Text.Trim();
         var description = GeneralDescriptionBox.Text.Trim();
@@ -319,15 +325,25 @@ public partial class MainWindow
             var originalGroupFavoriteKey = GetTerminalSessionKey(target);
             if (_keepass.IsOpen)
             {
-                // The database rename comes before the upsert, so the upsert finds the group under
-                // its new name instead of creating a second group.
-                if (!string.Equals(name, target.Name, StringComparison.Ordinal))
+                // A failed write leaves the group as it was and is reported, not thrown out of
+                // this handler.
+                try
                 {
-                    _keepass.RenameGroup(target.ParentPath, target.Name, name);
-                    target.Name = name;
+                    // The database rename comes before the upsert, so the upsert finds the group under
+                    // its new name instead of creating a second group.
+                    if (!string.Equals(name, target.Name, StringComparison.Ordinal))
+                    {
+                        _keepass.RenameGroup(target.ParentPath, target.Name, name);
+                        target.Name = name;
+                    }
+                    _keepass.UpsertGroup(target.ParentPath, name, credentialPolicy, credentialName,
+                        subnetCidr, description);
                 }
-                _keepass.UpsertGroup(target.ParentPath, name, credentialPolicy, credentialName,
-                    subnetCidr, description);
+                catch (Exception ex)
+                {
+                    StatusText.Text = $"Could not save '{target.Name}': {ex.Message}";
+                    return;
+                }
             }
             // Set again because the rename above runs only when the database is open.
             target.Name = name;
@@ -390,8 +406,15 @@ public partial class MainWindow
             StatusText.Text = "The host names 'Credentials' and 'RDS Gateways' are reserved.";
             return;
         }
+        if (IsNameTaken(FindOwningCollection(_targets, target) ?? _targets, name, target))
+        {
+            StatusText.Text = $"An item named '{name}' already exists at this level.";
+            return;
+        }
 
         target.NodeType = nodeType;
+        // The ping box may have been ticked while the old node type refused it.
+        target.PingMonitorEnabled = HostPingMonitorCheckBox.IsChecked == true;
         target.Description = description;
         // Websites and applications never get file explorer or untrusted-certificate flags,
         // whatever state the hidden checkboxes are in.
@@ -426,23 +449,31 @@ public partial class MainWindow
         var originalFavoriteKey = GetTerminalSessionKey(target);
         if (_keepass.IsOpen)
         {
-            var originalKeePassName = target.Name;
-            if (!string.Equals(name, originalKeePassName, StringComparison.Ordinal))
+            try
             {
-                _keepass.RenameTarget(target.ParentPath, originalKeePassName, name);
-                target.Name = name;
+                var originalKeePassName = target.Name;
+                if (!string.Equals(name, originalKeePassName, StringComparison.Ordinal))
+                {
+                    _keepass.RenameTarget(target.ParentPath, originalKeePassName, name);
+                    target.Name = name;
+                }
+                // The node type maps to the HostType of the same name and falls back to Generic when
+                // there is none.
+                _keepass.UpsertTarget(target.ParentPath, name, target.Kind,
+                    target.CredentialName, target.GatewayName, operatingSystem,
+                    Enum.TryParse(nodeType.ToString(), out HostType hostType) ? hostType : HostType.Generic,
+                    GeneralUserNameBox.Text.Trim(), GeneralPasswordBox.Password, hostName,
+                    target.CredentialPolicy, target.Icon, target.OwnerNode, target.VirtualMachineState, target.AllowUntrustedCertificate, target.ProxmoxVmId, target.ProxmoxVmType, target.PingMonitorEnabled, target.LivePerformanceCountersEnabled, description,
+                    target.EnableFileExplorer, target.ApplicationPath, target.ApplicationArguments, target.ExtractedApplicationIconData);
+                // Connection settings are stored under the new name, so this must run after the
+                // rename.
+                _keepass.SaveConnectionSettings(target.ParentPath, name, BuildConnectionSettingsFromForm());
             }
-            // The node type maps to the HostType of the same name and falls back to Generic when
-            // there is none.
-            _keepass.UpsertTarget(target.ParentPath, name, target.Kind,
-                target.CredentialName, target.GatewayName, operatingSystem,
-                Enum.TryParse(nodeType.ToString(), out HostType hostType) ? hostType : HostType.Generic,
-                GeneralUserNameBox.Text.Trim(), GeneralPasswordBox.Password, hostName,
-                target.CredentialPolicy, target.Icon, target.OwnerNode, target.VirtualMachineState, target.AllowUntrustedCertificate, target.ProxmoxVmId, target.ProxmoxVmType, target.PingMonitorEnabled, target.LivePerformanceCountersEnabled, description,
-                target.EnableFileExplorer, target.ApplicationPath, target.ApplicationArguments, target.ExtractedApplicationIconData);
-            // Connection settings are stored under the new name, so this must run after the
-            // rename.
-            _keepass.SaveConnectionSettings(target.ParentPath, name, BuildConnectionSettingsFromForm());
+            catch (Exception ex)
+            {
+                StatusText.Text = $"Could not save '{target.Name}': {ex.Message}";
+                return;
+            }
         }
         else
         {
@@ -451,6 +482,8 @@ public partial class MainWindow
         if (!string.Equals(originalName, target.Name, StringComparison.Ordinal))
         {
             UpdateFavoriteReferencePaths(originalFavoriteKey, GetTerminalSessionKey(target));
+            // A cluster's or host's folders carry its name in their paths.
+            UpdateDescendantPaths(target, target.ParentPath.Append(target.Name).ToArray());
         }
         target.MarkUpdated(DateTime.Now);
         EnsureDockerFolders(target);

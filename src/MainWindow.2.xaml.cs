@@ -249,7 +249,7 @@ namespace LorneRo
                         _keepass.FindCredential(null, new[] { Environment.MachineName }), null, null, null,
                         HostOperatingSystem.Windows);
                     _targets.Add(localHost);
-                    if (_keepass.IsOpen) _keepass.UpsertTarget(localHost.Name, localHost.Kind, null);
+                    if (_keepass.IsOpen) _keepass.UpsertTarget([], localHost.Name, localHost.Kind, null, hostType: localHost.HostType);
                 }
                 else
                 {
@@ -492,7 +492,10 @@ namespace LorneRo
                         || !ancestor.IsGroup && ancestor.CredentialPolicy == CredentialPolicy.HostCredentials)
                     && ancestor.Credential is not null)
                 {
-                    return ancestor.Credential;
+                    // A shared credential is read afresh, so an edit made since the load applies.
+                    return ancestor.CredentialPolicy == CredentialPolicy.SharedCredential
+                        ? _keepass.FindCredential(ancestor.CredentialName) ?? ancestor.Credential
+                        : ancestor.Credential;
                 }
             }
             if (!_keepass.IsOpen)

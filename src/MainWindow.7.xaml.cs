@@ -252,6 +252,8 @@ public partial class MainWindow
             passwordHideTimer.Stop();
             if (!passwordIsRevealed) return;
             passwordIsRevealed = false;
+            // What was typed while shown stays the password.
+            passwordBox.Password = revealedPasswordBox.Text;
             revealedPasswordBox.Visibility = Visibility.Collapsed;
             passwordBox.Visibility = Visibility.Visible;
             revealButton.Content = "\uE890";
@@ -321,7 +323,7 @@ public partial class MainWindow
             // The name and username must contain non-space characters, but the password only has
             // to be non-empty. The password is never trimmed, so leading and trailing spaces are
             // kept.
-            if (string.IsNullOrWhiteSpace(nameBox.Text) || string.IsNullOrWhiteSpace(userBox.Text) || string.IsNullOrEmpty(enteredPassword) || enteredPassword != confirmationBox.Password)
+            if (string.IsNullOrWhiteSpace(nameBox.Text) || string.IsNullOrWhiteSpace(userBox.Text) || string.IsNullOrEmpty(enteredPassword) || existing is null && enteredPassword != confirmationBox.Password)
             {
                 MessageBox.Show(dialog, "Enter a credential name, username, and matching password.", "KeePass", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;

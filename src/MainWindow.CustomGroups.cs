@@ -167,7 +167,7 @@ namespace LorneRo
             // For a website, the display name stays the generated name and the host field holds
             // the URL.
             var target = new MonitoringTarget(baseName, urlDefault, TargetKind.Host, keepassEntryId: nodeId, parentPath: parentPath,
-                nodeType: NodeType.Website, lastUpdatedAt: DateTime.Now);
+                nodeType: NodeType.Website, lastUpdatedAt: DateTime.Now) { Icon = TargetIconDefaults.ForNodeType(NodeType.Website) };
             siblings.Add(target);
             SelectTargetAndShowProperties(target);
             StatusText.Text = $"Added website '{baseName}'. Set the URL on the Properties tab.";
@@ -198,7 +198,7 @@ namespace LorneRo
             }
 
             var target = new MonitoringTarget(baseName, baseName, TargetKind.Host, keepassEntryId: nodeId, parentPath: parentPath,
-                nodeType: NodeType.Application, lastUpdatedAt: DateTime.Now);
+                nodeType: NodeType.Application, lastUpdatedAt: DateTime.Now) { Icon = TargetIconDefaults.ForNodeType(NodeType.Application) };
             siblings.Add(target);
             SelectTargetAndShowProperties(target);
             StatusText.Text = $"Added application '{baseName}'. Configure credentials on Properties, then run it from its tab.";
@@ -397,14 +397,28 @@ namespace LorneRo
                         input.GatewayName,
                         target.OperatingSystem,
                         target.HostType,
-                        target.Credential?.UserName,
-                        target.Credential?.GetPlainText(),
-                        hostName: newHostName);
+                        // Only a host's own credential is stored in its entry; the other stored
+                        // fields are passed as they are, since the entry is rewritten whole.
+                        target.CredentialPolicy == CredentialPolicy.HostCredentials ? target.Credential?.UserName : null,
+                        target.CredentialPolicy == CredentialPolicy.HostCredentials ? target.Credential?.GetPlainText() : null,
+                        hostName: newHostName,
+                        credentialPolicy: target.CredentialPolicy,
+                        icon: target.Icon,
+                        ownerNode: target.OwnerNode,
+                        virtualMachineState: target.VirtualMachineState);
                 }
                 target.Name = input.Name;
                 target.HostName = newHostName;
                 target.CredentialName = input.CredentialName;
                 target.GatewayName = input.GatewayName;
+                // As with an inline rename, favourites and the paths below follow the new name.
+                if (!string.Equals(oldName, input.Name, StringComparison.Ordinal))
+                {
+                    UpdateDescendantPaths(target, target.ParentPath.Append(input.Name).ToArray());
+                    UpdateFavoriteReferencePaths(target.ParentPath.Append(oldName).ToArray(), target.ParentPath.Append(input.Name).ToArray());
+                    SaveFavoriteGrids();
+                    BuildFavoriteTree();
+                }
                 // The credential is looked up after the name changes, using the new name as the
                 // path.
                 target.Credential = _keepass.FindCredential(input.CredentialName, new[] { input.Name });
@@ -659,9 +673,15 @@ namespace LorneRo
                                 target.GatewayName,
                                 target.OperatingSystem,
                                 target.HostType,
-                                target.Credential?.UserName,
-                                target.Credential?.GetPlainText(),
-                                hostName: newName);
+                                // Only a host's own credential is stored in its entry; the other stored
+                                // fields are passed as they are, since the entry is rewritten whole.
+                                target.CredentialPolicy == CredentialPolicy.HostCredentials ? target.Credential?.UserName : null,
+                                target.CredentialPolicy == CredentialPolicy.HostCredentials ? target.Credential?.GetPlainText() : null,
+                                hostName: newName,
+                                credentialPolicy: target.CredentialPolicy,
+                                icon: target.Icon,
+                                ownerNode: target.OwnerNode,
+                                virtualMachineState: target.VirtualMachineState);
                     }
                 }
 
@@ -670,10 +690,9 @@ namespace LorneRo
                     target.HostName = newName;
                 target.IsRenaming = false;
 
-                // Child paths include the names of their ancestor groups, so renaming a group has
-                // to rewrite every path below it.
-                if (target.IsGroup)
-                    UpdateDescendantPaths(target, target.ParentPath.Concat(new[] { newName }).ToArray());
+                // Child paths include the names of their ancestors, so renaming a group, or a
+                // cluster or host with folders, has to rewrite every path below it.
+                UpdateDescendantPaths(target, target.ParentPath.Concat(new[] { newName }).ToArray());
                 UpdateFavoriteReferencePaths(oldFavoriteRoots, target.ParentPath.Append(newName).ToArray());
                 SaveFavoriteGrids();
                 BuildFavoriteTree();
@@ -723,14 +742,15 @@ namespace LorneRo
                     if (!_keepass.IsOpen)
                         return;
 
-                    // The cluster check runs first, so a cluster is removed with RemoveCluster
-                    // whatever else it is.
-                    if (IsClusterTarget(removed))
-                        _keepass.RemoveCluster(removed.ParentPath, removed.Name);
-                    else if (removed.IsGroup)
+                    // Docker folders are not stored. A cluster's or host's own folders sit in a
+                    // group of its name, so every target is removed with RemoveCluster, which
+                    // takes both.
+                    if (_dockerFolders.Remove(removed))
+                        return;
+                    if (removed.IsGroup)
                         _keepass.RemoveGroup(removed.ParentPath, removed.Name);
                     else
-                        _keepass.RemoveTarget(removed.ParentPath, removed.Name);
+                        _keepass.RemoveCluster(removed.ParentPath, removed.Name);
                 }))
                 {
                     return;
@@ -747,6 +767,9 @@ namespace LorneRo
                 }
 
                 RefreshMonitoringTargets();
+                // Favourites of removed hosts leave the tree and the tiles.
+                BuildFavoriteTree();
+                RefreshFavoriteGridTiles();
                 StatusText.Text = $"Deleted '{target.Name}'.";
             }
             catch (Exception ex)
@@ -756,17 +779,17 @@ namespace LorneRo
         }
 
         /// <summary>
-        /// Each child moves to the new group path, and each subgroup recurses with its own name
-        /// added. For example, renaming X under ["A"] to Y gives children ["A","Y"], and the
-        /// children of subgroup Z get ["A","Y","Z"].
+        /// Each child moves to the new group path, and each child with children of its own (a
+        /// subgroup, or a cluster's or host's folders) recurses with its name added. For example,
+        /// renaming X under ["A"] to Y gives children ["A","Y"], and the children of subgroup Z get
+        /// ["A","Y","Z"].
         /// </summary>
         private static void UpdateDescendantPaths(MonitoringTarget group, IReadOnlyList<string> groupPath)
         {
             foreach (var child in group.Children)
             {
                 child.MoveTo(groupPath);
-                if (child.IsGroup)
-                    UpdateDescendantPaths(child, groupPath.Concat(new[] { child.Name }).ToArray());
+                UpdateDescendantPaths(child, groupPath.Concat(new[] { child.Name }).ToArray());
             }
         }
 

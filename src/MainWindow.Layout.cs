@@ -257,6 +257,8 @@ public partial class MainWindow
             HostCredentialPropertiesPanel = Stack(
                 GeneralUsernameLabel = Caption("Username:"), GeneralUserNameBox = new TextBox(),
                 GeneralPasswordLabel = Caption("Password:"), passwordGrid),
+            // The General Save stores the gateway, so its choice sits on this tab.
+            GatewayPanel = Stack(Caption("RDS gateway:"), GatewayNameComboBox = new ComboBox()),
             ProxmoxApiOptionsPanel = Stack(AllowUntrustedProxmoxCertificateCheckBox = Check("Allow an untrusted API certificate")),
             Row(Clickable("Save", SaveGeneralSettingsClick)));
         foreach (var hidden in new UIElement[] { SubnetPropertiesPanel, ApplicationPropertiesPanel, OwnerNodePanel, SharedCredentialPanel, HostCredentialPropertiesPanel, ProxmoxApiOptionsPanel })
@@ -284,7 +286,6 @@ public partial class MainWindow
             RdsOptionsPanel = Stack(
                 Caption("RDP port:"), RdsPortBox = new TextBox(),
                 ConsoleSessionCheckBox = Check("Connect to the console session"),
-                GatewayPanel = Stack(Caption("RDS gateway:"), GatewayNameComboBox = new ComboBox()),
                 Caption("Colour depth:"), ColorDepthCombo = Choices(3, ("15 bit", "15"), ("16 bit", "16"), ("24 bit", "24"), ("32 bit", "32")),
                 // Matched by Content; "Automatic" comes first because it is the fallback.
                 Caption("Scale factor:"), ScaleFactorCombo = Choices(0, ("Automatic", null), ("100%", null), ("125%", null), ("150%", null), ("175%", null), ("200%", null)),

@@ -289,10 +289,14 @@ public partial class MainWindow
     /// </summary>
     private static bool CanMoveTarget(MonitoringTarget? dragged, MonitoringTarget? destination, DropPosition position)
     {
+        // Nodes, Guests and Docker folders are built by discovery, so they neither move nor take
+        // items dropped into them.
         return dragged != null &&
                destination != null &&
                !ReferenceEquals(dragged, destination) &&
-               !IsDescendant(destination, dragged);
+               !IsDescendant(destination, dragged) &&
+               !dragged.IsProtectedClusterFolder &&
+               !(position == DropPosition.Inside && destination.IsProtectedClusterFolder);
     }
 
     /// <summary>

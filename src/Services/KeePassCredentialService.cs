@@ -1043,6 +1043,8 @@ public sealed class KeePassCredentialService : IDisposable
         }
 
         entry.MoveTo(destination);
+        // The target's own folders, kept in a group of its name, move with it.
+        sourceGroup.FindGroup(name)?.MoveTo(destination);
         Save();
     }
 
@@ -1133,7 +1135,9 @@ public sealed class KeePassCredentialService : IDisposable
         {
             throw new InvalidOperationException($"Target '{oldName}' was not found.");
         }
-        if (HasDirectItemNamed(parentGroup, newName, entry))
+        // A cluster's or host's own folders sit in a group of its name, which follows it.
+        Group? folders = parentGroup.FindGroup(oldName);
+        if (HasDirectItemNamed(parentGroup, newName, entry, folders))
         {
             throw new InvalidOperationException($"An item named '{newName}' already exists in this group.");
         }
@@ -1143,6 +1147,10 @@ public sealed class KeePassCredentialService : IDisposable
             item.Title = newName;
             item.Times.LastModificationTime = DateTime.Now;
         });
+        if (folders is not null)
+        {
+            folders.Name = newName;
+        }
         Save();
     }
 

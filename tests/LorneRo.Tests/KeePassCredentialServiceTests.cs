@@ -52,7 +52,7 @@ public class KeePassCredentialServiceTests
             vault.UpsertGateway(gateway);
             webId = vault.GetTargetEntryId(site, "web1")!;
             databaseId = vault.GetTargetEntryId(site, "DB1")!;
-            FavoriteTerminalGrid grid = new() { Name = "Ops", HostPaths = ["site a/web1"], LayoutRows = 9 };
+            FavoriteTerminalGrid grid = new() { Name = "Ops", HostPaths = ["site a/db1", "site a/web1"], LayoutRows = 9 };
             vault.SaveFavorites([grid], [database], [web, database]);
         }
 
@@ -82,7 +82,9 @@ public class KeePassCredentialServiceTests
         Assert.False(reopened.ShouldImportLegacyFavorites);
         IReadOnlyList<StoredFavoriteGrid> favorites = reopened.LoadFavorites();
         Assert.Equal(databaseId, Assert.Single(favorites[0].TargetEntryIds));
-        Assert.Equal(("Ops", 6, webId), (favorites[1].Grid.Name, favorites[1].Grid.LayoutRows, Assert.Single(favorites[1].TargetEntryIds)));
+        // A grid keeps its hosts in its own order, not the tree's.
+        Assert.Equal(("Ops", 6), (favorites[1].Grid!.Name, favorites[1].Grid!.LayoutRows));
+        Assert.Equal([databaseId, webId], favorites[1].TargetEntryIds);
     }
 
     [Fact]
@@ -114,6 +116,24 @@ public class KeePassCredentialServiceTests
         using KeePassCredentialService reopened = Reopen();
         Assert.Equal("A2", Assert.Single(reopened.LoadTargetTree()).Name);
         Assert.Null(reopened.GetTargetHistoryId(["C", "B"], "h1"));
+    }
+
+    [Fact]
+    public void AClustersFoldersFollowItsRenameMoveAndDelete()
+    {
+        using KeePassCredentialService vault = CreateVault();
+        vault.UpsertTarget([], "hv", TargetKind.Host, null, hostType: HostType.HyperVCluster);
+        vault.UpsertTarget(["hv", "Guests"], "vm1", TargetKind.Host, null);
+        vault.AddGroup([], "Site");
+
+        vault.RenameTarget([], "hv", "hv2");
+        Assert.Equal("vm1", Assert.Single(vault.LoadGroupChildren(["hv2", "Guests"])!).Name);
+        vault.MoveTarget([], ["Site"], "hv2");
+        Assert.Equal("vm1", Assert.Single(vault.LoadGroupChildren(["Site", "hv2", "Guests"])!).Name);
+        Assert.Null(vault.LoadGroupChildren(["hv2"]));
+
+        vault.RemoveCluster(["Site"], "hv2");
+        Assert.Empty(vault.LoadGroupChildren(["Site"])!);
     }
 
     [Fact]
