@@ -5,8 +5,9 @@ using LorneRo.Models;
 namespace LorneRo.Services;
 
 /// <summary>
-/// Collects one metrics sample for a target: remote performance counters for Windows targets, and
-/// /proc, iostat and df over SSH for Linux targets. A failed collection gives a snapshot carrying
+/// Collects one metrics sample for a target: remote performance counters for Windows targets, read
+/// with the target's credential as the network identity, and /proc, iostat and df over SSH for
+/// Linux targets. A failed collection gives a snapshot carrying
 /// the error.
 /// </summary>
 public sealed class PerformanceCounterService
@@ -51,7 +52,7 @@ head -n1 /proc/stat
         {
             return target.OperatingSystem == HostOperatingSystem.Linux
                 ? ParseLinux(target.Name, await SshCommandRunner.RunAsync(target, sshPort, LinuxScript, cancellationToken).ConfigureAwait(false))
-                : await Task.Run(() => CollectWindows(target), cancellationToken).ConfigureAwait(false);
+                : await Task.Run(() => WindowsCredentialScope.Run(target.Credential, () => CollectWindows(target)), cancellationToken).ConfigureAwait(false);
         }
         catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
         {
