@@ -167,6 +167,7 @@ namespace LorneRo
                     : _selectedTarget.Name;
                 TerminalTargetText.Text = _selectedTarget.Name;
                 ConnectButton.IsEnabled = true;
+                RdsOptionsPanel.IsEnabled = true;
                 TerminalStatusText.Text = "No active session for " + _selectedTarget.Name + ".";
                 ShowSnapshot(_selectedTarget);
                 CollectAndApplySnapshotAsync(_selectedTarget);

@@ -477,6 +477,11 @@ namespace LorneRo
                     DiscoveryInfo = target.DiscoveryInfo,
                     PingMonitorEnabled = target.PingMonitorEnabled,
                     LivePerformanceCountersEnabled = target.LivePerformanceCountersEnabled,
+                    EnableFileExplorer = target.EnableFileExplorer,
+                    ApplicationPath = target.ApplicationPath,
+                    ApplicationArguments = target.ApplicationArguments,
+                    ExtractedApplicationIconPath = target.ExtractedApplicationIconPath,
+                    ExtractedApplicationIconData = target.ExtractedApplicationIconData,
                     ProxmoxVmId = target.ProxmoxVmId,
                     ProxmoxVmType = target.ProxmoxVmType,
                     CredentialName = target.CredentialName,
@@ -504,7 +509,11 @@ namespace LorneRo
                         target.ProxmoxVmType,
                         target.PingMonitorEnabled,
                         target.LivePerformanceCountersEnabled,
-                        target.Description);
+                        target.Description,
+                        target.EnableFileExplorer,
+                        target.ApplicationPath,
+                        target.ApplicationArguments,
+                        target.ExtractedApplicationIconData);
                     // Discovery data is saved by a separate call, so it is written only when the
                     // source has some.
                     if (copiedTarget.DiscoveryInfo != null)

@@ -238,6 +238,7 @@ public partial class MainWindow
             }
 
             connect.ContextMenu = connectMenu;
+            connect.ContextMenuOpening += FavoriteTileContextMenuOpening;
             panel.Children.Add(connect);
         }
 

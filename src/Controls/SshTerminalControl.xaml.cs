@@ -53,6 +53,9 @@ public sealed class SshTerminalControl : UserControl
     public SshTerminalControl()
     {
         _dataConsumer = new DataConsumer(_terminal);
+        // The parser's answers to the host's queries (ESC[6n, ESC[c) go back to the shell. They
+        // are not typed input, so InputSent is not raised; GetKeySequence raises no SendData.
+        _terminal.SendData += (_, e) => WriteInput(e.Data);
         _terminal.ResizeView(Columns, Rows);
         _resizeTimer = new DispatcherTimer(DispatcherPriority.Background)
         {

@@ -51,7 +51,7 @@ head -n1 /proc/stat
         try
         {
             return target.OperatingSystem == HostOperatingSystem.Linux
-                ? ParseLinux(target.Name, await SshCommandRunner.RunAsync(target, sshPort, LinuxScript, cancellationToken).ConfigureAwait(false))
+                ? ParseLinux(target.Name, await SshCommandRunner.RunAsync(target, sshPort, LinuxScript.ReplaceLineEndings("\n"), cancellationToken).ConfigureAwait(false))
                 : await Task.Run(() => WindowsCredentialScope.Run(target.Credential, () => CollectWindows(target)), cancellationToken).ConfigureAwait(false);
         }
         catch (Exception exception) when (!cancellationToken.IsCancellationRequested)

@@ -45,6 +45,8 @@ public class KeePassCredentialServiceTests
                 hostName: "web1.lan", pingMonitorEnabled: true);
             vault.UpsertTarget(site, "db1", TargetKind.Host, null, userName: "sa", password: "pw",
                 credentialPolicy: CredentialPolicy.HostCredentials);
+            vault.UpsertTarget(site, "vm1", TargetKind.Host, null, hostType: HostType.ProxmoxVEGuest,
+                pingMonitorEnabled: true, livePerformanceCountersEnabled: true, enableFileExplorer: true);
             vault.SaveConnectionSettings(site, "web1", new ConnectionSettings { ConnectionType = ConnectionType.Vnc });
             vault.SaveTargetProperties(site, "web1", new TargetProperties { OperatingSystem = "Debian" });
             // The second save replaces its own section and keeps the properties section.
@@ -71,6 +73,10 @@ public class KeePassCredentialServiceTests
         KeePassNode databaseNode = group.Children.Single(node => node.Name == "db1");
         Assert.Equal((databaseId, "sa", "pw", CredentialPolicy.HostCredentials),
             (databaseNode.KeePassEntryId, databaseNode.UserName, databaseNode.Password, databaseNode.CredentialPolicy));
+        // A guest VM comes back with ping, live counters and the file explorer off.
+        KeePassNode guestNode = group.Children.Single(node => node.Name == "vm1");
+        Assert.Equal((false, false, false),
+            (guestNode.PingMonitorEnabled, guestNode.LivePerformanceCountersEnabled, guestNode.EnableFileExplorer));
 
         ConnectionSettings settings = reopened.LoadConnectionSettings(site, "web1");
         Assert.Equal((ConnectionType.Ssh, 2222), (settings.ConnectionType, settings.SshPort));
