@@ -569,12 +569,9 @@ public sealed class KeePassCredentialService : IDisposable
             string applicationPath = ReadString(entry, "ApplicationPath");
             string applicationArguments = ReadString(entry, "ApplicationArguments");
             string applicationIconData = ReadString(entry, "ApplicationIconData");
-            // The raw type text is parsed again as NodeType. For guest VMs (Proxmox guests), ping,
-            // live counters and the file explorer are forced off on load whatever the entry
-            // stores.
-            bool isVirtualMachine = Enum.TryParse(nodeTypeValue, true, out NodeType parsedNodeType)
-                && parsedNodeType is NodeType.ProxmoxVEGuest;
-            if (isVirtualMachine)
+            // For guest VMs (Proxmox guests), ping, live counters and the file explorer are forced
+            // off on load whatever the entry stores.
+            if (nodeType == HostType.ProxmoxVEGuest)
             {
                 pingMonitorEnabled = false;
                 livePerformanceCountersEnabled = false;

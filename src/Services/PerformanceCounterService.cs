@@ -14,16 +14,17 @@ public sealed class PerformanceCounterService
 {
     /// <summary>
     /// Two /proc/stat readings about a second apart (iostat's own interval, or a sleep when iostat
-    /// is missing) give the CPU use; iostat's second report covers that same second.
+    /// is missing) give the CPU use; iostat's second report covers that same second. Its line
+    /// endings are LF whatever the source file's, as bash would read a CR as part of each command.
     /// </summary>
-    private const string LinuxScript = """
+    private static readonly string LinuxScript = """
 export LC_ALL=C
 head -n1 /proc/stat
 grep -E '^Mem(Total|Available):' /proc/meminfo
 echo df $(df -Pk / | tail -n1)
 iostat -dx 1 2 2>/dev/null || sleep 1
 head -n1 /proc/stat
-""";
+""".ReplaceLineEndings("\n");
 
     /// <summary>
     /// Category, counter, whether the instances are summed (else averaged), and the scale to the
@@ -51,7 +52,7 @@ head -n1 /proc/stat
         try
         {
             return target.OperatingSystem == HostOperatingSystem.Linux
-                ? ParseLinux(target.Name, await SshCommandRunner.RunAsync(target, sshPort, LinuxScript.ReplaceLineEndings("\n"), cancellationToken).ConfigureAwait(false))
+                ? ParseLinux(target.Name, await SshCommandRunner.RunAsync(target, sshPort, LinuxScript, cancellationToken).ConfigureAwait(false))
                 : await Task.Run(() => WindowsCredentialScope.Run(target.Credential, () => CollectWindows(target)), cancellationToken).ConfigureAwait(false);
         }
         catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
