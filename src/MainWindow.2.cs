@@ -542,9 +542,48 @@ public partial class MainWindow
 
     private static async Task SaveCredentialForCmdKeyAsync(string host, TargetCredential credential)
     {
-        // Any existing TERMSRV entry for the host is deleted before the new one is added.
+        // Any existing TERMSRV entry for the host is deleted before the new one is added. The new
+        // one is written through CredWrite, the same generic entry that cmdkey /generic makes, so
+        // the password never appears on a command line.
         await RunCmdKeyAsync($"/delete:TERMSRV/{host}");
-        await RunCmdKeyAsync($"/generic:TERMSRV/{host}", $"/user:{credential.UserName}", $"/pass:{credential.GetPlainText()}");
+        var password = Marshal.SecureStringToCoTaskMemUnicode(credential.Password);
+        try
+        {
+            var entry = new NativeCredential
+            {
+                Type = 1, // CRED_TYPE_GENERIC
+                TargetName = $"TERMSRV/{host}",
+                CredentialBlobSize = credential.Password.Length * 2,
+                CredentialBlob = password,
+                Persist = 2, // CRED_PERSIST_LOCAL_MACHINE
+                UserName = credential.UserName,
+            };
+            CredWrite(ref entry, 0);
+        }
+        finally
+        {
+            Marshal.ZeroFreeCoTaskMemUnicode(password);
+        }
+    }
+
+    [DllImport("advapi32.dll", EntryPoint = "CredWriteW", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern bool CredWrite(ref NativeCredential credential, int flags);
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct NativeCredential
+    {
+        public int Flags;
+        public int Type;
+        public string TargetName;
+        public string? Comment;
+        public System.Runtime.InteropServices.ComTypes.FILETIME LastWritten;
+        public int CredentialBlobSize;
+        public IntPtr CredentialBlob;
+        public int Persist;
+        public int AttributeCount;
+        public IntPtr Attributes;
+        public string? TargetAlias;
+        public string UserName;
     }
 
     private static async Task RunCmdKeyAsync(params string[] arguments)
@@ -557,8 +596,8 @@ public partial class MainWindow
         };
         foreach (var argument in arguments)
         {
-            // ArgumentList passes each argument separately, so spaces or quotes in the user name
-            // or password need no manual quoting.
+            // ArgumentList passes each argument separately, so the host name needs no manual
+            // quoting.
             startInfo.ArgumentList.Add(argument);
         }
 
@@ -574,13 +613,14 @@ public partial class MainWindow
         // A zero or negative port falls back to the standard RDP port 3389.
         var port = settings.RdsPort > 0 ? settings.RdsPort : 3389;
         // The file itself asks for no credential prompt; the credential comes from the stored
-        // cmdkey entry. A null redirection setting counts as enabled, and only an explicit false
-        // turns it off.
+        // TERMSRV entry. The client warns before connecting to a server whose identity it can't
+        // verify. A null redirection setting counts as enabled, and only an explicit false turns
+        // it off.
         var lines = new List<string>
         {
             $"full address:s:{target.ComputerName}:{port}",
             "prompt for credentials:i:0",
-            "authentication level:i:0",
+            "authentication level:i:2",
             $"session bpp:i:{settings.ColorDepth}",
             $"connect to console:i:{(settings.ConnectToConsoleSession != false ? 1 : 0)}",
             $"redirectprinters:i:{(settings.RedirectPrinters != false ? 1 : 0)}",

@@ -231,9 +231,10 @@ namespace LorneRo
             try
             {
                 // Expansion states are captured before the tree is cleared and reapplied after it
-                // is rebuilt. Two folders whose keys differ only by case make ToDictionary throw,
-                // and the load then fails below.
+                // is rebuilt. Of two folders whose keys differ only by case, the first one's state
+                // is kept.
                 var expansionStates = FlattenTargets()
+                    .DistinctBy(GetFolderExpansionKey, StringComparer.OrdinalIgnoreCase)
                     .ToDictionary(GetFolderExpansionKey, target => target.IsExpanded,
                         StringComparer.OrdinalIgnoreCase);
                 _dockerFolders.Clear();
@@ -504,7 +505,9 @@ namespace LorneRo
             }
             var keepassPath = parentPath.ToArray();
             // Each step reloads the whole vault tree through FindKeePassGroupNode. An empty path
-            // matches nothing and yields null.
+            // matches nothing and yields null. The same rule as above applies: a host or cluster
+            // entry, such as the hypervisor above a Guests folder, also counts with its own
+            // credentials.
             for (var length = keepassPath.Length; length >= 0; length--)
             {
                 var ancestorPath = keepassPath.Take(length).ToArray();
@@ -512,6 +515,10 @@ namespace LorneRo
                 if (ancestorNode?.CredentialPolicy == CredentialPolicy.SharedCredential)
                 {
                     return _keepass.FindCredential(ancestorNode.CredentialName);
+                }
+                if (ancestorNode is { Kind: not TargetKind.Group, CredentialPolicy: CredentialPolicy.HostCredentials })
+                {
+                    return TargetCredential.FromPlainText(ancestorNode.UserName, ancestorNode.Password);
                 }
             }
             return null;
@@ -545,6 +552,10 @@ namespace LorneRo
             return match;
         }
 
+        /// <summary>
+        /// A host or cluster entry masks the vault group of the same name that holds its folders,
+        /// so it matches as the last segment; its node has no children to walk further.
+        /// </summary>
         private KeePassNode? FindKeePassGroupNode(IReadOnlyList<string> path)
         {
             var candidates = _keepass.LoadTargetTree();
@@ -552,8 +563,7 @@ namespace LorneRo
             foreach (var segment in path)
             {
                 match = (match?.Children ?? candidates).FirstOrDefault(node =>
-                    node.Kind == TargetKind.Group
-                    && string.Equals(node.Name, segment, StringComparison.OrdinalIgnoreCase));
+                    string.Equals(node.Name, segment, StringComparison.OrdinalIgnoreCase));
                 if (match is null)
                 {
                     return null;

@@ -35,7 +35,9 @@ namespace LorneRo
                 FilesTabItem.Visibility = WpfVisibility.Collapsed;
                 RemoteFilesList.ItemsSource = null;
                 RemoteFilesStatusText.Text = string.Empty;
-                if (RightPaneTabControl.SelectedItem == FilesTabItem)
+                ClusterListTabItem.Visibility = WpfVisibility.Collapsed;
+                _clusterInventoryRows.Clear();
+                if (RightPaneTabControl.SelectedItem == FilesTabItem || RightPaneTabControl.SelectedItem == ClusterListTabItem)
                 {
                     RightPaneTabControl.SelectedItem = PropertiesTabItem;
                 }

@@ -366,12 +366,13 @@ public partial class MainWindow : Window
 
     private ConnectionSettings GetTargetConnectionSettings(MonitoringTarget target)
     {
-        // Launch settings override the vault. The defaulting below still runs on whichever object
-        // was chosen whenever the vault is closed or has no entry for this target.
+        // Launch settings override the vault and keep their chosen connection type. The defaulting
+        // below runs only on settings read here, when the vault is closed or has no entry for
+        // this target.
         var settings = _launchConnectionSettings ?? (_keepass.IsOpen
             ? _keepass.LoadConnectionSettings(target.ParentPath, target.Name)
             : new ConnectionSettings());
-        if (!_keepass.IsOpen || !_keepass.HasConnectionSettings(target.ParentPath, target.Name))
+        if (_launchConnectionSettings is null && (!_keepass.IsOpen || !_keepass.HasConnectionSettings(target.ParentPath, target.Name)))
         {
             // Precedence: Website gives Browser, DockerHost gives Ssh, a Hyper-V target with an
             // OwnerNode gives HyperVConsole, Linux gives Ssh, and anything else gives Rds.

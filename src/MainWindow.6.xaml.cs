@@ -530,8 +530,9 @@ public partial class MainWindow : Window
             var collection = IsProxmoxTarget(target) ? CollectProxmoxSnapshotAsync(target) : _counterService.CollectAsync(target, _pollingCancellation.Token, GetTargetConnectionSettings(target).SshPort);
             // On timeout an error snapshot is published, but the same collection task is still
             // awaited below. The key stays in _counterPolls until finally runs, so no duplicate
-            // request starts while the slow one is outstanding.
-            if (await Task.WhenAny(collection, Task.Delay(TimeSpan.FromSeconds(20), _pollingCancellation.Token)) != collection && IsSameCounterPollRequest())
+            // request starts while the slow one is outstanding. A delay ended by cancelled polling
+            // is no timeout.
+            if (await Task.WhenAny(collection, Task.Delay(TimeSpan.FromSeconds(20), _pollingCancellation.Token)) != collection && !_pollingCancellation.IsCancellationRequested && IsSameCounterPollRequest())
             {
                 _snapshots[target.Name] = new MetricSnapshot { TargetName = target.Name, Timestamp = DateTime.Now, Error = IsProxmoxTarget(target) ? "The Proxmox API request has exceeded 20 seconds. Check API connectivity and token permissions." : "The counter request has exceeded 20 seconds. Check remote Performance Monitor permissions, Remote Registry, and RPC connectivity. The outstanding request is still running; a duplicate will not be started." };
                 RecordMonitoringEvent(target, "Performance counters", "Timed out", _snapshots[target.Name].Error);

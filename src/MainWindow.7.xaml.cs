@@ -316,9 +316,8 @@ public partial class MainWindow
         dialog.Loaded += (_, _) => nameBox.Focus();
         ok.Click += (_, _) =>
         {
-            // Edits typed while the password is revealed stay in the visible text box and are not
-            // copied back to the PasswordBox. Whichever box is visible therefore holds the current
-            // value.
+            // Edits typed while the password is revealed stay in the visible text box until it is
+            // hidden again. Whichever box is visible therefore holds the current value.
             var enteredPassword = revealedPasswordBox.Visibility == Visibility.Visible ? revealedPasswordBox.Text : passwordBox.Password;
             // The name and username must contain non-space characters, but the password only has
             // to be non-empty. The password is never trimmed, so leading and trailing spaces are

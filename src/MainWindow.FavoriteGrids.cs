@@ -135,12 +135,16 @@ public partial class MainWindow
         }
 
         // With no maximized key every tile is visible; otherwise only the tile whose key matches,
-        // ignoring case.
+        // ignoring case. It is set on the item container, the element the toggle sets, so a
+        // restore shows tiles built while another was maximized.
         var visibility = _maximizedFavoriteTileKey is null ||
             string.Equals(_maximizedFavoriteTileKey, tile.SessionKey, StringComparison.OrdinalIgnoreCase)
                 ? Visibility.Visible
                 : Visibility.Collapsed;
-        ((FrameworkElement)sender).Visibility = visibility;
+        if (FavoriteTerminalTiles.ItemContainerGenerator.ContainerFromItem(tile) is FrameworkElement container)
+        {
+            container.Visibility = visibility;
+        }
     }
 
     private void ToggleFavoriteTileMaximize(FavoriteTerminalTile tile)

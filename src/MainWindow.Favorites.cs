@@ -173,14 +173,15 @@ public partial class MainWindow
                 return;
             }
 
-            // From here the vault is the source and settings are replaced by its contents. An
-            // exception after the clears leaves only the entries read up to that point.
+            // From here the vault is the source and settings are replaced by its contents. The
+            // vault is read before the clears, so a failed read leaves the favourites as they were.
             _keepass.EnsureFavoritesMarker();
+            var storedFavorites = _keepass.LoadFavorites();
             _settings.FavoriteHostPaths.Clear();
             _settings.FavoriteTerminalGrids.Clear();
             _favoriteTerminalGrids.Clear();
             var allHosts = FlattenTargets(_targets).Where(target => !target.IsGroup).ToArray();
-            foreach (var stored in _keepass.LoadFavorites())
+            foreach (var stored in storedFavorites)
             {
                 var targets = _keepass.FindTargetsByIds(stored.TargetEntryIds, allHosts);
                 // A stored entry with no grid holds loose hosts.
@@ -368,6 +369,8 @@ public partial class MainWindow
 
         _selectedFavoriteGrid = null;
         _selectedFavoriteHost = node.Target;
+        // A tile maximized in the grid left behind would hide this host's own tile.
+        _maximizedFavoriteTileKey = null;
         FavoriteGridTabItem.Visibility = _selectedFavoriteHost == null ? Visibility.Collapsed : Visibility.Visible;
         FavoriteGridTitleText.Text = _selectedFavoriteHost?.Name ?? string.Empty;
         RestoreFavoriteTileSessions();

@@ -252,7 +252,12 @@ public partial class MainWindow
                 string[] oldPathPrefix = oldParentPath.Concat([dragged.Name]).ToArray();
                 sourceCollection.Remove(dragged!);
                 dragged.MoveTo(newParentPath);
-                destinationCollection.Add(dragged);
+                // Inside appends to the group; Before and After place it beside the destination,
+                // as a reorder does.
+                int insertIndex = _dropPosition == DropPosition.Inside
+                    ? destinationCollection.Count
+                    : destinationCollection.IndexOf(destination) + (_dropPosition == DropPosition.After ? 1 : 0);
+                destinationCollection.Insert(Math.Clamp(insertIndex, 0, destinationCollection.Count), dragged);
                 // Children store their own paths, so the whole subtree must follow the moved node.
                 // Favorites are matched by path prefix and are rewritten the same way.
                 UpdateDescendantPaths(dragged, newParentPath.Concat([dragged.Name]).ToArray());
