@@ -66,9 +66,12 @@ public partial class RemoteTextViewerWindow : Window
     {
         try
         {
-            // The local copy is overwritten with the box text, without a BOM, before the editor
-            // opens.
-            File.WriteAllText(_localPath, ContentTextBox.Text, new UTF8Encoding(false));
+            // The local copy keeps edits saved from an earlier editor session. Only a missing copy
+            // is recreated from the box text, without a BOM, before the editor opens.
+            if (!File.Exists(_localPath))
+            {
+                File.WriteAllText(_localPath, ContentTextBox.Text, new UTF8Encoding(false));
+            }
             Process.Start(new ProcessStartInfo
             {
                 FileName = _editorPath,

@@ -302,8 +302,9 @@ public partial class SettingsWindow : Window
         {
             OllamaModelStatusText.Text = "Ollama model list request timed out. Check that Ollama is running.";
         }
-        catch (System.Text.Json.JsonException)
+        catch (Exception ex) when (ex is System.Text.Json.JsonException or InvalidOperationException)
         {
+            // InvalidOperationException: a content type whose character set can't be read.
             OllamaModelStatusText.Text = "The endpoint's model list could not be read. Check that it is Ollama.";
         }
     }

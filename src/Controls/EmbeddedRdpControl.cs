@@ -58,6 +58,8 @@ public sealed class EmbeddedRdpControl : Forms.Integration.WindowsFormsHost
     {
         try
         {
+            // A Disconnect made before this connect must not drop the deferred connect below.
+            _disconnectExpected = false;
             _client!.Server = hostName;
             _client.UserName = userName ?? string.Empty;
             _client.AdvancedSettings9.RDPPort = port;

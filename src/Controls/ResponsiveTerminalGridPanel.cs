@@ -63,11 +63,11 @@ public sealed class ResponsiveTerminalGridPanel : Panel
 			return default;
 		}
 
-		var (columns, rows) = GetLayout(count, availableSize);
 		// Unconstrained space falls back to a 320×200 grid, which is also reported as the desired
-		// size.
+		// size and laid out like the arranged grid.
 		var width = double.IsInfinity(availableSize.Width) ? 320 : availableSize.Width;
 		var height = double.IsInfinity(availableSize.Height) ? 200 : availableSize.Height;
+		var (columns, rows) = GetLayout(count, new Size(width, height));
 		var cellSize = new Size(width / columns, height / rows);
 		foreach (var child in children)
 		{

@@ -91,10 +91,13 @@ public static class UpdateChecker
             }
 
             var current = CurrentVersion();
+            // Missing parts count as 0, so a feed's "1.2.3" equals the assembly's "1.2.3.0".
+            static Version Full(Version version) =>
+                new(version.Major, version.Minor, Math.Max(version.Build, 0), Math.Max(version.Revision, 0));
 
             // A declining reported version means a stale release feed, never
             // grounds to report this build as such or to "update" onto it.
-            if (latest < current)
+            if (Full(latest) < Full(current))
             {
                 return new UpdateCheckResult(false, false, latest,
                     $"The update server reports version {latest}, which is older than the " +
@@ -103,7 +106,7 @@ public static class UpdateChecker
             }
 
             // Equal versions return no URL or hash, so InstallUpdateAsync rejects that result.
-            return latest > current
+            return Full(latest) > Full(current)
                 ? new UpdateCheckResult(true, true, latest,
                     $"Version {latest} is available (installed {current}).",
                     installerUrl,

@@ -155,6 +155,10 @@ public class MonitoringHistoryTests : IDisposable
         await history.AppendAsync(new MonitoringSample("a", "Target a", "host-a", day.AddHours(1), "Performance", true,
             Performance: new MetricSnapshot { TargetName = "Target a", CpuPercent = 40 }));
 
+        // Before the roll-up, a read past raw retention groups raw samples into 5-minute buckets.
+        var grouped = (await history.ReadAsync("a", day, day.AddDays(1), "Ping")).Samples;
+        Assert.Equal("1 of 1 samples failed", grouped.Single(sample => sample.FailureCount == 1).Error);
+
         // Raw samples older than a day become hourly buckets.
         await history.SetRetentionPolicyAsync(60, 1, 30);
         var hourly = (await history.ReadAsync("a", day, day.AddDays(1), "Ping")).Samples;
