@@ -540,13 +540,13 @@ public sealed class KeePassCredentialService : IDisposable
             {
                 nodeTypeValue = ReadString(entry, "HostType");
             }
-            if (!Enum.TryParse(nodeTypeValue, true, out HostType nodeType))
+            if (!Enum.TryParse(nodeTypeValue, true, out HostType hostType))
             {
-                nodeType = kind == TargetKind.Cluster ? HostType.ProxmoxVECluster : HostType.NetworkSwitch;
+                hostType = kind == TargetKind.Cluster ? HostType.ProxmoxVECluster : HostType.NetworkSwitch;
             }
             if (!Enum.TryParse(ReadString(entry, "Icon"), true, out TargetIcon icon))
             {
-                icon = TargetIconDefaults.ForHostType(nodeType);
+                icon = TargetIconDefaults.ForHostType(hostType);
             }
             string displayName = string.IsNullOrWhiteSpace(ReadString(entry, "Hostname"))
                 ? entry.Title
@@ -560,7 +560,7 @@ public sealed class KeePassCredentialService : IDisposable
                 : string.IsNullOrWhiteSpace(entry.UserName)
                     ? CredentialPolicy.Inherit
                     : CredentialPolicy.HostCredentials;
-            bool allowUntrustedCertificate = bool.TryParse(ReadString(entry, "AllowUntrustedCertificate"), out bool trusted) && trusted;
+            bool allowUntrustedCertificate = bool.TryParse(ReadString(entry, "AllowUntrustedCertificate"), out bool allowUntrusted) && allowUntrusted;
             string proxmoxVmId = ReadString(entry, "ProxmoxVmId");
             string proxmoxVmType = ReadString(entry, "ProxmoxVmType");
             bool pingMonitorEnabled = bool.TryParse(ReadString(entry, "PingMonitorEnabled"), out bool ping) && ping;
@@ -571,7 +571,7 @@ public sealed class KeePassCredentialService : IDisposable
             string applicationIconData = ReadString(entry, "ApplicationIconData");
             // For guest VMs (Proxmox guests), ping, live counters and the file explorer are forced
             // off on load whatever the entry stores.
-            if (nodeType == HostType.ProxmoxVEGuest)
+            if (hostType == HostType.ProxmoxVEGuest)
             {
                 pingMonitorEnabled = false;
                 livePerformanceCountersEnabled = false;
@@ -587,7 +587,7 @@ public sealed class KeePassCredentialService : IDisposable
                 entry.Times.LastModificationTime,
                 ReadString(entry, "Gateway"),
                 operatingSystem,
-                nodeType,
+                hostType,
                 entry.UserName,
                 entry.Password,
                 credentialPolicy,

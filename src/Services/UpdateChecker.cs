@@ -194,12 +194,12 @@ public static class UpdateChecker
             await using var installer = File.OpenRead(installerPath);
             // The feed hash may be upper or lower case; FromHexString accepts both.
             // TryGetInstaller guarantees 32 bytes on each side.
-            var hash = CryptographicOperations.FixedTimeEquals(
+            var hashMatches = CryptographicOperations.FixedTimeEquals(
                 Convert.FromHexString(
                     Convert.ToHexString(await SHA256.HashDataAsync(installer, cancellationToken))),
                 Convert.FromHexString(update.Sha256));
 
-            if (!hash)
+            if (!hashMatches)
             {
                 throw new CryptographicException("The downloaded update failed its SHA-256 verification.");
             }
