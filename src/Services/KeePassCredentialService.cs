@@ -38,8 +38,7 @@ public sealed class KeePassCredentialService : IDisposable
         }
         else
         {
-            KdbxSettings settings = CreateKeePassCompatibleSettings();
-            database = KdbxDatabase.Create(masterPassword, settings);
+            database = KdbxDatabase.Create(masterPassword, CreateKeePassCompatibleSettings());
             database.Metadata.Name = "VelraLin";
             // The new file is written at once so it exists on disk before the Save below and
             // before any later Save.
@@ -1238,10 +1237,8 @@ public sealed class KeePassCredentialService : IDisposable
         {
             return null;
         }
-        string? userName = entry.UserName;
-        string? password = entry.Password;
         // An entry with an empty user name counts as no credential.
-        return string.IsNullOrEmpty(userName) ? null : TargetCredential.FromPlainText(userName, password);
+        return string.IsNullOrEmpty(entry.UserName) ? null : TargetCredential.FromPlainText(entry.UserName, entry.Password);
     }
 
     public IDisposable BeginSaveBatch()

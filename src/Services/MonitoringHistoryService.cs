@@ -80,7 +80,7 @@ VALUES($id,$name,$host,$time,$type,$success,$latency,$metrics,$error,$interval);
             command.Parameters.AddWithValue("$time", sample.Timestamp.ToUnixTimeMilliseconds());
             command.Parameters.AddWithValue("$type", sample.MonitorType);
             // Stored as 0 or 1 so SUM(Success) counts successes.
-            command.Parameters.AddWithValue("$success", sample.Success == true ? 1 : 0);
+            command.Parameters.AddWithValue("$success", sample.Success ? 1 : 0);
             // Latency is stored only for successful samples with a finite, non-negative value,
             // which is why latency averages are weighted by SuccessCount rather than SampleCount.
             command.Parameters.AddWithValue("$latency", sample.Success && sample.RoundTripMilliseconds is { } latency && double.IsFinite(latency) && latency >= 0 ? (object)latency : DBNull.Value);

@@ -195,8 +195,7 @@ public static class UpdateChecker
             // The feed hash may be upper or lower case; FromHexString accepts both.
             // TryGetInstaller guarantees 32 bytes on each side.
             var hashMatches = CryptographicOperations.FixedTimeEquals(
-                Convert.FromHexString(
-                    Convert.ToHexString(await SHA256.HashDataAsync(installer, cancellationToken))),
+                await SHA256.HashDataAsync(installer, cancellationToken),
                 Convert.FromHexString(update.Sha256));
 
             if (!hashMatches)
