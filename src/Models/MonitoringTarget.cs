@@ -389,9 +389,9 @@ public sealed class MonitoringTarget(
     {
         // Mapped by member name. NodeType values with no HostType of the same name read as
         // Generic.
-        get => Enum.TryParse<HostType>(_nodeType.ToString(), out var h) ? h : HostType.Generic;
+        get => Enum.TryParse<HostType>(_nodeType.ToString(), out var parsed) ? parsed : HostType.Generic;
         // Writes go through NodeType, so its setter raises the notifications for both properties.
-        set => NodeType = Enum.TryParse<NodeType>(value.ToString(), out var n) ? n : NodeType.Generic;
+        set => NodeType = Enum.TryParse<NodeType>(value.ToString(), out var parsed) ? parsed : NodeType.Generic;
     }
 
     public CredentialPolicy CredentialPolicy { get; set; } = credentialPolicy;
