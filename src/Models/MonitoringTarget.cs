@@ -143,8 +143,8 @@ public sealed class MonitoringTarget(
     /// </summary>
     public DateTime? LastUpdatedAt { get; private set; } = lastUpdatedAt ?? createdAt ?? DateTime.Now;
 
-    public string CreatedAtDisplay => $"{CreatedAt?.ToString("g") ?? "—"}";
-    public string LastUpdatedAtDisplay => $"{LastUpdatedAt?.ToString("g") ?? "—"}";
+    public string CreatedAtDisplay => CreatedAt?.ToString("g") ?? "—";
+    public string LastUpdatedAtDisplay => LastUpdatedAt?.ToString("g") ?? "—";
 
     // Stored UTC; displayed in local time.
     public string LastSeenAtDisplay =>
