@@ -7,11 +7,10 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using LorneRo.Controls;
 using LorneRo.Models;
-using Wpf = System.Windows;
 
 namespace LorneRo;
 
-public partial class WebLoginProfileWindow : Wpf.Window
+public partial class WebLoginProfileWindow : Window
 {
     private readonly WebConsoleControl _preview;
     private readonly VelraLinSettings _settings;
@@ -71,8 +70,8 @@ public partial class WebLoginProfileWindow : Wpf.Window
     }
 
 
-    private void CertificatePolicyChanged(object sender, Wpf.RoutedEventArgs e) { }
-    private async void AnalyzePageClick(object sender, Wpf.RoutedEventArgs e)
+    private void CertificatePolicyChanged(object sender, RoutedEventArgs e) { }
+    private async void AnalyzePageClick(object sender, RoutedEventArgs e)
     {
         StatusText.Text = "Asking the selected AI provider to analyze sanitized page structure…";
         // The token is passed only to the request, not to reading the body further down.
@@ -158,7 +157,7 @@ public partial class WebLoginProfileWindow : Wpf.Window
     /// <summary>
     /// SchemaVersion is set at save time. Setting DialogResult closes the dialog.
     /// </summary>
-    private void SaveClick(object sender, Wpf.RoutedEventArgs e) { Profile.SchemaVersion = 1; DialogResult = true; }
+    private void SaveClick(object sender, RoutedEventArgs e) { Profile.SchemaVersion = 1; DialogResult = true; }
     /// <summary>
     /// The control is detached from the visual tree before it is disposed.
     /// </summary>
