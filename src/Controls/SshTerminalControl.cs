@@ -629,8 +629,8 @@ public sealed class SshTerminalControl : UserControl
         /// <summary>
         /// Starts at the same 120×40 as the outer control; OnRenderSizeChanged keeps both in step.
         /// </summary>
-        private int _columns = 120;
-        private int _rows = 40;
+        private int _columns = Columns;
+        private int _rows = Rows;
 
         public TerminalSurface(VirtualTerminalController terminal, Action<int, int, double, double> sizeChanged)
         {
