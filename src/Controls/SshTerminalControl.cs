@@ -94,7 +94,7 @@ public sealed class SshTerminalControl : UserControl
         // Registered with handledEventsToo so it still runs if something earlier in the route
         // marked the key handled. Setting e.Handled here keeps the TextBox from also acting on
         // Backspace, Enter, Tab or arrow keys, so they do not reach InputBoxOnTextChanged as text.
-        _inputBox.AddHandler(Keyboard.PreviewKeyDownEvent, new KeyEventHandler(SurfaceOnPreviewKeyDown), true);
+        _inputBox.AddHandler(Keyboard.PreviewKeyDownEvent, new KeyEventHandler(InputBoxOnPreviewKeyDown), true);
         _inputBox.TextChanged += InputBoxOnTextChanged;
 
         var rootGrid = new Grid();
@@ -112,12 +112,12 @@ public sealed class SshTerminalControl : UserControl
         };
         _inputBox.LostKeyboardFocus += (_, _) => _surface.InvalidateVisual();
 
-        _inputBox.MouseDown += (_, _) => FocusSurface();
+        _inputBox.MouseDown += (_, _) => FocusInputBox();
         // Any click in the control returns keyboard focus to the hidden input box.
-        PreviewMouseDown += (_, _) => FocusSurface();
+        PreviewMouseDown += (_, _) => FocusInputBox();
         PreviewMouseRightButtonDown += SurfaceOnPreviewMouseRightButtonDown;
-        Loaded += (_, _) => FocusSurface();
-        IsVisibleChanged += (_, _) => FocusSurface();
+        Loaded += (_, _) => FocusInputBox();
+        IsVisibleChanged += (_, _) => FocusInputBox();
 
         _cursorBlinkTimer = new DispatcherTimer(DispatcherPriority.Render)
         {
@@ -213,7 +213,7 @@ public sealed class SshTerminalControl : UserControl
         _surface.InvalidateVisual();
     }
 
-    private void FocusSurface()
+    private void FocusInputBox()
     {
         if (!IsVisible)
         {
@@ -296,7 +296,7 @@ public sealed class SshTerminalControl : UserControl
             connected = true;
 
             _cursorBlinkTimer.Start();
-            FocusSurface();
+            FocusInputBox();
             return true;
         }
         catch (OperationCanceledException) when (connectCts.IsCancellationRequested)
@@ -390,7 +390,7 @@ public sealed class SshTerminalControl : UserControl
         }
     }
 
-    private void SurfaceOnPreviewKeyDown(object sender, KeyEventArgs e)
+    private void InputBoxOnPreviewKeyDown(object sender, KeyEventArgs e)
     {
         if (_shellStream == null)
         {
