@@ -151,8 +151,8 @@ public sealed class PingLatencyGraph : FrameworkElement
 			{
 				var point = new Point(x, _plot.Bottom - (latency / maximum * _plot.Height));
 				var minimum = sample.MinimumRoundTripMilliseconds ?? latency;
-				var average = sample.MaximumRoundTripMilliseconds ?? latency;
-				var maximumY = _plot.Bottom - (average / maximum * _plot.Height);
+				var peak = sample.MaximumRoundTripMilliseconds ?? latency;
+				var maximumY = _plot.Bottom - (peak / maximum * _plot.Height);
 				var minimumY = _plot.Bottom - (minimum / maximum * _plot.Height);
 				if (sample.IsAggregate)
 				{
