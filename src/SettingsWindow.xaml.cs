@@ -217,15 +217,15 @@ public partial class SettingsWindow : Window
         (GeminiModelCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? GeminiModelCombo.Text.Trim();
 
     /// <summary>
-    /// Both ids are reduced by ProviderKey before comparing, so "gemini-2.5-flash" matches the
+    /// Both ids are reduced by ModelKey before comparing, so "gemini-2.5-flash" matches the
     /// display text "Gemini 2.5 Flash" (both become "gemini25flash"). A blank value on either side
     /// never matches.
     /// </summary>
     private static bool IsSameGeminiModel(string first, string? second) =>
         !string.IsNullOrWhiteSpace(first) && !string.IsNullOrWhiteSpace(second) &&
-        string.Equals(ProviderKey(first), ProviderKey(second), StringComparison.Ordinal);
+        string.Equals(ModelKey(first), ModelKey(second), StringComparison.Ordinal);
 
-    internal static string ProviderKey(string value) =>
+    internal static string ModelKey(string value) =>
         Regex.Replace(value, @"[^A-Za-z0-9]", string.Empty).ToLowerInvariant();
 
     /// <summary>
