@@ -46,7 +46,7 @@ public sealed class EmbeddedVncControl : UserControl, IDisposable, IAuthenticati
     {
         Focusable = true;
         Background = Brushes.Black;
-        var stack = new DockPanel();
+        var layout = new DockPanel();
         var bar = new StackPanel { Orientation = Orientation.Horizontal, Background = SystemColors.ControlBrush };
         var external = new Button { Content = "Open external viewer", Margin = new Thickness(4) };
         external.Click += (_, _) => ExternalViewerRequested?.Invoke(this, EventArgs.Empty);
@@ -63,11 +63,11 @@ public sealed class EmbeddedVncControl : UserControl, IDisposable, IAuthenticati
         bar.Children.Add(external);
         bar.Children.Add(cad);
         DockPanel.SetDock(bar, Dock.Top);
-        stack.Children.Add(bar);
+        layout.Children.Add(bar);
         _root.Background = Brushes.Black;
         _root.Children.Add(_image);
-        stack.Children.Add(_root);
-        Content = stack;
+        layout.Children.Add(_root);
+        Content = layout;
         _root.MouseDown += PointerDown;
         _root.MouseUp += PointerUp;
         _root.MouseMove += (_, e) => SendPointer(e.GetPosition(_root), MouseButtons.None);
@@ -236,7 +236,7 @@ public sealed class EmbeddedVncControl : UserControl, IDisposable, IAuthenticati
     {
         if (!IsConnected) return;
         Focus();
-        _buttons |= Button(e.ChangedButton);
+        _buttons |= ToMouseButtons(e.ChangedButton);
         _root.CaptureMouse();
         SendPointer(e.GetPosition(_root));
         e.Handled = true;
@@ -245,7 +245,7 @@ public sealed class EmbeddedVncControl : UserControl, IDisposable, IAuthenticati
     private void PointerUp(object sender, MouseButtonEventArgs e)
     {
         if (!IsConnected) return;
-        _buttons &= ~Button(e.ChangedButton);
+        _buttons &= ~ToMouseButtons(e.ChangedButton);
         SendPointer(e.GetPosition(_root));
         // Capture is held until every button is up, so a drag that leaves the control still
         // reaches the remote side.
@@ -253,7 +253,7 @@ public sealed class EmbeddedVncControl : UserControl, IDisposable, IAuthenticati
         e.Handled = true;
     }
 
-    private static MouseButtons Button(MouseButton button) => button switch
+    private static MouseButtons ToMouseButtons(MouseButton button) => button switch
     {
         MouseButton.Left => MouseButtons.Left,
         MouseButton.Right => MouseButtons.Right,
