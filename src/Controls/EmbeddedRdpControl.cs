@@ -287,15 +287,15 @@ public sealed class EmbeddedRdpControl : Forms.Integration.WindowsFormsHost
             // back, so keys are pressed in order and released in reverse. With two scan codes the
             // result is [down0, down1, up1, up0].
             int down = 1 | (scanCodes[index] << 16);
-            // With one scan code, lastIndex is 1; with three, the first key's release lands at
+            // With one scan code, releaseIndex is 1; with three, the first key's release lands at
             // index 5.
-            int lastIndex = keyData.Length - 1 - index;
+            int releaseIndex = keyData.Length - 1 - index;
             keyData[index] = down;
             // -1 is the COM VARIANT_BOOL true, which marks this entry as a key release.
-            keyUp[lastIndex] = -1;
+            keyUp[releaseIndex] = -1;
             // The up entry keeps the down bits and adds the two top flag bits. For example, scan
             // code 0x38 gives down 0x00380001 and up 0xC0380001.
-            keyData[lastIndex] = down | (unchecked((int)0xC0000000));
+            keyData[releaseIndex] = down | (unchecked((int)0xC0000000));
         }
         return (keyUp, keyData);
     }
