@@ -167,8 +167,8 @@ public sealed class EmbeddedVncControl : UserControl, IDisposable, IAuthenticati
                 : new CredentialsAuthenticationInput(_credential.UserName, _credential.GetPlainText()));
         // The prompt must be built on the UI thread. InvokeAsync yields the prompt's task, which
         // is awaited in turn.
-        var result = await Dispatcher.InvokeAsync(() => PromptCredentialsAsync(typeof(TInput) == typeof(CredentialsAuthenticationInput)));
-        var secret = await result;
+        var prompt = await Dispatcher.InvokeAsync(() => PromptCredentialsAsync(typeof(TInput) == typeof(CredentialsAuthenticationInput)));
+        var secret = await prompt;
         return (TInput)(object)(typeof(TInput) == typeof(PasswordAuthenticationInput)
             ? new PasswordAuthenticationInput(secret.password) as IAuthenticationInput
             : new CredentialsAuthenticationInput(secret.user, secret.password));
