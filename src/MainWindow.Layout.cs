@@ -7,7 +7,7 @@ using LorneRo.Models;
 using LorneRo.Services;
 using Shapes = System.Windows.Shapes;
 
-// The main window's layout, built in code: every control that MainWindow.9.xaml.cs declares, plus
+// The main window's layout, built in code: every control that MainWindow.NamedControls.cs declares, plus
 // the unnamed buttons and menus that start the parts no named control reaches.
 
 namespace LorneRo;
@@ -15,7 +15,7 @@ namespace LorneRo;
 public partial class MainWindow
 {
     /// <summary>
-    /// Creates and arranges every control that MainWindow.9.xaml.cs declares, then wires them once
+    /// Creates and arranges every control that MainWindow.NamedControls.cs declares, then wires them once
     /// through AttachLayoutEventHandlers.
     /// </summary>
     private void InitializeComponent()
