@@ -184,7 +184,6 @@ public partial class MainWindow : Window
             {
                 foreach (ClusterGuestDiscoveryService.DiscoveredGuest guest in guests)
                 {
-                    string[] targetPath = guestPath;
                     // The previous entry for this guest is matched by name, ignoring case, inside
                     // the protected Guests folder. It supplies settings that discovery does not
                     // report.
@@ -215,7 +214,7 @@ public partial class MainWindow : Window
                         host,
                         TargetKind.Host,
                         credential,
-                        targetPath,
+                        guestPath,
                         null,
                         null,
                         storedGuest?.OperatingSystem ?? HostOperatingSystem.Windows,

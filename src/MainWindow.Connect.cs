@@ -75,7 +75,7 @@ namespace LorneRo
             // The Docker fields have no controls on this form, so they are copied from the
             // selected target's stored settings. Without this, saving the form would reset them to
             // false and null. For a group or no selection they stay at those defaults.
-            ConnectionSettings settings = new()
+            return new ConnectionSettings
             {
                 DockerUseSudo = _selectedTarget is { IsGroup: false } && GetTargetConnectionSettings(_selectedTarget).DockerUseSudo,
                 DockerSudoUseSavedPassword = _selectedTarget is { IsGroup: false } && GetTargetConnectionSettings(_selectedTarget).DockerSudoUseSavedPassword,
@@ -113,8 +113,6 @@ namespace LorneRo
                 UseEmbeddedBrowser = BrowserUseEmbeddedCheckBox.IsChecked == true,
                 WebLoginProfile = _webLoginProfile
             };
-
-            return settings;
         }
 
         private void ConnectClick(object sender, RoutedEventArgs e)

@@ -451,10 +451,9 @@ public partial class MainWindow
         {
             try
             {
-                var originalKeePassName = target.Name;
-                if (!string.Equals(name, originalKeePassName, StringComparison.Ordinal))
+                if (!string.Equals(name, originalName, StringComparison.Ordinal))
                 {
-                    _keepass.RenameTarget(target.ParentPath, originalKeePassName, name);
+                    _keepass.RenameTarget(target.ParentPath, originalName, name);
                     target.Name = name;
                 }
                 // The node type maps to the HostType of the same name and falls back to Generic when

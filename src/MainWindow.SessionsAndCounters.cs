@@ -597,9 +597,8 @@ public partial class MainWindow : Window
         {
             // With no owner node set, the first node the API reports is used and cached on the
             // target. It is persisted only when the target is the API endpoint itself.
-            var discovered = (await _proxmoxApiService.DiscoverNodesAsync(apiTarget, _pollingCancellation.Token)).FirstOrDefault()?.Name
+            node = (await _proxmoxApiService.DiscoverNodesAsync(apiTarget, _pollingCancellation.Token)).FirstOrDefault()?.Name
                 ?? throw new InvalidOperationException("The Proxmox API returned no node for metric collection.");
-            node = discovered;
             target.OwnerNode = node;
             if (target == apiTarget) PersistProxmoxTarget(target);
         }

@@ -144,8 +144,7 @@ namespace LorneRo
                     CancellationToken = cancellationToken
                 }, async (host, token) =>
                 {
-                    var roundTrip = await _pingMonitorService.GetRoundTripTimeAsync(host.Host, timeout, ttl, token);
-                    var roundTripMilliseconds = roundTrip;
+                    var roundTripMilliseconds = await _pingMonitorService.GetRoundTripTimeAsync(host.Host, timeout, ttl, token);
                     await Dispatcher.InvokeAsync(() =>
                     {
                         // The ping ran off the UI thread, so the target may have been disabled,
