@@ -322,7 +322,7 @@ public partial class MainWindow
         _favoriteTreeDragStart = e.GetPosition(FavoritesTree);
         var item = FindTreeViewItem(e.OriginalSource as DependencyObject);
         // A press outside any item leaves the node null, so no drag can start from it.
-        _favoriteTreeDragNode = (item as FrameworkElement)?.DataContext as FavoriteTreeNode;
+        _favoriteTreeDragNode = item?.DataContext as FavoriteTreeNode;
     }
 
     private void DeleteFavoriteGridClick(object sender, RoutedEventArgs e)

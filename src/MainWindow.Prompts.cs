@@ -84,7 +84,7 @@ public partial class MainWindow
         if (IsProxmoxTarget(target))
         {
             AddMetric("CPU usage", snapshot.CpuPercent, "% CPU utilization");
-            AddMetric("CPU cores", (double?)snapshot.CpuCount, "logical or assigned cores");
+            AddMetric("CPU cores", snapshot.CpuCount, "logical or assigned cores");
             AddMetric("Memory used", snapshot.MemoryUsedPercent, "% memory utilization");
             AddMetric("Available memory", snapshot.AvailableMemoryMb, "MB");
             AddMetric("Total memory", snapshot.TotalMemoryMb, "MB");

@@ -176,7 +176,7 @@ public partial class MainWindow
             return;
         }
 
-        var destination = (item as FrameworkElement)?.DataContext as MonitoringTarget;
+        var destination = item.DataContext as MonitoringTarget;
         _dropTarget = destination;
         _dropPosition = GetDropPosition(item, e.GetPosition(item));
         var allowed = CanMoveTarget(dragged, destination, _dropPosition);
