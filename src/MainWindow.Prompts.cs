@@ -174,9 +174,9 @@ public partial class MainWindow
         // If initialCredential is not among the listed names, the combo box has no selection and
         // the result is no credential. The vault names are listed only while the vault is open.
         var credentialBox = new ComboBox { Margin = new Thickness(0, 6, 0, 10), ItemsSource = credentialItems, IsEditable = false, SelectedItem = string.IsNullOrWhiteSpace(initialCredential) ? "(No credential)" : initialCredential };
-        var gatewayItems = new List<string> { "(No gateway)" };
+        var gatewayItems = new List<string> { NoGatewayConfigured };
         gatewayItems.AddRange(_gateways.Select(gateway => gateway.Name));
-        var gatewayBox = new ComboBox { Margin = new Thickness(0, 6, 0, 10), ItemsSource = gatewayItems, IsEditable = false, SelectedItem = string.IsNullOrWhiteSpace(initialGateway) ? "(No gateway)" : initialGateway };
+        var gatewayBox = new ComboBox { Margin = new Thickness(0, 6, 0, 10), ItemsSource = gatewayItems, IsEditable = false, SelectedItem = string.IsNullOrWhiteSpace(initialGateway) ? NoGatewayConfigured : initialGateway };
         var ok = new Button { Content = "OK", Width = 75, IsDefault = true, Margin = new Thickness(0, 0, 6, 0) };
         var cancel = new Button { Content = "Cancel", Width = 75, IsCancel = true };
         ok.Click += (_, _) => dialog.DialogResult = true;
@@ -211,7 +211,7 @@ public partial class MainWindow
         return new TargetInput(
             nameBox.Text.Trim(),
             string.IsNullOrWhiteSpace(credential) || credential == "(No credential)" ? null : credential,
-            string.IsNullOrWhiteSpace(gateway) || gateway == "(No gateway)" ? null : gateway,
+            string.IsNullOrWhiteSpace(gateway) || gateway == NoGatewayConfigured ? null : gateway,
             operatingSystemBox.SelectedItem is HostOperatingSystem operatingSystem ? operatingSystem : HostOperatingSystem.Windows);
     }
 
