@@ -77,7 +77,7 @@ public partial class MainWindow : Window
             }
             // An existing folder is reused so the tree keeps the same object. A folder created
             // here is flagged protected and added to the cluster further down.
-            MonitoringTarget clusterFolder = cluster.Children.FirstOrDefault(child =>
+            MonitoringTarget nodesFolder = cluster.Children.FirstOrDefault(child =>
                 child.IsGroup && string.Equals(child.Name, "Nodes", StringComparison.OrdinalIgnoreCase))
                 ?? new MonitoringTarget("Nodes", cluster.ComputerName, TargetKind.Group, cluster.Credential,
                     clusterPath, null, null)
@@ -94,9 +94,9 @@ public partial class MainWindow : Window
             // Taken before the Clear below so saved settings can still be copied onto the newly
             // discovered nodes. Node names must be unique ignoring case, or ToDictionary throws.
             Dictionary<string, MonitoringTarget> existingNodes =
-                clusterFolder.Children.ToDictionary(node => node.Name, StringComparer.OrdinalIgnoreCase);
+                nodesFolder.Children.ToDictionary(node => node.Name, StringComparer.OrdinalIgnoreCase);
 
-            clusterFolder.Children.Clear();
+            nodesFolder.Children.Clear();
             // When the vault is closed the batch is null, and the using block does nothing with
             // it.
             using (IDisposable? saveBatch = _keepass.IsOpen ? _keepass.BeginSaveBatch() : null)
@@ -134,24 +134,24 @@ public partial class MainWindow : Window
                             node.OwnerNode,
                             node.VirtualMachineState);
                     }
-                    clusterFolder.Children.Add(node);
+                    nodesFolder.Children.Add(node);
                 }
             }
 
             // Only folders created above are added, so existing folders are never duplicated.
-            if (!cluster.Children.Contains(clusterFolder))
+            if (!cluster.Children.Contains(nodesFolder))
             {
-                cluster.Children.Add(clusterFolder);
+                cluster.Children.Add(nodesFolder);
             }
             if (!cluster.Children.Contains(guestFolder))
             {
                 cluster.Children.Add(guestFolder);
             }
-            if (ReferenceEquals(_selectedTarget, clusterFolder))
+            if (ReferenceEquals(_selectedTarget, nodesFolder))
             {
-                UpdateClusterInventory(clusterFolder);
+                UpdateClusterInventory(nodesFolder);
             }
-            RefreshClusterInventoryDetailsAsync(clusterFolder);
+            RefreshClusterInventoryDetailsAsync(nodesFolder);
             RefreshAsync();
 
             // A guest failure is caught here so the node results applied above stay in place.
@@ -278,7 +278,7 @@ public partial class MainWindow : Window
             }
             // && binds tighter than ||, so the last clause is the pattern match plus the reference
             // check. When nothing is selected, the cluster itself is looked up.
-            if (ReferenceEquals(_selectedTarget, clusterFolder)
+            if (ReferenceEquals(_selectedTarget, nodesFolder)
                 || ReferenceEquals(_selectedTarget, guestFolder)
                 || FindClusterForTarget(_selectedTarget ?? cluster) is { } selectedCluster
                 && ReferenceEquals(selectedCluster, cluster))
@@ -314,18 +314,18 @@ public partial class MainWindow : Window
             {
                 MonitoringTarget[] savedChildren = cluster.Children.ToArray();
                 string[] clusterPath = cluster.ParentPath.Append(cluster.Name).ToArray();
-                MonitoringTarget savedClusterFolder =
+                MonitoringTarget savedNodesFolder =
                     new("Nodes", cluster.ComputerName, TargetKind.Group, cluster.Credential, clusterPath, null, null)
                     {
                         IsProtectedClusterFolder = true
                     };
                 foreach (MonitoringTarget child in savedChildren)
                 {
-                    savedClusterFolder.Children.Add(child);
+                    savedNodesFolder.Children.Add(child);
                 }
 
                 cluster.Children.Clear();
-                cluster.Children.Add(savedClusterFolder);
+                cluster.Children.Add(savedNodesFolder);
                 cluster.Children.Add(new MonitoringTarget("Guests", cluster.ComputerName, TargetKind.Group,
                     cluster.Credential, clusterPath, null, null)
                 {

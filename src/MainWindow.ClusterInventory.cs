@@ -223,9 +223,9 @@ public partial class MainWindow
         MonitoringTarget? cluster = FindTargetByPath(guestsFolder.ParentPath);
         if (cluster is not null && !CanMonitorTarget(cluster)) return;
         List<string> failures = new();
-        foreach (MonitoringTarget apiTarget in nodes)
+        foreach (MonitoringTarget node in nodes)
         {
-            string nodeKey = GetTerminalSessionKey(apiTarget);
+            string nodeKey = GetTerminalSessionKey(node);
             if (_pollingCancellation.IsCancellationRequested || !_proxmoxInventoryPolls.Add(nodeKey)) continue;
             bool slotAcquired = false;
             try
@@ -237,29 +237,29 @@ public partial class MainWindow
                 slotAcquired = true;
                 // The API call goes to the target that FindProxmoxApiTarget returns, or to the
                 // node itself when that returns null.
-                MonitoringTarget apiEndpoint = FindProxmoxApiTarget(apiTarget) ?? apiTarget;
+                MonitoringTarget apiEndpoint = FindProxmoxApiTarget(node) ?? node;
                 RefreshEffectiveCredential(apiEndpoint);
-                string? nodeName = apiTarget.OwnerNode;
+                string? nodeName = node.OwnerNode;
                 // The node name is looked up only once: the first node returned is saved to
                 // OwnerNode and persisted.
                 if (string.IsNullOrWhiteSpace(nodeName))
                 {
                     nodeName = (await _proxmoxApiService.DiscoverNodesAsync(apiEndpoint, _pollingCancellation.Token)).FirstOrDefault()?.Name
                         ?? throw new InvalidOperationException("No Proxmox node name was returned by the API.");
-                    apiTarget.OwnerNode = nodeName;
-                    PersistProxmoxTarget(apiTarget);
+                    node.OwnerNode = nodeName;
+                    PersistProxmoxTarget(node);
                 }
                 ProxmoxApiService.ProxmoxGuestListResult result = await _proxmoxApiService.GetGuestsAsync(apiEndpoint, nodeName, _pollingCancellation.Token);
                 // Reported errors do not stop processing; any guests returned alongside them are
                 // still merged below.
                 if (result.Errors.Count > 0)
                 {
-                    failures.Add(apiTarget.Name + ": " + string.Join("; ", result.Errors));
-                    RecordMonitoringEvent(apiTarget, "Guest inventory", "Failed", string.Join("; ", result.Errors));
+                    failures.Add(node.Name + ": " + string.Join("; ", result.Errors));
+                    RecordMonitoringEvent(node, "Guest inventory", "Failed", string.Join("; ", result.Errors));
                 }
                 else
                 {
-                    RecordMonitoringEvent(apiTarget, "Guest inventory", "Recovered", $"Retrieved {result.Guests.Count} guest(s).");
+                    RecordMonitoringEvent(node, "Guest inventory", "Recovered", $"Retrieved {result.Guests.Count} guest(s).");
                 }
                 using IDisposable? saveBatch = _keepass.IsOpen ? _keepass.BeginSaveBatch() : null;
                 foreach (ProxmoxApiService.ProxmoxGuestInfo machine in result.Guests)
@@ -279,7 +279,7 @@ public partial class MainWindow
                         guest = new MonitoringTarget(displayName, displayName, TargetKind.Host, ResolveInheritedCredential(hostPath), hostPath,
                             operatingSystem: HostOperatingSystem.Other, hostType: HostType.ProxmoxVEGuest)
                         {
-                            AllowUntrustedCertificate = apiTarget.AllowUntrustedCertificate
+                            AllowUntrustedCertificate = node.AllowUntrustedCertificate
                         };
                         guestsFolder.Children.Add(guest);
                     }
@@ -289,7 +289,7 @@ public partial class MainWindow
                     guest.ProxmoxVmId = machine.Id;
                     guest.ProxmoxVmType = machine.Type;
                     guest.VirtualMachineState = machine.Status;
-                    guest.AllowUntrustedCertificate = apiTarget.AllowUntrustedCertificate;
+                    guest.AllowUntrustedCertificate = node.AllowUntrustedCertificate;
                     _proxmoxVirtualMachines[GetTerminalSessionKey(guest)] = machine;
                     _hyperVInventoryErrors.Remove(GetTerminalSessionKey(guest));
                     _inventoryUpdated[guest.Name] = DateTime.Now;
@@ -302,11 +302,11 @@ public partial class MainWindow
             {
                 if (!_pollingCancellation.IsCancellationRequested)
                 {
-                    failures.Add(apiTarget.Name + ": " + ex.Message);
-                    RecordMonitoringEvent(apiTarget, "Guest inventory", "Failed", ex.Message);
+                    failures.Add(node.Name + ": " + ex.Message);
+                    RecordMonitoringEvent(node, "Guest inventory", "Failed", ex.Message);
                     // On failure, only guests whose owner node matches this node's OwnerNode (or
                     // its name when that is unset) are marked with the error.
-                    foreach (MonitoringTarget guest in guestsFolder.Children.Where(guest => HostNamesMatch(guest.OwnerNode ?? string.Empty, apiTarget.OwnerNode ?? apiTarget.Name)))
+                    foreach (MonitoringTarget guest in guestsFolder.Children.Where(guest => HostNamesMatch(guest.OwnerNode ?? string.Empty, node.OwnerNode ?? node.Name)))
                     {
                         _hyperVInventoryErrors[GetTerminalSessionKey(guest)] = "Proxmox inventory: " + ex.Message;
                         UpdateInventoryRow(guest);

@@ -13,11 +13,11 @@ public partial class MainWindow
     {
         // Proxmox guest errors are also kept in _hyperVInventoryErrors. An error with a cached
         // entry reads as stale; without one it reads as failed.
-        var key = GetTerminalSessionKey(target); if (target.HostType == HostType.ProxmoxVEGuest) { return _hyperVInventoryErrors.ContainsKey(key) ? (_proxmoxVirtualMachines.ContainsKey(key) ? "Proxmox stale (details)" : "Proxmox failed (details)") : _proxmoxVirtualMachines.TryGetValue(key, out var p) ? "Proxmox " + p.Status : "Waiting for Proxmox..."; }
+        var key = GetTerminalSessionKey(target); if (target.HostType == HostType.ProxmoxVEGuest) { return _hyperVInventoryErrors.ContainsKey(key) ? (_proxmoxVirtualMachines.ContainsKey(key) ? "Proxmox stale (details)" : "Proxmox failed (details)") : _proxmoxVirtualMachines.TryGetValue(key, out var guest) ? "Proxmox " + guest.Status : "Waiting for Proxmox..."; }
         return _hyperVInventoryErrors.ContainsKey(key)
             ? (_virtualMachines.ContainsKey(key) ? "Hyper-V stale (details)" : "Hyper-V failed (details)")
-            : _virtualMachines.TryGetValue(key, out var i)
-                ? $"Hyper-V {i.LastSeenAtUtc:T}"
+            : _virtualMachines.TryGetValue(key, out var virtualMachine)
+                ? $"Hyper-V {virtualMachine.LastSeenAtUtc:T}"
                 : "Waiting for Hyper-V...";
     }
 
@@ -70,14 +70,14 @@ public partial class MainWindow
                 foreach (var guest in guests.Children.ToArray())
                 {
                     var guestKey = GetTerminalSessionKey(guest);
-                    var selected = _virtualMachines.GetValueOrDefault(guestKey);
+                    var cached = _virtualMachines.GetValueOrDefault(guestKey);
                     // Once a guest has been matched, it is tracked by VM Id, so a rename on the
                     // host keeps the link. The first match is by name, ignoring case, and the
                     // first VM with that name wins.
-                    var inventory = selected.Inventory is null
+                    var inventory = cached.Inventory is null
                         ? virtualMachines.FirstOrDefault(item =>
                             string.Equals(item.Name, guest.Name, StringComparison.OrdinalIgnoreCase))
-                        : virtualMachines.FirstOrDefault(item => item.Id == selected.Inventory.Id);
+                        : virtualMachines.FirstOrDefault(item => item.Id == cached.Inventory.Id);
                     if (inventory is not null)
                     {
                         _virtualMachines[guestKey] = (inventory, hostName, DateTime.Now);
