@@ -40,7 +40,7 @@ public partial class MainWindow : Window
         // Proxmox VE clusters take their own discovery path and skip everything below.
         if (cluster.HostType == HostType.ProxmoxVECluster)
         {
-            await RefreshClusterTreeAsync(cluster);
+            await RefreshProxmoxClusterTreeAsync(cluster);
             return;
         }
 

@@ -233,7 +233,7 @@ namespace LorneRo
                         LaunchBrowserClick(this, new RoutedEventArgs());
                         break;
                     case ConnectionType.HyperVConsole:
-                        LaunchHyperVConsole_Click(this, new RoutedEventArgs());
+                        LaunchHyperVConsoleClick(this, new RoutedEventArgs());
                         break;
                     case ConnectionType.Vnc:
                         ConnectEmbeddedVnc(target, settings);

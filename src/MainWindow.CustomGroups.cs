@@ -267,7 +267,7 @@ namespace LorneRo
             TerminalTabItem.Visibility = (isApp || isWebsite) ? Visibility.Collapsed : Visibility.Visible;
             SessionsTabItem.Visibility = (isApp || isWebsite) ? Visibility.Collapsed : Visibility.Visible;
             UpdatePerformanceTabVisibility();
-            PropertiesTerminalTabItem.Visibility = isApp ? Visibility.Collapsed : Visibility.Visible;
+            PropertiesConnectionTabItem.Visibility = isApp ? Visibility.Collapsed : Visibility.Visible;
 
             // The container for a node that was just added is not generated yet, so the tree
             // selection waits until layout has run at Loaded priority.

@@ -305,7 +305,7 @@ public partial class MainWindow
         CustomSizePanel.Visibility = Visibility.Collapsed;
         PropertiesSubTabControl = new TabControl();
         PropertiesSubTabControl.Items.Add(Tab("General", new ScrollViewer { Content = general }));
-        PropertiesSubTabControl.Items.Add(PropertiesTerminalTabItem = Tab("Connection", new ScrollViewer { Content = connection }));
+        PropertiesSubTabControl.Items.Add(PropertiesConnectionTabItem = Tab("Connection", new ScrollViewer { Content = connection }));
         PropertiesTabItem = Tab("Properties", PropertiesSubTabControl);
 
         MonitoringEventsTabItem = Tab("Monitoring events", Docked(MonitoringEventsTargetText = new TextBlock { FontWeight = FontWeights.Bold }, MonitoringEventsGrid = Table()), visible: false);

@@ -114,7 +114,7 @@ public partial class MainWindow : Window
     internal TextBox GeneralPasswordVisibleBox = null!;
     internal StackPanel ProxmoxApiOptionsPanel = null!;
     internal CheckBox AllowUntrustedProxmoxCertificateCheckBox = null!;
-    internal TabItem PropertiesTerminalTabItem = null!;
+    internal TabItem PropertiesConnectionTabItem = null!;
     internal CheckBox ConnectionTypeRdsCheckBox = null!;
     internal Button DefaultRdsButton = null!;
     internal CheckBox ConnectionTypeSshCheckBox = null!;

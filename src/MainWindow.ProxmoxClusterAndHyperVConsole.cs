@@ -1,9 +1,9 @@
 /*
  * Rebuilds a monitored cluster's node and guest tree from a fresh discovery, and opens a Hyper-V
- * console for a selected guest. RefreshClusterTreeAsync asks the API service for nodes and
+ * console for a selected guest. RefreshProxmoxClusterTreeAsync asks the API service for nodes and
  * rebuilds the protected Nodes and Guests groups. It writes each node to the vault in one save
  * batch, then fills the guests and records the outcome in _clusterDiscoveryErrors and the
- * monitoring events. LaunchHyperVConsole_Click resolves the guest's owner node and a credential,
+ * monitoring events. LaunchHyperVConsoleClick resolves the guest's owner node and a credential,
  * then opens the console in one of three ways. It uses the external viewer when configured and
  * found, a separate window when a management credential applies, or the embedded control
  * otherwise. Both methods index shared per-target state by the terminal session key.
@@ -42,7 +42,7 @@ namespace LorneRo
         /// cluster's error. A guest failure alone keeps the freshly found nodes and is stored as a
         /// partial error.
         /// </summary>
-        private async Task RefreshClusterTreeAsync(MonitoringTarget cluster)
+        private async Task RefreshProxmoxClusterTreeAsync(MonitoringTarget cluster)
         {
             if (!CanMonitorTarget(cluster)) return;
             var terminalSessionKey = GetTerminalSessionKey(cluster);
@@ -191,7 +191,7 @@ namespace LorneRo
         /// An async void handler: failures after the owner node is resolved are caught below and
         /// shown in the status text.
         /// </summary>
-        private async void LaunchHyperVConsole_Click(object sender, RoutedEventArgs e)
+        private async void LaunchHyperVConsoleClick(object sender, RoutedEventArgs e)
         {
             var target = _selectedTarget;
             if (target is null || target.IsGroup || IsProxmoxTarget(target))

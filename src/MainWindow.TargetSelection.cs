@@ -64,7 +64,7 @@ namespace LorneRo
                 TerminalTabItem.Visibility = WpfVisibility.Collapsed;
                 SessionsTabItem.Visibility = WpfVisibility.Collapsed;
                 PerformanceTabItem.Visibility = WpfVisibility.Collapsed;
-                PropertiesTerminalTabItem.Visibility = WpfVisibility.Collapsed;
+                PropertiesConnectionTabItem.Visibility = WpfVisibility.Collapsed;
                 var subnetTab = _selectedTarget.IsSubnet;
                 SubnetHostsTabItem.Visibility = subnetTab
                     ? WpfVisibility.Visible
@@ -118,7 +118,7 @@ namespace LorneRo
                 var isApplicationNode = _selectedTarget.NodeType == NodeType.Application;
                 var isWebsiteNode = _selectedTarget.NodeType == NodeType.Website;
                 // Application and website nodes hide events, terminal and sessions. Only
-                // application nodes also hide the terminal sub-tab under Properties.
+                // application nodes also hide the connection sub-tab under Properties.
                 MonitoringEventsTabItem.Visibility = (isApplicationNode || isWebsiteNode)
                     ? WpfVisibility.Collapsed
                     : WpfVisibility.Visible;
@@ -140,7 +140,7 @@ namespace LorneRo
                     ? WpfVisibility.Collapsed
                     : WpfVisibility.Visible;
                 UpdatePerformanceTabVisibility();
-                PropertiesTerminalTabItem.Visibility = isApplicationNode
+                PropertiesConnectionTabItem.Visibility = isApplicationNode
                     ? WpfVisibility.Collapsed
                     : WpfVisibility.Visible;
                 // Moves the pane off a tab that was just collapsed for this node type, so no
@@ -152,7 +152,7 @@ namespace LorneRo
                 {
                     RightPaneTabControl.SelectedItem = PropertiesTabItem;
                 }
-                if (isApplicationNode && PropertiesSubTabControl.SelectedItem == PropertiesTerminalTabItem)
+                if (isApplicationNode && PropertiesSubTabControl.SelectedItem == PropertiesConnectionTabItem)
                 {
                     PropertiesSubTabControl.SelectedIndex = 0;
                 }
