@@ -362,9 +362,9 @@ public partial class MainWindow
             // elements hosted inside templates are still traced up to the terminal control.
             source = source switch
             {
-                FrameworkElement element => element.Parent ?? System.Windows.Media.VisualTreeHelper.GetParent(element),
+                FrameworkElement element => element.Parent ?? VisualTreeHelper.GetParent(element),
                 FrameworkContentElement contentElement => contentElement.Parent,
-                _ => System.Windows.Media.VisualTreeHelper.GetParent(source)
+                _ => VisualTreeHelper.GetParent(source)
             };
         }
 

@@ -13,7 +13,7 @@ namespace LorneRo
             // Incremented on every selection change, including to null, to a group, and before the
             // Docker early return.
             _remoteFilesRequestVersion++;
-            _selectedTarget = e.NewValue as LorneRo.Models.MonitoringTarget;
+            _selectedTarget = e.NewValue as MonitoringTarget;
 
             // When this returns true, the rest of the method is skipped, including the tab
             // visibility and the clearing below. Only the counter above and _selectedTarget are
@@ -200,7 +200,7 @@ namespace LorneRo
                 }
             }
         }
-        private static bool IsStandaloneHyperVHost(LorneRo.Models.MonitoringTarget target)
+        private static bool IsStandaloneHyperVHost(MonitoringTarget target)
         {
             // A Hyper-V host counts as standalone only if it is not a group or cluster and has no
             // "Nodes" or "Guests" ancestor (case-insensitive).
@@ -212,7 +212,7 @@ namespace LorneRo
                        string.Equals(segment, "Guests", StringComparison.OrdinalIgnoreCase));
         }
 
-        private static bool IsStandaloneProxmoxHost(LorneRo.Models.MonitoringTarget target)
+        private static bool IsStandaloneProxmoxHost(MonitoringTarget target)
         {
             // Same ancestor rule as for Hyper-V. This check does not test IsCluster.
             return !target.IsGroup &&
@@ -222,21 +222,21 @@ namespace LorneRo
                        string.Equals(segment, "Guests", StringComparison.OrdinalIgnoreCase));
         }
 
-        private static bool IsClusterTarget(LorneRo.Models.MonitoringTarget target)
+        private static bool IsClusterTarget(MonitoringTarget target)
         {
             // A target is a cluster through either its IsCluster flag or its host type.
             return target.IsCluster ||
                    (target.HostType is HostType.HyperVCluster or HostType.ProxmoxVECluster);
         }
 
-        private static bool IsProxmoxTarget(LorneRo.Models.MonitoringTarget target)
+        private static bool IsProxmoxTarget(MonitoringTarget target)
         {
             return target.HostType is HostType.ProxmoxVECluster
                 or HostType.ProxmoxVEHostNode
                 or HostType.ProxmoxVEGuest;
         }
 
-        private static bool IsClusterInventoryFolder(LorneRo.Models.MonitoringTarget target)
+        private static bool IsClusterInventoryFolder(MonitoringTarget target)
         {
             // Only groups named exactly "Nodes" or "Guests" (ignoring case) are inventory folders.
             return target.IsGroup &&
@@ -244,7 +244,7 @@ namespace LorneRo
                     string.Equals(target.Name, "Guests", StringComparison.OrdinalIgnoreCase));
         }
 
-        private LorneRo.Models.MonitoringTarget FindClusterForTarget(LorneRo.Models.MonitoringTarget target)
+        private MonitoringTarget FindClusterForTarget(MonitoringTarget target)
         {
             if (IsClusterTarget(target))
             {
@@ -264,7 +264,7 @@ namespace LorneRo
                 : FindTargetByPath(target.ParentPath.Take(segment.index).ToArray());
         }
 
-        private LorneRo.Models.MonitoringTarget FindProxmoxApiTarget(LorneRo.Models.MonitoringTarget target)
+        private MonitoringTarget FindProxmoxApiTarget(MonitoringTarget target)
         {
             if (target.HostType == HostType.ProxmoxVECluster || IsStandaloneProxmoxHost(target))
             {
@@ -283,7 +283,7 @@ namespace LorneRo
                 : FindTargetByPath(target.ParentPath.Take(segment.index).ToArray());
         }
 
-        private void UpdateClusterInventory(LorneRo.Models.MonitoringTarget cluster)
+        private void UpdateClusterInventory(MonitoringTarget cluster)
         {
             _clusterInventoryRows.Clear();
 
@@ -348,7 +348,7 @@ namespace LorneRo
             }
         }
 
-        private void RefreshSubnetHosts(LorneRo.Models.MonitoringTarget subnet)
+        private void RefreshSubnetHosts(MonitoringTarget subnet)
         {
             // Only host children are listed, sorted by name in the current culture ignoring case.
             // ToArray binds a snapshot, so later child changes do not show until the next refresh.
@@ -361,7 +361,7 @@ namespace LorneRo
         /// <summary>
         /// Any group can be given a CIDR, which makes it a subnet; only a subnet can be scanned.
         /// </summary>
-        private void LoadSubnetProperties(LorneRo.Models.MonitoringTarget target)
+        private void LoadSubnetProperties(MonitoringTarget target)
         {
             SubnetPropertiesPanel.Visibility = target.IsGroup ? WpfVisibility.Visible : WpfVisibility.Collapsed;
             SubnetCidrBox.Text = target.SubnetCidr ?? string.Empty;
@@ -379,7 +379,7 @@ namespace LorneRo
         /// </summary>
         private async void ScanSubnetClick(object sender, System.Windows.RoutedEventArgs e)
         {
-            var subnet = (sender as System.Windows.FrameworkElement)?.DataContext as LorneRo.Models.MonitoringTarget ?? _selectedTarget;
+            var subnet = (sender as System.Windows.FrameworkElement)?.DataContext as MonitoringTarget ?? _selectedTarget;
             if (subnet is not { IsSubnet: true } || _scanningSubnet is not null)
             {
                 return;
@@ -400,7 +400,7 @@ namespace LorneRo
                 var found = await _subnetDiscovery.ScanAsync(range!, new Progress<(int Done, int Total)>(progress =>
                     ShowSubnetScanMessage(subnet, $"Scanning {range}: {progress.Done} of {progress.Total} address(es)...")), cancellation.Token);
                 var subnetPath = subnet.ParentPath.Append(subnet.Name).ToArray();
-                var hosts = new List<LorneRo.Models.MonitoringTarget>();
+                var hosts = new List<MonitoringTarget>();
                 foreach (var info in found)
                 {
                     var host = subnet.Children.FirstOrDefault(child => !child.IsGroup &&
@@ -408,7 +408,7 @@ namespace LorneRo
                     if (host is null)
                     {
                         var name = info.ResolvedHostName is { } resolved && !IsNameTaken(subnet.Children, resolved) ? resolved : info.Address;
-                        host = new LorneRo.Models.MonitoringTarget(name, info.Address, TargetKind.Host, subnet.Credential, subnetPath,
+                        host = new MonitoringTarget(name, info.Address, TargetKind.Host, subnet.Credential, subnetPath,
                             operatingSystem: HostOperatingSystem.Other, hostType: HostType.Generic);
                         subnet.Children.Add(host);
                     }
@@ -453,7 +453,7 @@ namespace LorneRo
 
         private void CancelSubnetScanClick(object sender, System.Windows.RoutedEventArgs e) => _subnetScanCancellation?.Cancel();
 
-        private void ShowSubnetScanMessage(LorneRo.Models.MonitoringTarget subnet, string message)
+        private void ShowSubnetScanMessage(MonitoringTarget subnet, string message)
         {
             _subnetScanMessages[subnet] = message;
             StatusText.Text = message;
@@ -504,7 +504,7 @@ namespace LorneRo
         }
 
         private void RecordMonitoringEvent(
-            LorneRo.Models.MonitoringTarget target,
+            MonitoringTarget target,
             string source,
             string status,
             string details)

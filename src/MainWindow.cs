@@ -26,7 +26,7 @@ public partial class MainWindow : Window
     private readonly HashSet<string> _dockerPausedHosts = new(StringComparer.OrdinalIgnoreCase);
     private readonly ObservableCollection<ActiveMonitorItem> _activeMonitors = [];
     private readonly DispatcherTimer _historyTimer = new() { Interval = TimeSpan.FromHours(1) };
-    private readonly HashSet<System.Threading.Tasks.Task> _historyWrites = [];
+    private readonly HashSet<Task> _historyWrites = [];
     private readonly SubnetDiscoveryService _subnetDiscovery = new();
     private readonly Dictionary<MonitoringTarget, string> _subnetScanMessages = new();
     private readonly ObservableCollection<FavoriteTerminalGrid> _favoriteTerminalGrids = [];
