@@ -166,7 +166,7 @@ namespace LorneRo
                         }
                         QueueHistorySample(new MonitoringSample(host.HistoryTargetId, host.Target.Name,
                             host.Host, DateTimeOffset.UtcNow, "Ping", roundTripMilliseconds is not null,
-                            roundTripMilliseconds is null ? null : roundTripMilliseconds.Value,
+                            roundTripMilliseconds,
                             null, roundTripMilliseconds is null ? "No successful ICMP reply" : null, pollIntervalSeconds));
                     }, DispatcherPriority.Background, token);
                 });
