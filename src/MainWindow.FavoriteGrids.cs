@@ -229,7 +229,7 @@ public partial class MainWindow
             var connectMenu = new ContextMenu();
             // The menu offers only the enabled methods other than the default one, with a disabled
             // placeholder when none remain so it never opens empty.
-            foreach (var method in settings.EnabledConnectionTypes.Where(v => v != settings.ConnectionType))
+            foreach (var method in settings.EnabledConnectionTypes.Where(type => type != settings.ConnectionType))
             {
                 var item = new MenuItem { Header = GetConnectionMethodName(method) };
                 item.Click += (_, _) => _ = ConnectFavoriteHostAsync(tile.Target, method);
@@ -270,7 +270,7 @@ public partial class MainWindow
 
         var settings = GetTargetConnectionSettings(tile.Target);
         var menu = new ContextMenu();
-        foreach (var method in settings.EnabledConnectionTypes.Where(v => v != settings.ConnectionType))
+        foreach (var method in settings.EnabledConnectionTypes.Where(type => type != settings.ConnectionType))
         {
             var item = new MenuItem { Header = GetConnectionMethodName(method) };
             item.Click += (_, _) => _ = ConnectFavoriteHostAsync(tile.Target, method);
