@@ -85,9 +85,9 @@ public partial class MainWindow
                     ? "Proxmox API hostname or URL; the default API port is 8006."
                     : null;
         ApplicationPropertiesPanel.Visibility = isApplication ? Visibility.Visible : Visibility.Collapsed;
-        if (OperatingSystemComboBox.Parent is UIElement operatingSystemVisibility)
+        if (OperatingSystemComboBox.Parent is UIElement operatingSystemPanel)
         {
-            operatingSystemVisibility.Visibility = isApplication ? Visibility.Collapsed : Visibility.Visible;
+            operatingSystemPanel.Visibility = isApplication ? Visibility.Collapsed : Visibility.Visible;
         }
         GeneralHostnameBox.Visibility = isApplication ? Visibility.Collapsed : Visibility.Visible;
         GeneralHostnameLabel.Visibility = isApplication ? Visibility.Collapsed : Visibility.Visible;
