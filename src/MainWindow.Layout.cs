@@ -7,7 +7,7 @@ using LorneRo.Models;
 using LorneRo.Services;
 using Shapes = System.Windows.Shapes;
 
-// The main window's layout, built in code: every control that MainWindow.9.xaml.cs declares, plus
+// The main window's layout, built in code: every control that MainWindow.NamedControls.cs declares, plus
 // the unnamed buttons and menus that start the parts no named control reaches.
 
 namespace LorneRo;
@@ -15,7 +15,7 @@ namespace LorneRo;
 public partial class MainWindow
 {
     /// <summary>
-    /// Creates and arranges every control that MainWindow.9.xaml.cs declares, then wires them once
+    /// Creates and arranges every control that MainWindow.NamedControls.cs declares, then wires them once
     /// through AttachLayoutEventHandlers.
     /// </summary>
     private void InitializeComponent()
@@ -305,7 +305,7 @@ public partial class MainWindow
         CustomSizePanel.Visibility = Visibility.Collapsed;
         PropertiesSubTabControl = new TabControl();
         PropertiesSubTabControl.Items.Add(Tab("General", new ScrollViewer { Content = general }));
-        PropertiesSubTabControl.Items.Add(PropertiesTerminalTabItem = Tab("Connection", new ScrollViewer { Content = connection }));
+        PropertiesSubTabControl.Items.Add(PropertiesConnectionTabItem = Tab("Connection", new ScrollViewer { Content = connection }));
         PropertiesTabItem = Tab("Properties", PropertiesSubTabControl);
 
         MonitoringEventsTabItem = Tab("Monitoring events", Docked(MonitoringEventsTargetText = new TextBlock { FontWeight = FontWeights.Bold }, MonitoringEventsGrid = Table()), visible: false);

@@ -1,401 +1,765 @@
-using System.Diagnostics;
+using System.Collections.Concurrent;
+using System.Collections.ObjectModel;
+using System.ComponentModel.Design;
+using System.Diagnostics.Eventing.Reader;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media.Effects;
+using System.Windows.Threading;
+using Renci.SshNet;
+using LorneRo.Controls;
 using LorneRo.Models;
 using LorneRo.Services;
 
 namespace LorneRo;
 
-public partial class MainWindow
+public partial class MainWindow : Window
 {
-    private ClusterInventoryRow CreateClusterInventoryRow(MonitoringTarget target, string kind)
-    {
-        UpdateVmUid(target);
-        string sessionKey = GetTerminalSessionKey(target);
-        bool isGuest = kind == "VM guest";
-        bool hasHyperVData = isGuest && _virtualMachines.ContainsKey(sessionKey);
-        ProxmoxApiService.ProxmoxGuestInfo? proxmoxData = null;
-        // proxmoxData is filled only for guests, so hasProxmoxData guards every later read of it.
-        bool hasProxmoxData = isGuest && _proxmoxVirtualMachines.TryGetValue(sessionKey, out proxmoxData);
-        var hyperVData = _virtualMachines.GetValueOrDefault(sessionKey);
-        _snapshots.TryGetValue(target.Name, out var snapshot);
-        _targetProperties.TryGetValue(target.Name, out TargetProperties? scannerProperties);
-        // Configured memory prefers Proxmox MaxMemoryBytes, then scanner TotalMemoryGb, then the
-        // snapshot. For example, 4294967296 bytes / 1024 / 1024 = 4096 MB, and 16 GB * 1024 =
-        // 16384 MB.
-        double? configuredMemoryMb = hasProxmoxData && proxmoxData?.MaxMemoryBytes is > 0
-            ? proxmoxData.MaxMemoryBytes.Value / 1024d / 1024
-            : scannerProperties is { TotalMemoryGb: > 0 }
-                ? scannerProperties.TotalMemoryGb * 1024
-                : snapshot?.TotalMemoryMb;
-        // Proxmox free memory is used only when the used bytes are positive and no larger than the
-        // maximum. For example, a 4096 MB maximum with 1024 MB used gives 3072 MB available. Any
-        // non-null scanner properties win next, even when AvailableMemoryGb is zero.
-        double? availableMemoryMb = hasProxmoxData && proxmoxData?.MaxMemoryBytes is { } proxmoxMax &&
-                                   proxmoxData.MemoryBytes is > 0 && proxmoxData.MemoryBytes.Value <= proxmoxMax
-            ? Math.Max(0, proxmoxMax - proxmoxData.MemoryBytes.Value) / 1024d / 1024
-            : scannerProperties != null
-                ? scannerProperties.AvailableMemoryGb * 1024
-                : snapshot?.AvailableMemoryMb;
-        // Used memory needs both figures and never goes below zero. For example, 4096 MB
-        // configured and 3072 MB available gives 1024 MB used.
-        double? usedMemoryMb = configuredMemoryMb is double configuredMb && availableMemoryMb is double availableMb
-            ? Math.Max(0, configuredMb - availableMb)
-            : null;
-        // Continuing that example, 1024 of 4096 MB shows as 25%. A configured size of zero or less
-        // shows 0% so the division never runs.
-        string usedMemory = usedMemoryMb is double usageMb
-            ? $"{FormatMemory(usageMb)} ({(configuredMemoryMb is > 0 ? usageMb / configuredMemoryMb.Value * 100 : 0):0.#}%)"
-            : "—";
+    private readonly DockerHostService _dockerService = new();
+    private readonly Dictionary<MonitoringTarget, (MonitoringTarget Host, DockerCategory Category)> _dockerFolders = new();
+    private readonly ObservableCollection<DockerInventoryRow> _dockerRows = [];
+    private readonly Dictionary<string, (List<double> Cpu, List<double> Memory)> _dockerHistory = new();
+    private readonly HashSet<string> _dockerPausedHosts = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ObservableCollection<ActiveMonitorItem> _activeMonitors = [];
+    private readonly DispatcherTimer _historyTimer = new() { Interval = TimeSpan.FromHours(1) };
+    private readonly HashSet<Task> _historyWrites = [];
+    private readonly SubnetDiscoveryService _subnetDiscovery = new();
+    private readonly Dictionary<MonitoringTarget, string> _subnetScanMessages = new();
+    private readonly ObservableCollection<FavoriteTerminalGrid> _favoriteTerminalGrids = [];
+    private readonly ObservableCollection<FavoriteTreeNode> _favoriteTreeRoots = [];
+    private readonly ObservableCollection<CredentialSummary> _credentials = [];
+    private readonly ObservableCollection<RdsGateway> _gateways = [];
+    private readonly ObservableCollection<SessionInfo> _sessionRows = [];
+    private readonly ObservableCollection<ClusterInventoryRow> _clusterInventoryRows = [];
+    private readonly ObservableCollection<MonitoringEventRow> _monitoringEventRows = [];
+    private readonly Dictionary<string, List<MonitoringEventRow>> _monitoringEvents = new(StringComparer.OrdinalIgnoreCase);
+    private readonly PerformanceCounterService _counterService = new();
+    private readonly ProxmoxApiService _proxmoxApiService = new();
+    private readonly TargetPropertiesService _targetPropertiesService = new();
+    private readonly HyperVInventoryService _hyperVInventoryService = new();
+    /// <summary>
+    /// Four slots bound how many Hyper-V inventory queries can hold a slot at once.
+    /// </summary>
+    private readonly SemaphoreSlim _hyperVInventorySlots = new(4);
+    private readonly HashSet<string> _hyperVInventoryPolls = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _proxmoxInventoryPolls = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (HyperVInventoryService.VirtualMachineInventory Inventory, string HostPath, DateTime LastSeenAtUtc)> _virtualMachines = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, ProxmoxApiService.ProxmoxGuestInfo> _proxmoxVirtualMachines = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, string> _hyperVInventoryErrors = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, string> _clusterDiscoveryErrors = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _clusterDiscoveryPolls = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ClusterDiscoveryService _clusterDiscovery = new();
+    private readonly RdsGatewayPersistenceService _gatewayPersistence = new();
+    private readonly VelraLinSettingsService _settingsService = new();
+    private readonly PingMonitorService _pingMonitorService = new();
+    private Task _pingPollTask = Task.CompletedTask;
+    private readonly DispatcherTimer _refreshTimer;
+    private readonly DispatcherTimer _updateCheckTimer;
+    private readonly DispatcherTimer _pingTimer;
+    private readonly DispatcherTimer _inventoryTimer;
+    private readonly CancellationTokenSource _pollingCancellation = new();
+    private readonly HashSet<string> _counterPolls = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, DateTime> _counterAttempts = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _inventoryPolls = new(StringComparer.OrdinalIgnoreCase);
+    private readonly SemaphoreSlim _inventorySlots = new(4);
+    private readonly Dictionary<string, string?> _inventoryErrors = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, DateTime> _inventoryUpdated = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, MetricSnapshot> _snapshots = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, TargetProperties> _targetProperties = new(StringComparer.OrdinalIgnoreCase);
+    private readonly SessionInfoService _sessionInfoService = new();
+    private readonly SshRemoteFileService _sshRemoteFileService = new();
+    private readonly Dictionary<string, string> _remoteFilePaths = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ActivationClient _activationClient = new();
+    private MonitoringEntitlements _monitoringEntitlements = MonitoringEntitlements.LocalOnly;
+    private readonly DispatcherTimer _generalPasswordHideTimer = new() { Interval = TimeSpan.FromSeconds(5) };
+    private VelraLinSettings _settings = new();
+    private readonly ObservableCollection<FavoriteTerminalTile> _favoriteTiles = [];
+    private readonly Dictionary<string, TextBlock> _favoriteTileStatuses = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, EmbeddedConsoleHost> _embeddedConsoleSessions = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, SshTerminalControl> _sshTerminalSessions = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, EmbeddedRdpControl> _embeddedRdpSessions = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, EmbeddedVncControl> _embeddedVncSessions = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, WebConsoleControl> _webConsoleSessions = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>
+    /// The favourite grid on screen, or the loose favourite host shown as a single tile.
+    /// </summary>
+    private FavoriteTerminalGrid? _selectedFavoriteGrid;
+    private MonitoringTarget? _selectedFavoriteHost;
+    /// <summary>
+    /// Key of the maximised favourite tile; null while every tile shows.
+    /// </summary>
+    private string? _maximizedFavoriteTileKey;
+    private ResponsiveTerminalGridPanel? _favoriteTerminalGridPanel;
+    private bool _favoriteTileDragAllowed;
+    private Point _favoriteTileDragStart;
+    private Point _favoriteTreeDragStart;
+    private FavoriteTreeNode? _favoriteTreeDragNode;
+    /// <summary>
+    /// While set, TargetSelected keeps the connection form instead of reloading it.
+    /// </summary>
+    private bool _connectingFromFavorite;
+    private bool _isLoadingTargets;
+    private MonitoringTarget? _draggedTarget;
+    private Point _dragStartPoint;
+    private MonitoringTarget? _dropTarget;
+    private DropPosition _dropPosition = DropPosition.After;
+    /// <summary>
+    /// Set while code fills the forms, so their change handlers ignore those changes.
+    /// </summary>
+    private bool _isLoadingConnectionSettings;
+    private bool _isLoadingMonitoringSettings;
+    private ConnectionType _defaultConnectionType;
+    /// <summary>
+    /// The settings of the launch in progress; ConnectSelectedTarget sets it and resets it to null.
+    /// </summary>
+    private ConnectionSettings? _launchConnectionSettings;
+    private WebLoginProfile? _webLoginProfile;
+    private string? _activeTerminalSessionKey;
+    private const string NoGatewayConfigured = "(No gateway)";
+    private bool _sessionsRefreshInProgress;
+    private CancellationTokenSource? _pingCancellation;
+    private MonitoringHistoryService _history = null!;
+    private MonitoringTarget? _scanningSubnet;
+    private CancellationTokenSource? _subnetScanCancellation;
+    private string? _keepassInitializationMessage;
+    private bool _isPasswordVisible;
+    private bool _isUpdatingPasswordVisibility;
+    private Button? _generalPasswordVisibilityButton;
+    /// <summary>
+    /// Raised by every file request and selection change, so a listing that finishes late is
+    /// dropped.
+    /// </summary>
+    private int _remoteFilesRequestVersion;
+    private RemoteFileEntry? _remoteFileDragEntry;
+    private Point _remoteFileDragStartPoint;
+    private bool _remoteFileDragInProgress;
 
-        // A guest's total memory comes only from Proxmox or from Hyper-V assigned memory, never
-        // from the scanner or snapshot. Used memory shows a dash when a Hyper-V guest is Off or a
-        // Proxmox guest is stopped.
-        return new ClusterInventoryRow
+    public MainWindow()
+    {
+        InitializeComponent();
+        _generalPasswordHideTimer.Tick += (_, _) => HideGeneralPassword();
+        if (GeneralPasswordBox.Parent is Grid passwordGrid)
         {
-            Name = target.Name,
-            VmUid = isGuest ? target.VmUid ?? "—" : "—",
-            GuestTooltip = isGuest ? target.GuestTooltip : null,
-            Kind = kind,
-            HostOrIpAddress = target.HostName,
-            OperatingSystem = string.IsNullOrWhiteSpace(scannerProperties?.OperatingSystem)
-                ? (isGuest ? $"{target.OperatingSystem} (configured)" : target.OperatingSystem.ToString())
-                : scannerProperties.OperatingSystem,
-            CpuCount = hasProxmoxData
-                ? proxmoxData?.CpuCount?.ToString() ?? "—"
-                : hasHyperVData
-                    ? hyperVData.Inventory.ProcessorCount.ToString()
-                    : scannerProperties?.LogicalProcessorCount > 0
-                        ? scannerProperties.LogicalProcessorCount.ToString()
-                        : snapshot?.CpuCount?.ToString() ?? "—",
-            TotalMemory = isGuest
-                ? hasProxmoxData && configuredMemoryMb is double guestTotalMb
-                    ? FormatMemory(guestTotalMb)
-                : hasHyperVData
-                    ? FormatMemory(hyperVData.Inventory.MemoryAssigned / 1024d / 1024d)
-                    : "—"
-                : configuredMemoryMb is double totalMb ? FormatMemory(totalMb) : "—",
-            UsedMemory = hasHyperVData && string.Equals(hyperVData.Inventory.State, "Off", StringComparison.OrdinalIgnoreCase) ||
-                (hasProxmoxData && string.Equals(proxmoxData?.Status, "stopped", StringComparison.OrdinalIgnoreCase))
-                ? "—" : usedMemory,
-            Status = kind == "Node"
-                ? ClusterDiscoveryService.FormatNodeState(target.Status)
-                : hasProxmoxData
-                ? proxmoxData?.Status ?? target.VirtualMachineState ?? "—"
-                : hasHyperVData
-                    ? hyperVData.Inventory.State
-                    : FormatGuestDiscoveryState(target.VirtualMachineState),
-            OwnerNode = kind == "VM guest" ? target.OwnerNode ?? "—" : "—",
-            InventoryStatus = isGuest
-                ? GetGuestInventoryStatus(target)
-                : _inventoryPolls.Contains(sessionKey)
-                    ? "Polling..."
-                    : _inventoryErrors.ContainsKey(target.Name)
-                        ? "Failed (hover for details)"
-                        : _inventoryUpdated.TryGetValue(target.Name, out DateTime updated) ? $"Updated {updated:T}" : "Waiting...",
-            InventoryError = isGuest && target.HostType == HostType.ProxmoxVEGuest
-                ? _hyperVInventoryErrors.GetValueOrDefault(sessionKey)
-                : isGuest
-                    ? _hyperVInventoryErrors.GetValueOrDefault(sessionKey) + "\nGuest OS/memory: " +
-                    (_inventoryErrors.GetValueOrDefault(target.Name) ?? (_inventoryUpdated.TryGetValue(target.Name, out DateTime updatedAt) ? $"updated {updatedAt:T}" : "not yet available")) +
-                    ". Assigned RAM comes from Hyper-V, not guest memory usage."
-                    : _inventoryErrors.GetValueOrDefault(target.Name)
+            // The visibility button is the first Button in the password box's parent grid. It
+            // stays null if that parent is not a Grid.
+            _generalPasswordVisibilityButton = passwordGrid.Children.OfType<Button>().FirstOrDefault();
+        }
+        _settings = _settingsService.Load();
+        // Each remove-and-insert moves a tab to the front, so the cluster list ends up first and
+        // the properties tab second.
+        RightPaneTabControl.Items.Remove(PropertiesTabItem);
+        RightPaneTabControl.Items.Insert(0, PropertiesTabItem);
+        RightPaneTabControl.Items.Remove(ClusterListTabItem);
+        RightPaneTabControl.Items.Insert(0, ClusterListTabItem);
+        TargetsTree.ItemsSource = _targets;
+        FavoritesTree.ItemsSource = _favoriteTreeRoots;
+        FavoriteTerminalTiles.ItemsSource = _favoriteTiles;
+        FavoriteTerminalTiles.ItemTemplate = CreateFavoriteTileTemplate();
+        FavoriteTerminalTiles.Loaded += (_, _) =>
+        {
+            // The items panel only exists once the control is loaded, so the grid panel is looked
+            // up here rather than in the constructor.
+            _favoriteTerminalGridPanel = FindVisualChild<ResponsiveTerminalGridPanel>(FavoriteTerminalTiles);
+            ApplyFavoriteGridLayout();
         };
-    }
-
-    private Task RefreshClusterInventoryDetailsAsync(MonitoringTarget selectedTarget)
-    {
-        // Groups pass even when CanMonitorTarget is false; the owning cluster of an inventory
-        // folder is checked next.
-        if (!CanMonitorTarget(selectedTarget) && !selectedTarget.IsGroup) return Task.CompletedTask;
-        if (IsClusterInventoryFolder(selectedTarget))
+        // The bound collection holds the same grid instances as the settings, so a rename made
+        // through either one shows in both.
+        foreach (var grid in _settings.FavoriteTerminalGrids)
         {
-            MonitoringTarget? cluster = FindTargetByPath(selectedTarget.ParentPath);
-            if (cluster is not null && !CanMonitorTarget(cluster)) return Task.CompletedTask;
+            _favoriteTerminalGrids.Add(grid);
         }
+        MetricsGrid.ItemsSource = _metricRows;
+        CredentialsListView.ItemsSource = _credentials;
+        GatewaysListView.ItemsSource = _gateways;
+        SessionsListView.ItemsSource = _sessionRows;
+        ClusterInventoryGrid.ItemsSource = _clusterInventoryRows;
+        MonitoringEventsGrid.ItemsSource = _monitoringEventRows;
+        InitializeMonitoringHistory();
 
-        // A standalone host discovers its Guests folder and machines directly.
-        if (IsStandaloneHyperVHost(selectedTarget))
-            return DiscoverStandaloneGuestsAsync(selectedTarget);
-        if (IsStandaloneProxmoxHost(selectedTarget))
-            return DiscoverStandaloneProxmoxGuestsAsync(selectedTarget);
-
-        // Past this point only cluster inventory folders are handled, and nothing new starts once
-        // polling is cancelled.
-        if (!IsClusterInventoryFolder(selectedTarget) || _pollingCancellation.IsCancellationRequested)
-            return Task.CompletedTask;
-
-        if (string.Equals(selectedTarget.Name, "Guests", StringComparison.OrdinalIgnoreCase))
+        // Loaded runs only after the constructor returns, so the timers assigned further down are
+        // already set when this handler starts them.
+        Loaded += async (_, _) =>
         {
-            MonitoringTarget? cluster = FindTargetByPath(selectedTarget.ParentPath);
-            MonitoringTarget? nodes = cluster?.Children.FirstOrDefault(child =>
-                string.Equals(child.Name, "Nodes", StringComparison.OrdinalIgnoreCase));
-            // A Proxmox cluster polls every node under Nodes; with no nodes nothing is polled.
-            if (cluster?.HostType == HostType.ProxmoxVECluster)
-                return nodes?.Children is { Count: > 0 }
-                    ? RefreshProxmoxGuestsAsync(selectedTarget, nodes.Children.ToArray())
-                    : Task.CompletedTask;
-            if (cluster is not null && IsStandaloneProxmoxHost(cluster))
-                return RefreshProxmoxGuestsAsync(selectedTarget, new[] { cluster });
-            // This call and the per-node calls below are not awaited, so this method returns
-            // before Hyper-V inventory finishes.
-            if (cluster is not null && IsStandaloneHyperVHost(cluster))
-                RefreshHyperVInventoryAsync(selectedTarget, cluster, cluster);
-            else if (cluster is not null && nodes?.Children is { Count: > 0 })
+            var aboutWindow = new AboutWindow(checkForUpdate: true, updateCheckCompleted: checkedAtUtc =>
             {
-                RefreshEffectiveCredential(cluster);
-                foreach (MonitoringTarget host in nodes.Children.ToArray())
-                    RefreshHyperVInventoryAsync(selectedTarget, cluster, host);
-            }
-            else
+                RecordUpdateCheckCompleted(checkedAtUtc, automatic: true);
+            }, checkMayUpdateSettings: true)
             {
-                // Without nodes, every guest gets the error text so its row explains why it is
-                // empty.
-                foreach (MonitoringTarget child in selectedTarget.Children)
-                {
-                    _hyperVInventoryErrors[GetTerminalSessionKey(child)] = "No cluster nodes are available for Hyper-V inventory. Discover the cluster nodes first.";
-                    UpdateInventoryRow(child);
-                }
-            }
-        }
-
-        // Every child also gets its own refresh, started without awaiting.
-        foreach (MonitoringTarget child in selectedTarget.Children.ToArray())
-        {
-            RefreshInventoryTargetAsync(child);
-        }
-        return Task.CompletedTask;
-    }
-
-    /// <summary>
-    /// The Guests folder is created on first discovery under the host's own path and marked as a
-    /// protected cluster folder.
-    /// </summary>
-    private Task DiscoverStandaloneGuestsAsync(MonitoringTarget host)
-    {
-        if (_pollingCancellation.IsCancellationRequested || !CanMonitorTarget(host) || !IsStandaloneHyperVHost(host))
-            return Task.CompletedTask;
-        MonitoringTarget? guestsFolder = host.Children.FirstOrDefault(child => child.IsGroup && string.Equals(child.Name, "Guests", StringComparison.OrdinalIgnoreCase));
-        if (guestsFolder is null)
-        {
-            guestsFolder = new MonitoringTarget("Guests", host.ComputerName, TargetKind.Group, host.Credential, host.ParentPath.Append(host.Name).ToArray())
-            {
-                IsProtectedClusterFolder = true
+                Owner = this
             };
-            host.Children.Add(guestsFolder);
-        }
-        return RefreshHyperVInventoryAsync(guestsFolder, host, host);
-    }
+            // ShowDialog blocks until the About window closes, so nothing below runs while the
+            // update check dialog is open.
+            aboutWindow.ShowDialog();
+            await RefreshMonitoringEntitlementsAsync();
+            // The vault must be open before the next two calls, because both leave their lists
+            // empty when it is not.
+            await InitializeKeePassAsync();
+            RefreshCredentialsList();
+            LoadGateways();
+            // Targets are loaded before any timer starts, so the first polling ticks already have
+            // targets to work on.
+            await LoadTargetsAsync();
+            _refreshTimer.Start();
+            _inventoryTimer.Start();
+            RestartPingMonitoring();
+            _historyTimer.Start();
+            ScheduleNextUpdateCheck();
+        };
+        // The hourly history timer only refreshes monitoring entitlements here.
+        _historyTimer.Tick += async (_, _) => await RefreshMonitoringEntitlementsAsync();
 
-    private async Task DiscoverStandaloneProxmoxGuestsAsync(MonitoringTarget host)
-    {
-        if (_pollingCancellation.IsCancellationRequested || !CanMonitorTarget(host) || !IsStandaloneProxmoxHost(host)) return;
-        try
+        // The timers are stopped before the cancellation sources are cancelled so that no tick
+        // starts new work. The vault is disposed last, after the embedded sessions.
+        Closed += (_, _) =>
         {
-            RefreshEffectiveCredential(host);
-            IReadOnlyList<ProxmoxApiService.ProxmoxNodeInfo> nodes = await _proxmoxApiService.DiscoverNodesAsync(host, _pollingCancellation.Token);
-            // An empty node list counts as a failure and is logged below like any other error.
-            if (nodes.Count == 0) throw new InvalidOperationException("The Proxmox API returned no nodes.");
-            // The first node becomes the owner only when none is set yet.
-            host.OwnerNode ??= nodes[0].Name;
-            PersistProxmoxTarget(host);
-            MonitoringTarget? guestsFolder = host.Children.FirstOrDefault(child => child.IsGroup && string.Equals(child.Name, "Guests", StringComparison.OrdinalIgnoreCase));
-            if (guestsFolder is null)
+            _updateCheckTimer.Stop();
+            _refreshTimer.Stop();
+            _inventoryTimer.Stop();
+            _pingTimer.Stop();
+            _pingCancellation?.Cancel();
+            _pingCancellation?.Dispose();
+            _pollingCancellation.Cancel();
+            DisposeEmbeddedTerminalSessions();
+            _keepass.Dispose();
+            // The history store has closed by now (InitializeMonitoringHistory), so the backup takes
+            // all three files at rest.
+            if (_settings.BackupOnExit)
             {
-                guestsFolder = new MonitoringTarget("Guests", host.ComputerName, TargetKind.Group, host.Credential, host.ParentPath.Append(host.Name).ToArray()) { IsProtectedClusterFolder = true };
-                host.Children.Add(guestsFolder);
-            }
-            await RefreshProxmoxGuestsAsync(guestsFolder, new[] { host });
-        }
-        catch (Exception ex)
-        {
-            // Errors caused by cancellation are not recorded.
-            if (!_pollingCancellation.IsCancellationRequested)
-                RecordMonitoringEvent(host, "Guest discovery", "Failed", ex.Message);
-        }
-    }
-
-    /// <summary>
-    /// Nodes are polled one after another. Adding to _proxmoxInventoryPolls fails while the same
-    /// node is already being polled, so that node is skipped rather than queried twice.
-    /// </summary>
-    private async Task RefreshProxmoxGuestsAsync(MonitoringTarget guestsFolder, IReadOnlyList<MonitoringTarget> nodes)
-    {
-        MonitoringTarget? cluster = FindTargetByPath(guestsFolder.ParentPath);
-        if (cluster is not null && !CanMonitorTarget(cluster)) return;
-        List<string> failures = new();
-        foreach (MonitoringTarget apiTarget in nodes)
-        {
-            string nodeKey = GetTerminalSessionKey(apiTarget);
-            if (_pollingCancellation.IsCancellationRequested || !_proxmoxInventoryPolls.Add(nodeKey)) continue;
-            bool slotAcquired = false;
-            try
-            {
-                // Proxmox polls share the Hyper-V inventory slots, so both kinds count against the
-                // same concurrency limit. WaitAsync can throw on cancellation, so slotAcquired
-                // decides whether the finally block releases.
-                await _hyperVInventorySlots.WaitAsync(_pollingCancellation.Token);
-                slotAcquired = true;
-                // The API call goes to the target that FindProxmoxApiTarget returns, or to the
-                // node itself when that returns null.
-                MonitoringTarget apiEndpoint = FindProxmoxApiTarget(apiTarget) ?? apiTarget;
-                RefreshEffectiveCredential(apiEndpoint);
-                string? nodeName = apiTarget.OwnerNode;
-                // The node name is looked up only once: the first node returned is saved to
-                // OwnerNode and persisted.
-                if (string.IsNullOrWhiteSpace(nodeName))
+                try
                 {
-                    nodeName = (await _proxmoxApiService.DiscoverNodesAsync(apiEndpoint, _pollingCancellation.Token)).FirstOrDefault()?.Name
-                        ?? throw new InvalidOperationException("No Proxmox node name was returned by the API.");
-                    apiTarget.OwnerNode = nodeName;
-                    PersistProxmoxTarget(apiTarget);
+                    new BackupService(null).CreateAsync(string.IsNullOrWhiteSpace(_settings.BackupDirectory)
+                        ? BackupService.DefaultBackupDirectory : _settings.BackupDirectory).GetAwaiter().GetResult();
                 }
-                ProxmoxApiService.ProxmoxGuestListResult result = await _proxmoxApiService.GetGuestsAsync(apiEndpoint, nodeName, _pollingCancellation.Token);
-                // Reported errors do not stop processing; any guests returned alongside them are
-                // still merged below.
-                if (result.Errors.Count > 0)
+                catch (Exception ex)
                 {
-                    failures.Add(apiTarget.Name + ": " + string.Join("; ", result.Errors));
-                    RecordMonitoringEvent(apiTarget, "Guest inventory", "Failed", string.Join("; ", result.Errors));
+                    System.Diagnostics.Trace.WriteLine($"Backup on exit failed: {ex.Message}");
+                }
+            }
+        };
+
+        _refreshTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
+        _refreshTimer.Tick += async (_, _) => await RefreshAsync();
+
+        InitializeDockerInventory();
+
+        _updateCheckTimer = new DispatcherTimer();
+        _updateCheckTimer.Tick += UpdateCheckTimerTick;
+
+        _pingTimer = new DispatcherTimer();
+        _pingTimer.Tick += (_, _) => StartPingPoll();
+
+        _inventoryTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
+        _inventoryTimer.Tick += (_, _) =>
+        {
+            // ToArray takes a snapshot of the matching targets before the discovery calls start.
+            // The discovery tasks are discarded, so their exceptions are not observed here.
+            foreach (var target in FlattenTargets().Where(target =>
+                         CanMonitorTarget(target) && (IsStandaloneHyperVHost(target) || IsStandaloneProxmoxHost(target))).ToArray())
+            {
+                // A target that counts as both kinds takes the Proxmox path.
+                if (IsStandaloneProxmoxHost(target))
+                {
+                    _ = DiscoverStandaloneProxmoxGuestsAsync(target);
                 }
                 else
                 {
-                    RecordMonitoringEvent(apiTarget, "Guest inventory", "Recovered", $"Retrieved {result.Guests.Count} guest(s).");
+                    _ = DiscoverStandaloneGuestsAsync(target);
                 }
-                using IDisposable? saveBatch = _keepass.IsOpen ? _keepass.BeginSaveBatch() : null;
-                foreach (ProxmoxApiService.ProxmoxGuestInfo machine in result.Guests)
-                {
-                    // Guests are matched by VM id rather than name, so a renamed guest keeps its
-                    // existing target.
-                    MonitoringTarget? guest = guestsFolder.Children.FirstOrDefault(candidate => candidate.ProxmoxVmId == machine.Id);
-                    if (guest is null)
-                    {
-                        string displayName = string.IsNullOrWhiteSpace(machine.Name) ? machine.Id : machine.Name;
-                        // A clashing display name gets the id appended. For example, "web" with id
-                        // 101 becomes "web (101)".
-                        if (guestsFolder.Children.Any(candidate => string.Equals(candidate.Name, displayName, StringComparison.OrdinalIgnoreCase))) displayName += " (" + machine.Id + ")";
-                        string[] hostPath = guestsFolder.ParentPath.Append(guestsFolder.Name).ToArray();
-                        // The credential is inherited along the Guests folder path, not copied
-                        // from the node.
-                        guest = new MonitoringTarget(displayName, displayName, TargetKind.Host, ResolveInheritedCredential(hostPath), hostPath,
-                            operatingSystem: HostOperatingSystem.Other, hostType: HostType.ProxmoxVEGuest)
-                        {
-                            AllowUntrustedCertificate = apiTarget.AllowUntrustedCertificate
-                        };
-                        guestsFolder.Children.Add(guest);
-                    }
-                    // These fields are rewritten on every successful poll, including for guests
-                    // that already existed.
-                    guest.OwnerNode = nodeName;
-                    guest.ProxmoxVmId = machine.Id;
-                    guest.ProxmoxVmType = machine.Type;
-                    guest.VirtualMachineState = machine.Status;
-                    guest.AllowUntrustedCertificate = apiTarget.AllowUntrustedCertificate;
-                    _proxmoxVirtualMachines[GetTerminalSessionKey(guest)] = machine;
-                    _hyperVInventoryErrors.Remove(GetTerminalSessionKey(guest));
-                    _inventoryUpdated[guest.Name] = DateTime.Now;
-                    _inventoryErrors.Remove(guest.Name);
-                    PersistProxmoxTarget(guest);
-                    UpdateInventoryRow(guest);
-                }
+            }
+
+            // Only the currently selected target gets its cluster details refreshed on each
+            // 30-second tick.
+            if (_selectedTarget is not null)
+            {
+                _ = RefreshClusterInventoryDetailsAsync(_selectedTarget);
+            }
+        };
+
+        StatusText.Text = "Loading saved targets...";
+    }
+
+    private void RefreshCredentialsList()
+    {
+        _credentials.Clear();
+        if (!_keepass.IsOpen)
+        {
+            return;
+        }
+
+        foreach (var item in _keepass.GetCredentials())
+        {
+            _credentials.Add(item);
+        }
+    }
+
+    private void LoadGateways()
+    {
+        _gateways.Clear();
+        if (!_keepass.IsOpen)
+        {
+            return;
+        }
+
+        MigrateLegacyGatewaysFileIfNeeded();
+        foreach (var gateway in _keepass.GetGateways())
+        {
+            _gateways.Add(gateway);
+        }
+    }
+
+    private void MigrateLegacyGatewaysFileIfNeeded()
+    {
+        // Migration runs only while the vault holds no gateways. Once any gateway is stored, the
+        // legacy file is no longer read, and it is not deleted here.
+        if (_keepass.GetGateways().Count > 0)
+        {
+            return;
+        }
+
+        var legacyGateways = _gatewayPersistence.Load();
+        if (legacyGateways.Count == 0)
+        {
+            return;
+        }
+
+        foreach (var gateway in legacyGateways)
+        {
+            _keepass.UpsertGateway(gateway);
+        }
+    }
+
+    private void SaveGateways()
+    {
+        // Gateway configuration metadata is persisted in the encrypted KeePass database.
+    }
+
+    /// <summary>
+    /// Opens the vault before anything reads it. A wrong password or a damaged file asks again;
+    /// Skip leaves the vault closed.
+    /// </summary>
+    private async Task InitializeKeePassAsync()
+    {
+        while (PromptMasterPassword(File.Exists(_keepass.DatabasePath)) is { } password)
+        {
+            try
+            {
+                await Task.Run(() => _keepass.OpenOrCreate(password));
+                _keepassInitializationMessage = null;
+                return;
             }
             catch (Exception ex)
             {
-                if (!_pollingCancellation.IsCancellationRequested)
-                {
-                    failures.Add(apiTarget.Name + ": " + ex.Message);
-                    RecordMonitoringEvent(apiTarget, "Guest inventory", "Failed", ex.Message);
-                    // On failure, only guests whose owner node matches this node's OwnerNode (or
-                    // its name when that is unset) are marked with the error.
-                    foreach (MonitoringTarget guest in guestsFolder.Children.Where(guest => HostNamesMatch(guest.OwnerNode ?? string.Empty, apiTarget.OwnerNode ?? apiTarget.Name)))
-                    {
-                        _hyperVInventoryErrors[GetTerminalSessionKey(guest)] = "Proxmox inventory: " + ex.Message;
-                        UpdateInventoryRow(guest);
-                    }
-                }
+                _keepassInitializationMessage = $"KeePass could not be opened ({ex.Message}); using current Windows credentials.";
+                MessageBox.Show(this, $"Could not open the KeePass database: {ex.Message}", "KeePass", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
-            finally
-            {
-                if (slotAcquired) _hyperVInventorySlots.Release();
-                _proxmoxInventoryPolls.Remove(nodeKey);
-            }
-        }
-        // The view is redrawn once, after all nodes are done.
-        if (_selectedTarget == guestsFolder) UpdateClusterInventory(guestsFolder);
-        if (failures.Count > 0)
-        {
-            foreach (string failure in failures) Trace.WriteLine("Proxmox guest inventory: " + failure);
-        }
-        else if (nodes.Count > 0 && guestsFolder.Children.Count == 0)
-        {
-            foreach (MonitoringTarget node in nodes)
-                RecordMonitoringEvent(node, "Guest inventory", "Warning", "No QEMU VMs or LXC containers were returned. Check the API token's VM.Audit permission.");
         }
     }
 
-    private void PersistProxmoxTarget(MonitoringTarget target)
+    private void CredentialsListViewMouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e) => EditCredentialClick(sender, e);
+
+    /// <summary>
+    /// Any failure leaves only the local Windows host monitorable, as without an activation.
+    /// Ping monitoring is rebuilt when the rights change.
+    /// </summary>
+    private async Task RefreshMonitoringEntitlementsAsync()
     {
-        // Without an open database nothing is persisted and the target lives only in memory.
-        if (!_keepass.IsOpen) return;
-        // A user name and password are stored only under the HostCredentials policy; every other
-        // policy stores none.
-        TargetCredential? explicitCredential = target.CredentialPolicy == CredentialPolicy.HostCredentials ? target.Credential : null;
-        _keepass.UpsertTarget(target.ParentPath, target.Name, target.Kind, target.CredentialName, target.GatewayName,
-            target.OperatingSystem, target.HostType, explicitCredential?.UserName, explicitCredential?.GetPlainText(), target.HostName,
-            target.CredentialPolicy, target.Icon, target.OwnerNode, target.VirtualMachineState, target.AllowUntrustedCertificate,
-            target.ProxmoxVmId, target.ProxmoxVmType);
+        var previous = _monitoringEntitlements;
+        try
+        {
+            _monitoringEntitlements = await _activationClient.GetMonitoringEntitlementsAsync();
+        }
+        catch (Exception ex)
+        {
+            _monitoringEntitlements = MonitoringEntitlements.LocalOnly with { Error = ex.Message };
+        }
+
+        if (previous.CanMonitorRemote != _monitoringEntitlements.CanMonitorRemote || previous.CanUseClusters != _monitoringEntitlements.CanUseClusters)
+        {
+            RestartPingMonitoring();
+            // Clusters skipped under the old rights are discovered now.
+            _ = DiscoverClustersInBackgroundAsync(FlattenTargets().Where(target => IsClusterTarget(target) && CanMonitorTarget(target)).ToArray());
+        }
     }
 
     /// <summary>
-    /// Guests are matched by the Hyper-V id in cached VM data first, then by name. Only new guests
-    /// are created and saved; existing ones are left untouched.
+    /// The licence gate: a target inside a cluster's folders counts as a cluster target.
     /// </summary>
-    private void AddStandaloneGuests(MonitoringTarget folder, MonitoringTarget host, IReadOnlyList<HyperVInventoryService.VirtualMachineInventory> machines)
+    private bool CanMonitorTarget(MonitoringTarget target) =>
+        _monitoringEntitlements.Allows(target, FindClusterForTarget(target) is { } cluster && MonitoringEntitlements.IsClusterTarget(cluster));
+
+    /// <summary>
+    /// The next automatic check is due a full interval after the latest one. A DispatcherTimer
+    /// can't wait much longer than 24 days, so a later check is looked at again after a day.
+    /// </summary>
+    private void ScheduleNextUpdateCheck()
     {
-        string[] hostPath = folder.ParentPath.Append(folder.Name).ToArray();
-        using IDisposable? saveBatch = _keepass.IsOpen ? _keepass.BeginSaveBatch() : null;
-        foreach (HyperVInventoryService.VirtualMachineInventory vm in machines)
+        _updateCheckTimer.Stop();
+        var due = (_settings.LastUpdateCheckUtc ?? DateTimeOffset.UtcNow).AddDays(7 * _settings.UpdateCheckIntervalWeeks) - DateTimeOffset.UtcNow;
+        _updateCheckTimer.Interval = due < TimeSpan.FromSeconds(1) ? TimeSpan.FromSeconds(1) : due > TimeSpan.FromDays(1) ? TimeSpan.FromDays(1) : due;
+        _updateCheckTimer.Start();
+    }
+
+    private async void UpdateCheckTimerTick(object? sender, EventArgs e)
+    {
+        _updateCheckTimer.Stop();
+        if (_settings.LastUpdateCheckUtc is { } last && DateTimeOffset.UtcNow < last.AddDays(7 * _settings.UpdateCheckIntervalWeeks))
         {
-            MonitoringTarget? guest = folder.Children.FirstOrDefault(candidate => _virtualMachines.TryGetValue(GetTerminalSessionKey(candidate), out var data) && data.Inventory.Id == vm.Id)
-                ?? folder.Children.FirstOrDefault(candidate => string.Equals(candidate.Name, vm.Name, StringComparison.OrdinalIgnoreCase));
-            if (guest is null)
-            {
-                guest = new MonitoringTarget(vm.Name, vm.Name, TargetKind.Host, host.Credential, hostPath,
-                    operatingSystem: HostOperatingSystem.Windows, hostType: HostType.WindowsServer)
-                    { OwnerNode = host.ComputerName, VirtualMachineState = vm.State };
-                if (_keepass.IsOpen)
-                {
-                    _keepass.UpsertTarget(hostPath, guest.Name, guest.Kind, null, operatingSystem: HostOperatingSystem.Windows,
-                        hostType: guest.HostType, hostName: guest.HostName, ownerNode: guest.OwnerNode, virtualMachineState: guest.VirtualMachineState);
-                    // The Hyper-V console default is written only when no connection settings
-                    // exist, so a saved choice is never overwritten.
-                    if (!_keepass.HasConnectionSettings(hostPath, guest.Name))
-                    {
-                        ConnectionSettings settings = _keepass.LoadConnectionSettings(hostPath, guest.Name);
-                        settings.ConnectionType = ConnectionType.HyperVConsole;
-                        _keepass.SaveConnectionSettings(hostPath, guest.Name, settings);
-                    }
-                }
-                folder.Children.Add(guest);
-            }
+            ScheduleNextUpdateCheck();
+            return;
         }
-        if (_selectedTarget == folder) UpdateClusterInventory(folder);
+
+        var checkedAtUtc = DateTimeOffset.UtcNow;
+        UpdateCheckResult result;
+        try
+        {
+            result = await UpdateChecker.CheckAsync(_pollingCancellation.Token);
+        }
+        catch (OperationCanceledException)
+        {
+            return;
+        }
+
+        // A check cut short by closing the window is not recorded.
+        if (_pollingCancellation.IsCancellationRequested)
+        {
+            return;
+        }
+
+        try
+        {
+            RecordUpdateCheckCompleted(checkedAtUtc, automatic: true);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            StatusText.Text = $"Could not save the update check time: {ex.Message}";
+        }
+        // Installing restarts the program, so it is left to the About window's own prompt.
+        if (result.UpdateAvailable)
+        {
+            StatusText.Text = $"{result.Message} Open Help > About to install it.";
+        }
+    }
+
+    private void RecordUpdateCheckCompleted(DateTimeOffset checkedAtUtc, bool automatic)
+    {
+        _settings.LastUpdateCheckUtc = checkedAtUtc;
+        _settingsService.Save(_settings);
+        System.Diagnostics.Trace.WriteLine($"{(automatic ? "Automatic" : "Manual")} update check at {checkedAtUtc:u}.");
+        ScheduleNextUpdateCheck();
     }
 
     /// <summary>
-    /// Codes 0 to 4 map to cluster group states; empty or null becomes Unknown, and any other text
-    /// is shown unchanged.
+    /// Adds to the open accordion section: a grid, a credential or a gateway, and otherwise a
+    /// target at the top of the tree through the tree's own menu.
     /// </summary>
-    private static string FormatGuestDiscoveryState(string? state)
+    private void AddToolbarButtonClick(object sender, RoutedEventArgs e)
     {
-        return state switch
+        if (FavoritesExpander.IsExpanded)
+            CreateFavoriteGridClick(sender, e);
+        else if (CredentialsExpander.IsExpanded)
+            AddCredentialClick(sender, e);
+        else if (GatewaysExpander.IsExpanded)
+            AddGatewayClick(sender, e);
+        else
         {
-            "0" => "Cluster group: Online",
-            "1" => "Cluster group: Offline",
-            "2" => "Cluster group: Failed",
-            "3" => "Cluster group: Partial online",
-            "4" => "Cluster group: Pending",
-            "" or null => "Unknown",
-            _ => state
-        };
+            TargetsTree.ContextMenu.PlacementTarget = AddToolbarButton;
+            TargetsTree.ContextMenu.IsOpen = true;
+        }
+    }
+
+    /// <summary>
+    /// The store keeps the retention settings of the start; Settings applies later changes. It
+    /// closes with the window after writing the samples still queued.
+    /// </summary>
+    private void InitializeMonitoringHistory()
+    {
+        _history = new MonitoringHistoryService(null, _settings.HistoryRetentionDays, _settings.HistoryRawRetentionDays, _settings.HistoryHourlyRetentionDays);
+        Closed += (_, _) => _history.DisposeAsync().AsTask().GetAwaiter().GetResult();
+    }
+
+    private Task ApplyHistoryRetentionAsync() =>
+        _history.SetRetentionPolicyAsync(_settings.HistoryRetentionDays, _settings.HistoryRawRetentionDays, _settings.HistoryHourlyRetentionDays);
+
+    private void ShowMonitoringRegion(bool show)
+    {
+        MonitoringHistoryView.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
+        RightPaneTabControl.Visibility = show ? Visibility.Collapsed : Visibility.Visible;
+        if (show)
+        {
+            RefreshMonitoringTargets();
+        }
+    }
+
+    /// <summary>
+    /// Lists the permitted targets with ping or live counters on, filtered by the search box.
+    /// </summary>
+    private void RefreshMonitoringTargets()
+    {
+        var query = MonitoringTargetSearchBox.Text.Trim();
+        _activeMonitors.Clear();
+        foreach (var target in FlattenTargets().Where(target => (target.PingMonitorEnabled || target.LivePerformanceCountersEnabled) && CanMonitorTarget(target)))
+        {
+            if (query.Length > 0 && !target.Name.Contains(query, StringComparison.OrdinalIgnoreCase) && !target.HostName.Contains(query, StringComparison.OrdinalIgnoreCase))
+            {
+                continue;
+            }
+
+            var monitors = string.Join(", ", new[] { target.PingMonitorEnabled ? "Ping" : null, target.LivePerformanceCountersEnabled ? "Performance" : null }.OfType<string>());
+            _activeMonitors.Add(new ActiveMonitorItem(target, GetHistoryTargetId(target), monitors));
+        }
+
+        MonitoringTargetsCountText.Text = $"{_activeMonitors.Count} monitored target(s)";
+    }
+
+    private void MonitoringTargetSearchChanged(object sender, TextChangedEventArgs e) => RefreshMonitoringTargets();
+
+    private async void MonitoringTargetSelected(object sender, SelectionChangedEventArgs e) => await LoadMonitoringHistoryAsync();
+
+    private async void HistoryRangeChanged(object sender, SelectionChangedEventArgs e) => await LoadMonitoringHistoryAsync();
+
+    /// <summary>
+    /// Reads the selected target's samples over the chosen range (the combo's tags are hours).
+    /// A read that finishes after the selection moved on is dropped.
+    /// </summary>
+    private async Task LoadMonitoringHistoryAsync()
+    {
+        var item = MonitoringTargetsList.SelectedItem as ActiveMonitorItem;
+        PurgeHistoryButton.IsEnabled = item is not null;
+        HistoryHeadingText.Text = item?.Target.Name ?? "Select a monitored target";
+        HistoryErrorText.Text = string.Empty;
+        var to = DateTimeOffset.UtcNow;
+        var from = to.AddHours(-int.Parse((HistoryRangeBox.SelectedItem as ComboBoxItem)?.Tag as string ?? "24", System.Globalization.CultureInfo.InvariantCulture));
+        if (item is null)
+        {
+            MonitoringHistoryGrid.ItemsSource = null;
+            HistorySummaryText.Text = string.Empty;
+            HistoryPingGraph.SetSamples([], from, to);
+            return;
+        }
+
+        try
+        {
+            var page = await _history.ReadAsync(item.TargetId, from, to);
+            if (!ReferenceEquals(MonitoringTargetsList.SelectedItem, item))
+            {
+                return;
+            }
+
+            MonitoringHistoryGrid.ItemsSource = page.Samples;
+            HistoryPingGraph.SetSamples(page.Samples, from, to);
+            var pings = page.Samples.Where(sample => sample.MonitorType == "Ping").ToArray();
+            HistorySummaryText.Text = $"{page.Samples.Count} sample(s){(page.HasMore ? ", the newest shown" : string.Empty)}; "
+                + $"{pings.Sum(sample => sample.FailureCount)} of {pings.Sum(sample => sample.SampleCount)} ping(s) failed.";
+        }
+        catch (Exception ex)
+        {
+            HistoryErrorText.Text = $"Could not read the history: {ex.Message}";
+        }
+    }
+
+    private async void PurgeHistoryClick(object sender, RoutedEventArgs e)
+    {
+        if (MonitoringTargetsList.SelectedItem is not ActiveMonitorItem item
+            || MessageBox.Show(this, $"Delete all recorded history of '{item.Target.Name}'?", "Purge history", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
+        {
+            return;
+        }
+
+        try
+        {
+            var deleted = await _history.DeleteTargetHistoryAsync(item.TargetId);
+            StatusText.Text = $"Deleted {deleted} history record(s) of '{item.Target.Name}'.";
+        }
+        catch (Exception ex)
+        {
+            HistoryErrorText.Text = $"Could not purge the history: {ex.Message}";
+        }
+
+        await LoadMonitoringHistoryAsync();
+    }
+
+    private void AccordionExpanderExpanded(object sender, RoutedEventArgs e)
+    {
+        // Expanded can fire while InitializeComponent is still assigning the named elements, so
+        // any missing expander skips the whole layout update.
+        if (sender is not Expander expander || FavoritesExpander is null || TargetsExpander is null || CredentialsExpander is null || GatewaysExpander is null || MonitoringTargetsExpander is null)
+        {
+            return;
+        }
+
+        // Only one accordion section stays open. Its row takes the remaining height and the others
+        // shrink to their headers.
+        foreach (var other in new[] { FavoritesExpander, TargetsExpander, CredentialsExpander, GatewaysExpander, MonitoringTargetsExpander })
+        {
+            if (!ReferenceEquals(other, expander))
+            {
+                other.IsExpanded = false;
+            }
+        }
+
+        FavoritesRow.Height = ReferenceEquals(expander, FavoritesExpander) ? new GridLength(1, GridUnitType.Star) : GridLength.Auto;
+        TargetsRow.Height = ReferenceEquals(expander, TargetsExpander) ? new GridLength(1, GridUnitType.Star) : GridLength.Auto;
+        CredentialsRow.Height = ReferenceEquals(expander, CredentialsExpander) ? new GridLength(1, GridUnitType.Star) : GridLength.Auto;
+        GatewaysRow.Height = ReferenceEquals(expander, GatewaysExpander) ? new GridLength(1, GridUnitType.Star) : GridLength.Auto;
+        MonitoringTargetsRow.Height = ReferenceEquals(expander, MonitoringTargetsExpander) ? new GridLength(1, GridUnitType.Star) : GridLength.Auto;
+        ShowMonitoringRegion(ReferenceEquals(expander, MonitoringTargetsExpander));
+    }
+
+    private void CreateFavoriteGridClick(object sender, RoutedEventArgs e)
+    {
+        var name = PromptForText("New favorite grid", "Grid name:");
+        if (string.IsNullOrWhiteSpace(name))
+        {
+            return;
+        }
+
+        // A blank or cancelled name creates nothing. Names are trimmed, and no duplicate check is
+        // made.
+        var grid = new FavoriteTerminalGrid { Name = name.Trim() };
+        // A new grid goes into both the settings list and the bound collection before saving, so
+        // the rebuilt tree and the stored settings agree.
+        _settings.FavoriteTerminalGrids.Add(grid);
+        _favoriteTerminalGrids.Add(grid);
+        SaveFavoriteGrids();
+        BuildFavoriteTree();
+        SelectFavoriteGrid(grid);
+    }
+
+    private void FavoriteCreateGridClick(object sender, RoutedEventArgs e)
+    {
+        var menu = sender is MenuItem mi ? ItemsControl.ItemsControlFromItemContainer(mi) as ContextMenu : null;
+        var fromFavoritesTree = menu?.PlacementTarget is TreeView;
+        var nodeFromMenu = (menu as FrameworkElement)?.DataContext as FavoriteTreeNode;
+        // Creation is allowed only from the tree's own context menu or from a root node, never
+        // from a grid or host node.
+        if (!fromFavoritesTree && (nodeFromMenu is null || !nodeFromMenu.IsRoot))
+        {
+            return;
+        }
+
+        CreateFavoriteGridClick(sender, e);
+    }
+
+    private void FavoriteNodeContextMenuOpened(object sender, RoutedEventArgs e)
+    {
+        if (sender is not ContextMenu menu || menu.PlacementTarget is not FrameworkElement element ||
+            element.DataContext is not FavoriteTreeNode node)
+        {
+            return;
+        }
+
+        // Items are matched by their exact header text, so renaming a header in the markup leaves
+        // that item's visibility unchanged. Unlisted items keep their current visibility.
+        foreach (var item in menu.Items.OfType<MenuItem>())
+        {
+            item.Visibility = item.Header?.ToString() switch
+            {
+                "New group/grid" => node.IsRoot ? Visibility.Visible : Visibility.Collapsed,
+                "Rename group/grid" => node.Grid is null ? Visibility.Collapsed : Visibility.Visible,
+                "Remove host from Favorites" => node.Target is null ? Visibility.Collapsed : Visibility.Visible,
+                "Delete group and its favorites" => node.Grid is null ? Visibility.Collapsed : Visibility.Visible,
+                _ => item.Visibility
+            };
+        }
+    }
+
+    private void FavoriteRenameGridClick(object sender, RoutedEventArgs e)
+    {
+        var menu = sender is MenuItem item ? ItemsControl.ItemsControlFromItemContainer(item) as ContextMenu : null;
+        if ((menu as FrameworkElement)?.DataContext is not FavoriteTreeNode { Grid: { } grid })
+        {
+            return;
+        }
+
+        var name = PromptForText("Rename favorite grid", "Grid name:");
+        if (string.IsNullOrWhiteSpace(name))
+        {
+            return;
+        }
+
+        grid.Name = name.Trim();
+        SaveFavoriteGrids();
+        BuildFavoriteTree();
+        // The title text is refreshed only when the renamed grid is the one being shown.
+        if (ReferenceEquals(_selectedFavoriteGrid, grid))
+        {
+            FavoriteGridTitleText.Text = grid.Name;
+        }
+    }
+
+    private void FavoriteRemoveHostClick(object sender, RoutedEventArgs e)
+    {
+        var menu = sender is MenuItem item ? ItemsControl.ItemsControlFromItemContainer(item) as ContextMenu : null;
+        if ((menu as FrameworkElement)?.DataContext is FavoriteTreeNode { Target: { } target })
+        {
+            RemoveFavoriteTarget(target);
+        }
+    }
+
+    private void RemoveFavoriteTarget(MonitoringTarget target)
+    {
+        // Favourites are keyed by the terminal session key, compared case-insensitively. The host
+        // is removed from its grid, if any, and from the ungrouped list.
+        var hostPath = GetTerminalSessionKey(target);
+        FindGridForHost(target)?.HostPaths.RemoveAll(path => string.Equals(path, hostPath, StringComparison.OrdinalIgnoreCase));
+        _settings.FavoriteHostPaths.RemoveAll(path => string.Equals(path, hostPath, StringComparison.OrdinalIgnoreCase));
+        target.IsFavorite = false;
+        SaveFavoriteGrids();
+        BuildFavoriteTree();
+        RefreshFavoriteGridTiles();
+    }
+
+    private void FavoriteDeleteGridClick(object sender, RoutedEventArgs e)
+    {
+        var menu = sender is MenuItem item ? ItemsControl.ItemsControlFromItemContainer(item) as ContextMenu : null;
+        if ((menu as FrameworkElement)?.DataContext is FavoriteTreeNode { Grid: { } grid })
+        {
+            DeleteFavoriteGrid(grid, removeMembersFromFavorites: true);
+        }
+    }
+
+    /// <summary>
+    /// When members are kept, each host moves to the ungrouped favourites list, which is checked
+    /// case-insensitively so no duplicate is added. When they are removed, the matching non-group
+    /// target also loses its favourite flag.
+    /// </summary>
+    private void DeleteFavoriteGrid(FavoriteTerminalGrid grid, bool removeMembersFromFavorites)
+    {
+        foreach (var hostPath in grid.HostPaths.ToArray())
+        {
+            if (removeMembersFromFavorites)
+            {
+                _settings.FavoriteHostPaths.RemoveAll(path => string.Equals(path, hostPath, StringComparison.OrdinalIgnoreCase));
+                var target = FlattenTargets(_targets).FirstOrDefault(candidate => !candidate.IsGroup &&
+                    string.Equals(GetTerminalSessionKey(candidate), hostPath, StringComparison.OrdinalIgnoreCase));
+                if (target is not null)
+                {
+                    target.IsFavorite = false;
+                }
+            }
+            else if (!_settings.FavoriteHostPaths.Contains(hostPath, StringComparer.OrdinalIgnoreCase))
+            {
+                _settings.FavoriteHostPaths.Add(hostPath);
+            }
+        }
+
+        // The grid instance is shared by the settings list and the bound collection, so both must
+        // drop it.
+        _settings.FavoriteTerminalGrids.Remove(grid);
+        _favoriteTerminalGrids.Remove(grid);
+        // If the deleted grid is the one on screen, the selection is cleared and its view hidden
+        // so it no longer shows a grid that is gone.
+        if (ReferenceEquals(_selectedFavoriteGrid, grid))
+        {
+            _selectedFavoriteGrid = null;
+            HideFavoriteGrid();
+        }
+
+        SaveFavoriteGrids();
+        BuildFavoriteTree();
     }
 }

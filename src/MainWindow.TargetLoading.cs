@@ -144,8 +144,7 @@ namespace LorneRo
                     CancellationToken = cancellationToken
                 }, async (host, token) =>
                 {
-                    var roundTrip = await _pingMonitorService.GetRoundTripTimeAsync(host.Host, timeout, ttl, token);
-                    var roundTripMilliseconds = roundTrip;
+                    var roundTripMilliseconds = await _pingMonitorService.GetRoundTripTimeAsync(host.Host, timeout, ttl, token);
                     await Dispatcher.InvokeAsync(() =>
                     {
                         // The ping ran off the UI thread, so the target may have been disabled,
@@ -167,7 +166,7 @@ namespace LorneRo
                         }
                         QueueHistorySample(new MonitoringSample(host.HistoryTargetId, host.Target.Name,
                             host.Host, DateTimeOffset.UtcNow, "Ping", roundTripMilliseconds is not null,
-                            roundTripMilliseconds is null ? null : roundTripMilliseconds.Value,
+                            roundTripMilliseconds,
                             null, roundTripMilliseconds is null ? "No successful ICMP reply" : null, pollIntervalSeconds));
                     }, DispatcherPriority.Background, token);
                 });

@@ -85,9 +85,9 @@ public partial class MainWindow
                     ? "Proxmox API hostname or URL; the default API port is 8006."
                     : null;
         ApplicationPropertiesPanel.Visibility = isApplication ? Visibility.Visible : Visibility.Collapsed;
-        if (OperatingSystemComboBox.Parent is UIElement operatingSystemVisibility)
+        if (OperatingSystemComboBox.Parent is UIElement operatingSystemPanel)
         {
-            operatingSystemVisibility.Visibility = isApplication ? Visibility.Collapsed : Visibility.Visible;
+            operatingSystemPanel.Visibility = isApplication ? Visibility.Collapsed : Visibility.Visible;
         }
         GeneralHostnameBox.Visibility = isApplication ? Visibility.Collapsed : Visibility.Visible;
         GeneralHostnameLabel.Visibility = isApplication ? Visibility.Collapsed : Visibility.Visible;
@@ -451,10 +451,9 @@ public partial class MainWindow
         {
             try
             {
-                var originalKeePassName = target.Name;
-                if (!string.Equals(name, originalKeePassName, StringComparison.Ordinal))
+                if (!string.Equals(name, originalName, StringComparison.Ordinal))
                 {
-                    _keepass.RenameTarget(target.ParentPath, originalKeePassName, name);
+                    _keepass.RenameTarget(target.ParentPath, originalName, name);
                     target.Name = name;
                 }
                 // The node type maps to the HostType of the same name and falls back to Generic when
