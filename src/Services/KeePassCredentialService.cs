@@ -1,7 +1,6 @@
 using System.IO;
 using System.Security.Cryptography;
 using System.Globalization;
-using System.Text;
 using Pidamg.KeePass;
 using LorneRo.Models;
 

@@ -1,4 +1,3 @@
-using Pidamg.KeePass.Kdbx;
 using LorneRo.Models;
 
 namespace LorneRo.Services;
