@@ -1,8 +1,5 @@
-using Microsoft.Web.WebView2.Wpf;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using LorneRo.Controls;

@@ -8,8 +8,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Renci.SshNet;
 using VtNetCore.VirtualTerminal;
-using VtNetCore.VirtualTerminal.Layout;
-using VtNetCore.VirtualTerminal.Model;
 using VtNetCore.XTermParser;
 
 namespace LorneRo.Controls;
