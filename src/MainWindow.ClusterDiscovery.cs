@@ -1,23 +1,7 @@
 using System.Buffers;
-using System.Formats.Asn1;
-using System.Collections.Concurrent;
-using System.Net.Security;
-using System.Net.Sockets;
 using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Text.RegularExpressions;
-using System.Threading.Channels;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Threading;
-using Microsoft.Win32;
-using Renci.SshNet;
-using Renci.SshNet.Common;
-using MicrosoftWebView2 = Microsoft.Web.WebView2.Wpf.WebView2;
-using MicrosoftWebView2CoreStatusException = Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException;
 using LorneRo.Models;
 using LorneRo.Services;
 

@@ -1,18 +1,10 @@
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
-using System.Net.Sockets;
-using System.Runtime.InteropServices;
-using System.ComponentModel;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Threading;
 using LorneRo.Models;
-using LorneRo.Services;
-using Renci.SshNet;
-using System.Buffers.Binary;
 
 namespace LorneRo
 {

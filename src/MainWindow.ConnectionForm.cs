@@ -2,8 +2,6 @@ using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using Microsoft.Win32;
-using Renci.SshNet;
 using LorneRo.Controls;
 using LorneRo.Models;
 

@@ -2,9 +2,7 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using LorneRo.Controls;
 using LorneRo.Models;
-using LorneRo.Services;
 
 namespace LorneRo;
 

@@ -2,20 +2,8 @@
  * Declares two immutable positional records nested in MainWindow; being records, two instances
  * with equal field values compare equal.
  */
-using System.IO.Compression;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Interop;
-using Microsoft.Data.Sqlite;
-using LorneRo.Controls;
-using LorneRo.Models;
-using LorneRo.Services;
-using WinForms = System.Windows.Forms;
 
 namespace LorneRo;
 

@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using LorneRo.Models;
-using LorneRo.Services;
 using MessageBox = System.Windows.MessageBox;
 
 namespace LorneRo;

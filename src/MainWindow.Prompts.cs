@@ -1,29 +1,11 @@
-using System.Collections.ObjectModel;
 using System.Collections.Generic;
-using System.Net.NetworkInformation;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Markup;
-using System.Windows.Media.Animation;
-using Microsoft.Web.WebView2.Core;
-using System.Runtime.InteropServices;
-using System.Windows.Forms.Integration;
-using VtNetCore;
-using System.Threading.Channels;
-using System.Security.Principal;
-using System.Security.Cryptography;
-using System.Text.Json;
 using LorneRo.Models;
 using LorneRo.Services;
-using Forms = System.Windows.Forms;
-using Drawing = System.Drawing;
 using System;
-using System.Buffers.Binary;
 using System.Linq;
 using System.Net.Http;
-using System.Security.AccessControl;
-using Microsoft.Win32;
-using Microsoft.Win32.SafeHandles;
 
 
 // In-place Credential dialog with eye-toggle for password visibility.

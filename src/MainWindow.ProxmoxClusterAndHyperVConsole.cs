@@ -8,30 +8,10 @@
  * found, a separate window when a management credential applies, or the embedded control
  * otherwise. Both methods index shared per-target state by the terminal session key.
  */
-using Microsoft.Win32;
-using Pidamg.KeePass.Kdbx;
-using System.IO.Compression;
 using LorneRo.Controls;
 using System.Net.Http;
-using System.Text.Json;
-using System.ComponentModel;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Text.RegularExpressions;
 using LorneRo.Models;
 using LorneRo.Services;
-using Application = System.Windows.Application;
-using Clipboard = System.Windows.Clipboard;
-using Control = System.Windows.Controls.Control;
-using KnownColor = System.Drawing.KnownColor;
-using MessageBox = System.Windows.MessageBox;
-using Point = System.Windows.Point;
-using Color = System.Windows.Media.Color;
-using DragDropEffects = System.Windows.DragDropEffects;
-using DropTargetHelper = System.Windows.DragDrop;
 
 namespace LorneRo
 {

@@ -1,19 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Win32;
-using System.Net.Http.Json;
-using System.Net.Security;
-using System.Security.Cryptography.X509Certificates;
-using System.Text.Json;
-using Renci.SshNet;
-using Renci.SshNet.Common;
 using LorneRo.Models;
-using LorneRo.Services;
-using VtNetCore.VirtualTerminal;
-using VtNetCore.VirtualTerminal.Enums;
-using WpfApplication = System.Windows.Application;
 
 namespace LorneRo;
 

@@ -1,16 +1,10 @@
-using System.Buffers.Binary;
 using System.Diagnostics;
 using System.IO;
-using System.Net.Sockets;
 using System.Windows;
 using System.Windows.Threading;
 using LorneRo.Controls;
 using LorneRo.Models;
 using LorneRo.Services;
-using Microsoft.Web.WebView2.Core;
-using System.Windows.Automation;
-using System.Windows.Controls.Primitives;
-using WinForms = System.Windows.Forms;
 
 namespace LorneRo;
 

@@ -1,24 +1,14 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
-using System.Net.Sockets;
 using System.Net.Http;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Win32;
-using System.Management;
 using LorneRo.Models;
 using LorneRo.Services;
 

@@ -1,18 +1,9 @@
 using System.Collections.ObjectModel;
-using System.IO.Compression;
 using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Threading;
-using Renci.SshNet;
 using LorneRo.Models;
 using LorneRo.Services;
-using Microsoft.Win32;
-using Forms = System.Windows.Forms;
-using WebViewControl = Microsoft.Web.WebView2.Wpf.WebView2;
 
 namespace LorneRo;
 

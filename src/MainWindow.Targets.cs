@@ -1,14 +1,6 @@
-using System.Collections;
-using System.ComponentModel;
-using System.Text.Json;
-using Microsoft.Win32;
-using LorneRo.Controls;
 using LorneRo.Models;
-using LorneRo.Services;
-using WpfClipboard = System.Windows.Clipboard;
 using WpfMessageBox = System.Windows.MessageBox;
 using WpfHorizontalAlignment = System.Windows.HorizontalAlignment;
-using WpfVerticalAlignment = System.Windows.VerticalAlignment;
 using WpfThickness = System.Windows.Thickness;
 
 namespace LorneRo;

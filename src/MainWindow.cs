@@ -1,16 +1,7 @@
-using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
-using System.ComponentModel.Design;
-using System.Diagnostics.Eventing.Reader;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using Renci.SshNet;
 using LorneRo.Controls;
 using LorneRo.Models;
 using LorneRo.Services;
