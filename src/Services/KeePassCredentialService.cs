@@ -546,7 +546,7 @@ public sealed class KeePassCredentialService : IDisposable
             {
                 icon = TargetIconDefaults.ForHostType(hostType);
             }
-            string displayName = string.IsNullOrWhiteSpace(ReadString(entry, "Hostname"))
+            string hostName = string.IsNullOrWhiteSpace(ReadString(entry, "Hostname"))
                 ? entry.Title
                 : ReadString(entry, "Hostname");
             string ownerNode = ReadString(entry, "OwnerNode");
@@ -577,7 +577,7 @@ public sealed class KeePassCredentialService : IDisposable
             }
             KeePassNode node = new(
                 entry.Title,
-                displayName,
+                hostName,
                 kind,
                 ReadString(entry, "Credential"),
                 [],
