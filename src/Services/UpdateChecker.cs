@@ -78,11 +78,11 @@ public static class UpdateChecker
             // GetProperty throws KeyNotFoundException when "version" is absent, and GetString
             // throws InvalidOperationException for a non-string value. The catch below turns both
             // into a failed result.
-            var latestVersion = root.GetProperty("version");
+            var versionValue = root.GetProperty("version");
 
             // The installer fields must be valid even when no update is offered, so a malformed
             // feed is always reported as a failure.
-            if (!Version.TryParse(latestVersion.GetString(), out var latest)
+            if (!Version.TryParse(versionValue.GetString(), out var latest)
                 || !TryGetInstaller(root, out var installerUrl, out var sha256))
             {
                 return new UpdateCheckResult(false, false, null,
