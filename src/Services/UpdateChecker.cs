@@ -207,12 +207,12 @@ public static class UpdateChecker
             var coordinatorPath = Path.Combine(
                 Path.GetTempPath(),
                 $"VelraLin-InstallUpdate-{Guid.NewGuid():N}.ps1");
-            var embeddedCoordinator = Path.Combine(AppContext.BaseDirectory, "InstallUpdate.ps1");
-            if (!File.Exists(embeddedCoordinator))
+            var bundledCoordinator = Path.Combine(AppContext.BaseDirectory, "InstallUpdate.ps1");
+            if (!File.Exists(bundledCoordinator))
             {
-                throw new FileNotFoundException("The update coordinator script is missing.", embeddedCoordinator);
+                throw new FileNotFoundException("The update coordinator script is missing.", bundledCoordinator);
             }
-            File.Copy(embeddedCoordinator, coordinatorPath);
+            File.Copy(bundledCoordinator, coordinatorPath);
 
             // The process handle is disposed as soon as the script starts. This method does not
             // wait for the script.
