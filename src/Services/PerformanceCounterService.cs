@@ -113,7 +113,7 @@ head -n1 /proc/stat
 
     /// <summary>
     /// Rate and average counters need two readings, so every counter is read once, then again a
-    /// second later. Runs under the process's own Windows identity.
+    /// second later. The caller runs it inside the target's credential scope.
     /// </summary>
     private static MetricSnapshot CollectWindows(MonitoringTarget target)
     {
