@@ -72,15 +72,15 @@ public partial class WebLoginProfileWindow : Window
     {
         StatusText.Text = "Asking the selected AI provider to analyze sanitized page structure…";
         // The token is passed only to the request, not to reading the body further down.
-        using var chat = new CancellationTokenSource(TimeSpan.FromSeconds(75)); HttpResponseMessage response;
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(75)); HttpResponseMessage response;
         try
         {
             // Only the sanitized page metadata and the fixed prompt leave the machine. Credentials
             // are never part of the request.
             var metadata = await _preview.CaptureLoginFormMetadataAsync();
             response = string.Equals(_settings.AiProvider, "Gemini", StringComparison.OrdinalIgnoreCase)
-                ? await CallGeminiAsync(metadata, chat.Token)
-                : await CallOllamaAsync(metadata, chat.Token);
+                ? await CallGeminiAsync(metadata, timeout.Token)
+                : await CallOllamaAsync(metadata, timeout.Token);
         }
         catch (OperationCanceledException) { StatusText.Text = "AI analysis timed out."; return; }
         catch (Exception ex) { StatusText.Text = ex.GetBaseException().Message; return; }
