@@ -123,10 +123,10 @@ public sealed class WebConsoleControl : UserControl, IDisposable
                 var origin = $"{_expectedScheme}://{_expectedHost}:{_expectedPort}";
                 var hashBytes = SHA256.HashData(Encoding.UTF8.GetBytes(origin));
                 var originHash = Convert.ToHexString(hashBytes);
-                var profile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                var profileFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                                            "VelraLin", "WebView2", originHash);
-                Directory.CreateDirectory(profile);
-                var env = await CoreWebView2Environment.CreateAsync(null, profile);
+                Directory.CreateDirectory(profileFolder);
+                var env = await CoreWebView2Environment.CreateAsync(null, profileFolder);
                 await _webView.EnsureCoreWebView2Async(env);
                 // If the control was disposed during initialization, the handlers are not attached
                 // and _initialized stays false.
