@@ -89,14 +89,14 @@ public sealed class ResponsiveTerminalGridPanel : Panel
 		}
 
 		var (columns, rows) = GetLayout(count, finalSize);
-		var width = finalSize.Width / columns;
-		var height = finalSize.Height / rows;
+		var cellWidth = finalSize.Width / columns;
+		var cellHeight = finalSize.Height / rows;
 		for (var index = 0; index < count; index++)
 		{
 			// Row-major order: with 3 columns, index 4 goes to row 1, column 1.
 			var row = index / columns;
 			var column = index % columns;
-			children[index].Arrange(new Rect(column * width, row * height, width, height));
+			children[index].Arrange(new Rect(column * cellWidth, row * cellHeight, cellWidth, cellHeight));
 		}
 		return finalSize;
 	}
