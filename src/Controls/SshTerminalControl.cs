@@ -911,7 +911,7 @@ public sealed class SshTerminalControl : UserControl
         protected override void OnRenderSizeChanged(SizeChangedInfo sizeInfo)
         {
             base.OnRenderSizeChanged(sizeInfo);
-            // At least 1×1 even when the control is collapsed, which keeps the Clamp calls below
+            // At least 1×1 even when the control is collapsed, which keeps the Clamp calls above
             // valid. Example: 965 / 8 = 120.6, giving 120 columns.
             var columns = Math.Max(1, (int)(ActualWidth / _cellWidth));
             var rows = Math.Max(1, (int)(ActualHeight / _cellHeight));
