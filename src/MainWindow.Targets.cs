@@ -303,7 +303,7 @@ public partial class MainWindow
     /// </summary>
     private static DropPosition GetDropPosition(TreeViewItem item, System.Windows.Point position)
     {
-        var target = (item as FrameworkElement)?.DataContext as MonitoringTarget;
+        var target = item.DataContext as MonitoringTarget;
         if (target is { IsGroup: true } &&
             position.Y > item.ActualHeight * 0.25 &&
             position.Y < item.ActualHeight * 0.75)
@@ -311,7 +311,7 @@ public partial class MainWindow
             return DropPosition.Inside;
         }
 
-        return position.Y < (item?.ActualHeight ?? 0) / 2 ? DropPosition.Before : DropPosition.After;
+        return position.Y < item.ActualHeight / 2 ? DropPosition.Before : DropPosition.After;
     }
 
     private void ShowDropIndicator(TreeViewItem item, DropPosition position)

@@ -624,7 +624,7 @@ public partial class MainWindow : Window
     {
         var menu = sender is MenuItem mi ? ItemsControl.ItemsControlFromItemContainer(mi) as ContextMenu : null;
         var fromFavoritesTree = menu?.PlacementTarget is TreeView;
-        var nodeFromMenu = (menu as FrameworkElement)?.DataContext as FavoriteTreeNode;
+        var nodeFromMenu = menu?.DataContext as FavoriteTreeNode;
         // Creation is allowed only from the tree's own context menu or from a root node, never
         // from a grid or host node.
         if (!fromFavoritesTree && (nodeFromMenu is null || !nodeFromMenu.IsRoot))
@@ -661,7 +661,7 @@ public partial class MainWindow : Window
     private void FavoriteRenameGridClick(object sender, RoutedEventArgs e)
     {
         var menu = sender is MenuItem item ? ItemsControl.ItemsControlFromItemContainer(item) as ContextMenu : null;
-        if ((menu as FrameworkElement)?.DataContext is not FavoriteTreeNode { Grid: { } grid })
+        if (menu?.DataContext is not FavoriteTreeNode { Grid: { } grid })
         {
             return;
         }
@@ -685,7 +685,7 @@ public partial class MainWindow : Window
     private void FavoriteRemoveHostClick(object sender, RoutedEventArgs e)
     {
         var menu = sender is MenuItem item ? ItemsControl.ItemsControlFromItemContainer(item) as ContextMenu : null;
-        if ((menu as FrameworkElement)?.DataContext is FavoriteTreeNode { Target: { } target })
+        if (menu?.DataContext is FavoriteTreeNode { Target: { } target })
         {
             RemoveFavoriteTarget(target);
         }
@@ -707,7 +707,7 @@ public partial class MainWindow : Window
     private void FavoriteDeleteGridClick(object sender, RoutedEventArgs e)
     {
         var menu = sender is MenuItem item ? ItemsControl.ItemsControlFromItemContainer(item) as ContextMenu : null;
-        if ((menu as FrameworkElement)?.DataContext is FavoriteTreeNode { Grid: { } grid })
+        if (menu?.DataContext is FavoriteTreeNode { Grid: { } grid })
         {
             DeleteFavoriteGrid(grid, removeMembersFromFavorites: true);
         }
