@@ -230,10 +230,10 @@ public partial class MainWindow
             bool slotAcquired = false;
             try
             {
-                // Proxmox polls share the Hyper-V inventory slots, so both kinds count against the
+                // Proxmox polls share the guest inventory slots with Hyper-V, so both kinds count against the
                 // same concurrency limit. WaitAsync can throw on cancellation, so slotAcquired
                 // decides whether the finally block releases.
-                await _hyperVInventorySlots.WaitAsync(_pollingCancellation.Token);
+                await _guestInventorySlots.WaitAsync(_pollingCancellation.Token);
                 slotAcquired = true;
                 // The API call goes to the target that FindProxmoxApiTarget returns, or to the
                 // node itself when that returns null.
@@ -315,7 +315,7 @@ public partial class MainWindow
             }
             finally
             {
-                if (slotAcquired) _hyperVInventorySlots.Release();
+                if (slotAcquired) _guestInventorySlots.Release();
                 _proxmoxInventoryPolls.Remove(nodeKey);
             }
         }

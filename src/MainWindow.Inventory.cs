@@ -35,7 +35,7 @@ public partial class MainWindow
         {
             // The slot is released only by the inner finally, so a cancelled wait never releases a
             // slot it did not take. That cancellation is swallowed by the catch below.
-            await _hyperVInventorySlots.WaitAsync(_pollingCancellation.Token);
+            await _guestInventorySlots.WaitAsync(_pollingCancellation.Token);
             try
             {
                 RefreshEffectiveCredential(node);
@@ -107,7 +107,7 @@ public partial class MainWindow
             }
             finally
             {
-                _hyperVInventorySlots.Release();
+                _guestInventorySlots.Release();
             }
         }
         catch (Exception exception)

@@ -33,9 +33,9 @@ public partial class MainWindow : Window
     private readonly TargetPropertiesService _targetPropertiesService = new();
     private readonly HyperVInventoryService _hyperVInventoryService = new();
     /// <summary>
-    /// Four slots bound how many Hyper-V inventory queries can hold a slot at once.
+    /// Four slots bound how many Hyper-V and Proxmox guest inventory queries can hold a slot at once.
     /// </summary>
-    private readonly SemaphoreSlim _hyperVInventorySlots = new(4);
+    private readonly SemaphoreSlim _guestInventorySlots = new(4);
     private readonly HashSet<string> _hyperVInventoryPolls = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _proxmoxInventoryPolls = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, (HyperVInventoryService.VirtualMachineInventory Inventory, string HostPath, DateTime LastSeenAtUtc)> _virtualMachines = new(StringComparer.OrdinalIgnoreCase);
