@@ -93,9 +93,9 @@ public partial class MainWindow
                         ? "Failed (hover for details)"
                         : _inventoryUpdated.TryGetValue(target.Name, out DateTime updated) ? $"Updated {updated:T}" : "Waiting...",
             InventoryError = isGuest && target.HostType == HostType.ProxmoxVEGuest
-                ? _hyperVInventoryErrors.GetValueOrDefault(sessionKey)
+                ? _guestInventoryErrors.GetValueOrDefault(sessionKey)
                 : isGuest
-                    ? _hyperVInventoryErrors.GetValueOrDefault(sessionKey) + "\nGuest OS/memory: " +
+                    ? _guestInventoryErrors.GetValueOrDefault(sessionKey) + "\nGuest OS/memory: " +
                     (_inventoryErrors.GetValueOrDefault(target.Name) ?? (_inventoryUpdated.TryGetValue(target.Name, out DateTime updatedAt) ? $"updated {updatedAt:T}" : "not yet available")) +
                     ". Assigned RAM comes from Hyper-V, not guest memory usage."
                     : _inventoryErrors.GetValueOrDefault(target.Name)
@@ -152,7 +152,7 @@ public partial class MainWindow
                 // empty.
                 foreach (MonitoringTarget child in selectedTarget.Children)
                 {
-                    _hyperVInventoryErrors[GetTerminalSessionKey(child)] = "No cluster nodes are available for Hyper-V inventory. Discover the cluster nodes first.";
+                    _guestInventoryErrors[GetTerminalSessionKey(child)] = "No cluster nodes are available for Hyper-V inventory. Discover the cluster nodes first.";
                     UpdateInventoryRow(child);
                 }
             }
@@ -291,7 +291,7 @@ public partial class MainWindow
                     guest.VirtualMachineState = machine.Status;
                     guest.AllowUntrustedCertificate = node.AllowUntrustedCertificate;
                     _proxmoxVirtualMachines[GetTerminalSessionKey(guest)] = machine;
-                    _hyperVInventoryErrors.Remove(GetTerminalSessionKey(guest));
+                    _guestInventoryErrors.Remove(GetTerminalSessionKey(guest));
                     _inventoryUpdated[guest.Name] = DateTime.Now;
                     _inventoryErrors.Remove(guest.Name);
                     PersistProxmoxTarget(guest);
@@ -308,7 +308,7 @@ public partial class MainWindow
                     // its name when that is unset) are marked with the error.
                     foreach (MonitoringTarget guest in guestsFolder.Children.Where(guest => HostNamesMatch(guest.OwnerNode ?? string.Empty, node.OwnerNode ?? node.Name)))
                     {
-                        _hyperVInventoryErrors[GetTerminalSessionKey(guest)] = "Proxmox inventory: " + ex.Message;
+                        _guestInventoryErrors[GetTerminalSessionKey(guest)] = "Proxmox inventory: " + ex.Message;
                         UpdateInventoryRow(guest);
                     }
                 }

@@ -10,10 +10,10 @@ public partial class MainWindow
 {
     private string GetGuestInventoryStatus(MonitoringTarget target)
     {
-        // Proxmox guest errors are also kept in _hyperVInventoryErrors. An error with a cached
+        // Proxmox guest errors are also kept in _guestInventoryErrors. An error with a cached
         // entry reads as stale; without one it reads as failed.
-        var key = GetTerminalSessionKey(target); if (target.HostType == HostType.ProxmoxVEGuest) { return _hyperVInventoryErrors.ContainsKey(key) ? (_proxmoxVirtualMachines.ContainsKey(key) ? "Proxmox stale (details)" : "Proxmox failed (details)") : _proxmoxVirtualMachines.TryGetValue(key, out var guest) ? "Proxmox " + guest.Status : "Waiting for Proxmox..."; }
-        return _hyperVInventoryErrors.ContainsKey(key)
+        var key = GetTerminalSessionKey(target); if (target.HostType == HostType.ProxmoxVEGuest) { return _guestInventoryErrors.ContainsKey(key) ? (_proxmoxVirtualMachines.ContainsKey(key) ? "Proxmox stale (details)" : "Proxmox failed (details)") : _proxmoxVirtualMachines.TryGetValue(key, out var guest) ? "Proxmox " + guest.Status : "Waiting for Proxmox..."; }
+        return _guestInventoryErrors.ContainsKey(key)
             ? (_virtualMachines.ContainsKey(key) ? "Hyper-V stale (details)" : "Hyper-V failed (details)")
             : _virtualMachines.TryGetValue(key, out var virtualMachine)
                 ? $"Hyper-V {virtualMachine.LastSeenAtUtc:T}"
@@ -80,7 +80,7 @@ public partial class MainWindow
                     if (inventory is not null)
                     {
                         _virtualMachines[guestKey] = (inventory, hostName, DateTime.Now);
-                        _hyperVInventoryErrors.Remove(guestKey);
+                        _guestInventoryErrors.Remove(guestKey);
                         RecordMonitoringEvent(guest, "Hyper-V inventory", "Recovered",
                             $"Retrieved VM state '{inventory.State}' from {hostName}.");
                         guest.OwnerNode = hostName;
@@ -92,7 +92,7 @@ public partial class MainWindow
                         // Only guests last seen on this node are warned about. Guests owned by
                         // other cluster nodes are left to their own node's poll.
                         var message = "VM was not returned by " + hostName + "; it may have moved or been removed.";
-                        _hyperVInventoryErrors[guestKey] = message;
+                        _guestInventoryErrors[guestKey] = message;
                         RecordMonitoringEvent(guest, "Hyper-V inventory", "Warning", message);
                         // On a cluster the cached entry is kept, so the status reads "stale". On a
                         // standalone host it is dropped, so the status reads "failed".
@@ -125,12 +125,12 @@ public partial class MainWindow
             {
                 // The polling token was checked above, so a cancellation here is reported as a
                 // timeout.
-                _hyperVInventoryErrors[GetTerminalSessionKey(guest)] =
+                _guestInventoryErrors[GetTerminalSessionKey(guest)] =
                     exception is OperationCanceledException
                         ? "Hyper-V inventory on " + node.ComputerName + " timed out after 30 seconds."
                         : "Hyper-V inventory on " + node.ComputerName + ": " + exception.Message;
                 RecordMonitoringEvent(guest, "Hyper-V inventory", "Failed",
-                    _hyperVInventoryErrors[GetTerminalSessionKey(guest)]);
+                    _guestInventoryErrors[GetTerminalSessionKey(guest)]);
                 UpdateInventoryRow(guest);
             }
         }

@@ -40,7 +40,7 @@ public partial class MainWindow : Window
     private readonly HashSet<string> _proxmoxInventoryPolls = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, (HyperVInventoryService.VirtualMachineInventory Inventory, string HostPath, DateTime LastSeenAtUtc)> _virtualMachines = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, ProxmoxApiService.ProxmoxGuestInfo> _proxmoxVirtualMachines = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, string> _hyperVInventoryErrors = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, string> _guestInventoryErrors = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, string> _clusterDiscoveryErrors = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _clusterDiscoveryPolls = new(StringComparer.OrdinalIgnoreCase);
     private readonly ClusterDiscoveryService _clusterDiscovery = new();
