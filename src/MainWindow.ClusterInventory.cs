@@ -115,7 +115,7 @@ public partial class MainWindow
 
         // A standalone host discovers its Guests folder and machines directly.
         if (IsStandaloneHyperVHost(selectedTarget))
-            return DiscoverStandaloneGuestsAsync(selectedTarget);
+            return DiscoverStandaloneHyperVGuestsAsync(selectedTarget);
         if (IsStandaloneProxmoxHost(selectedTarget))
             return DiscoverStandaloneProxmoxGuestsAsync(selectedTarget);
 
@@ -170,7 +170,7 @@ public partial class MainWindow
     /// The Guests folder is created on first discovery under the host's own path and marked as a
     /// protected cluster folder.
     /// </summary>
-    private Task DiscoverStandaloneGuestsAsync(MonitoringTarget host)
+    private Task DiscoverStandaloneHyperVGuestsAsync(MonitoringTarget host)
     {
         if (_pollingCancellation.IsCancellationRequested || !CanMonitorTarget(host) || !IsStandaloneHyperVHost(host))
             return Task.CompletedTask;

@@ -334,7 +334,7 @@ namespace LorneRo
                 }
                 else if (IsStandaloneHyperVHost(target))
                 {
-                    await DiscoverStandaloneGuestsAsync(target);
+                    await DiscoverStandaloneHyperVGuestsAsync(target);
                 }
 
                 StatusText.Text = $"Rescan requested for {target.Name}. Check Monitoring events for the result.";

@@ -511,7 +511,7 @@ public partial class MainWindow
             _ = DiscoverClustersInBackgroundAsync([target]);
         }
         else if (IsStandaloneHyperVHost(target))
-            _ = DiscoverStandaloneGuestsAsync(target);
+            _ = DiscoverStandaloneHyperVGuestsAsync(target);
         else if (IsStandaloneProxmoxHost(target))
             _ = DiscoverStandaloneProxmoxGuestsAsync(target);
     }

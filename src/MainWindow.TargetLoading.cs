@@ -290,7 +290,7 @@ namespace LorneRo
                 {
                     if (!IsStandaloneProxmoxHost(hyperVHost))
                     {
-                        DiscoverStandaloneGuestsAsync(hyperVHost);
+                        DiscoverStandaloneHyperVGuestsAsync(hyperVHost);
                     }
                     else
                     {

@@ -258,7 +258,7 @@ public partial class MainWindow : Window
                 }
                 else
                 {
-                    _ = DiscoverStandaloneGuestsAsync(target);
+                    _ = DiscoverStandaloneHyperVGuestsAsync(target);
                 }
             }
 
