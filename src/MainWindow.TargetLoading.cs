@@ -283,18 +283,18 @@ namespace LorneRo
                 // Not awaited. Discovery and refresh run in the background while the load
                 // finishes.
                 DiscoverClustersInBackgroundAsync(discoverableClusters);
-                foreach (var hyperVHost in FlattenTargets()
+                foreach (var standaloneHost in FlattenTargets()
                     .Where(target => CanMonitorTarget(target)
                         && (IsStandaloneHyperVHost(target) || IsStandaloneProxmoxHost(target)))
                     .ToArray())
                 {
-                    if (!IsStandaloneProxmoxHost(hyperVHost))
+                    if (!IsStandaloneProxmoxHost(standaloneHost))
                     {
-                        DiscoverStandaloneHyperVGuestsAsync(hyperVHost);
+                        DiscoverStandaloneHyperVGuestsAsync(standaloneHost);
                     }
                     else
                     {
-                        DiscoverStandaloneProxmoxGuestsAsync(hyperVHost);
+                        DiscoverStandaloneProxmoxGuestsAsync(standaloneHost);
                     }
                 }
                 RefreshAsync();
