@@ -531,7 +531,7 @@ public partial class MainWindow
         return target.OwnerNode!;
     }
 
-    private static async Task SaveCredentialForCmdKeyAsync(string host, TargetCredential credential)
+    private static async Task SaveTermsrvCredentialAsync(string host, TargetCredential credential)
     {
         // Any existing TERMSRV entry for the host is deleted before the new one is added. The new
         // one is written through CredWrite, the same generic entry that cmdkey /generic makes, so

@@ -47,7 +47,7 @@ public partial class MainWindow : Window
             // Credentials are stored before either launch path runs.
             if (target.Credential != null)
             {
-                await SaveCredentialForCmdKeyAsync(target.ComputerName, target.Credential);
+                await SaveTermsrvCredentialAsync(target.ComputerName, target.Credential);
             }
 
             if (gateway != null)
@@ -59,7 +59,7 @@ public partial class MainWindow : Window
                     : target.Credential;
                 if (gatewayCredential != null)
                 {
-                    await SaveCredentialForCmdKeyAsync(gateway.HostName, gatewayCredential);
+                    await SaveTermsrvCredentialAsync(gateway.HostName, gatewayCredential);
                 }
             }
 
