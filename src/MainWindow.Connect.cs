@@ -228,7 +228,7 @@ namespace LorneRo
                         LaunchHyperVConsoleClick(this, new RoutedEventArgs());
                         break;
                     case ConnectionType.Vnc:
-                        ConnectEmbeddedVnc(target, settings);
+                        LaunchVncSession(target, settings);
                         break;
                 }
             }

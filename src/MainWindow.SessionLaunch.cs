@@ -250,7 +250,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void ConnectEmbeddedVnc(MonitoringTarget target, ConnectionSettings settings)
+    private async void LaunchVncSession(MonitoringTarget target, ConnectionSettings settings)
     {
         var sessionKey = GetTerminalSessionKey(target);
         // The existing session is removed even when the external viewer is chosen.
