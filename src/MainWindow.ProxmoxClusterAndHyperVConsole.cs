@@ -255,7 +255,7 @@ namespace LorneRo
                 console.StatusChanged += (_, status) =>
                     Dispatcher.Invoke(() => UpdateEmbeddedSessionState(target, sessionKey, status));
                 console.SessionClosed += (_, _) =>
-                    Dispatcher.Invoke(() => CloseEmbeddedSession(target, sessionKey, console));
+                    Dispatcher.Invoke(() => CloseEmbeddedRdpSession(target, sessionKey, console));
                 // The session is registered before the inventory await so the identity check after
                 // it can tell whether this launch was replaced.
                 _embeddedRdpSessions.Add(sessionKey, console);

@@ -80,7 +80,7 @@ public partial class MainWindow : Window
                 };
                 // This removes only if the key still maps to this control, so a replaced session
                 // cannot tear down its successor.
-                rdpControl.SessionClosed += (_, _) => CloseEmbeddedSession(target, sessionKey, rdpControl);
+                rdpControl.SessionClosed += (_, _) => CloseEmbeddedRdpSession(target, sessionKey, rdpControl);
                 _embeddedRdpSessions.Add(sessionKey, rdpControl);
                 UpdateTargetTerminalConnectionState(sessionKey, true);
                 TerminalEmbedContainer.Children.Add(rdpControl);

@@ -263,11 +263,11 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Only the console that opened the session closes it; a newer session under the key stays.
+    /// Only the control that opened the session closes it; a newer session under the key stays.
     /// </summary>
-    private void CloseEmbeddedSession(MonitoringTarget target, string sessionKey, EmbeddedRdpControl? console)
+    private void CloseEmbeddedRdpSession(MonitoringTarget target, string sessionKey, EmbeddedRdpControl? rdpControl)
     {
-        if (ReferenceEquals(_embeddedRdpSessions.GetValueOrDefault(sessionKey), console))
+        if (ReferenceEquals(_embeddedRdpSessions.GetValueOrDefault(sessionKey), rdpControl))
         {
             HandleRdpSessionClosed(sessionKey, target);
         }
