@@ -302,7 +302,7 @@ public partial class MainWindow
         }
     }
 
-    private Point GetFavoriteTilePosition()
+    private Point GetMousePositionInWindow()
     {
         return Mouse.GetPosition(this);
     }
@@ -314,7 +314,7 @@ public partial class MainWindow
         _favoriteTileDragAllowed = !IsEmbeddedTerminalSource(e.OriginalSource as DependencyObject);
         if (_favoriteTileDragAllowed)
         {
-            _favoriteTileDragStart = GetFavoriteTilePosition();
+            _favoriteTileDragStart = GetMousePositionInWindow();
         }
     }
 
@@ -330,7 +330,7 @@ public partial class MainWindow
             return;
         }
 
-        var currentPosition = GetFavoriteTilePosition();
+        var currentPosition = GetMousePositionInWindow();
         // The drag starts only beyond 8 device-independent pixels of travel: a move of (5, 6) is
         // about 7.8 and is ignored, while (6, 6) is about 8.5 and starts the drag.
         if ((currentPosition - _favoriteTileDragStart).Length <= 8)
