@@ -107,7 +107,7 @@ namespace LorneRo
 
             // The name is picked against the in-memory siblings, so the KeePass record created
             // below gets the same name as the tree node.
-            var baseName = GetNewHostName(siblings);
+            var name = GetNewHostName(siblings);
             string? nodeId = null;
             string[] parentPath = parent is null
                 ? []
@@ -116,10 +116,10 @@ namespace LorneRo
             {
                 if (_keepass.IsOpen)
                 {
-                    _keepass.UpsertTarget(parentPath, baseName, TargetKind.Host, null, hostType: HostType.Generic, hostName: baseName);
+                    _keepass.UpsertTarget(parentPath, name, TargetKind.Host, null, hostType: HostType.Generic, hostName: name);
                     // The new entry's id is read back by its exact name. With KeePass closed, the
                     // node exists only in memory and has no entry id.
-                    nodeId = _keepass.GetTargetEntryId(parentPath, baseName);
+                    nodeId = _keepass.GetTargetEntryId(parentPath, name);
                 }
             }
             catch (Exception ex)
@@ -130,18 +130,18 @@ namespace LorneRo
 
             // The tree node is added only after the KeePass record exists, so a failed save leaves
             // the tree unchanged.
-            var target = new MonitoringTarget(baseName, baseName, TargetKind.Host, keepassEntryId: nodeId, parentPath: parentPath,
+            var target = new MonitoringTarget(name, name, TargetKind.Host, keepassEntryId: nodeId, parentPath: parentPath,
                 nodeType: NodeType.Generic, lastUpdatedAt: DateTime.Now);
             siblings.Add(target);
             SelectTargetAndShowProperties(target);
-            StatusText.Text = $"Added '{baseName}'. Configure it on the right side.";
+            StatusText.Text = $"Added '{name}'. Configure it on the right side.";
         }
 
         private async Task AddBlankWebsiteAsync(MonitoringTarget? parent)
         {
             var siblings = parent?.Children ?? _targets;
 
-            var baseName = GetNewTargetName(siblings, "New website");
+            var name = GetNewTargetName(siblings, "New website");
             // The URL field starts with just the scheme, so the user only has to type the rest of
             // the address.
             const string urlDefault = "https://";
@@ -153,9 +153,9 @@ namespace LorneRo
             {
                 if (_keepass.IsOpen)
                 {
-                    _keepass.UpsertTarget(parentPath, baseName, TargetKind.Host, null, hostType: HostType.Website, hostName: urlDefault);
+                    _keepass.UpsertTarget(parentPath, name, TargetKind.Host, null, hostType: HostType.Website, hostName: urlDefault);
                     // The entry's id is read back by its exact name.
-                    nodeId = _keepass.GetTargetEntryId(parentPath, baseName);
+                    nodeId = _keepass.GetTargetEntryId(parentPath, name);
                 }
             }
             catch (Exception ex)
@@ -166,18 +166,18 @@ namespace LorneRo
 
             // For a website, the display name stays the generated name and the host field holds
             // the URL.
-            var target = new MonitoringTarget(baseName, urlDefault, TargetKind.Host, keepassEntryId: nodeId, parentPath: parentPath,
+            var target = new MonitoringTarget(name, urlDefault, TargetKind.Host, keepassEntryId: nodeId, parentPath: parentPath,
                 nodeType: NodeType.Website, lastUpdatedAt: DateTime.Now) { Icon = TargetIconDefaults.ForNodeType(NodeType.Website) };
             siblings.Add(target);
             SelectTargetAndShowProperties(target);
-            StatusText.Text = $"Added website '{baseName}'. Set the URL on the Properties tab.";
+            StatusText.Text = $"Added website '{name}'. Set the URL on the Properties tab.";
         }
 
         private async Task AddBlankApplicationAsync(MonitoringTarget? parent)
         {
             var siblings = parent?.Children ?? _targets;
 
-            var baseName = GetNewTargetName(siblings, "New application");
+            var name = GetNewTargetName(siblings, "New application");
             string? nodeId = null;
             string[] parentPath = parent is null
                 ? []
@@ -186,9 +186,9 @@ namespace LorneRo
             {
                 if (_keepass.IsOpen)
                 {
-                    _keepass.UpsertTarget(parentPath, baseName, TargetKind.Host, null, hostType: HostType.Application, hostName: baseName);
+                    _keepass.UpsertTarget(parentPath, name, TargetKind.Host, null, hostType: HostType.Application, hostName: name);
                     // The entry's id is read back by its exact name.
-                    nodeId = _keepass.GetTargetEntryId(parentPath, baseName);
+                    nodeId = _keepass.GetTargetEntryId(parentPath, name);
                 }
             }
             catch (Exception ex)
@@ -197,11 +197,11 @@ namespace LorneRo
                 return;
             }
 
-            var target = new MonitoringTarget(baseName, baseName, TargetKind.Host, keepassEntryId: nodeId, parentPath: parentPath,
+            var target = new MonitoringTarget(name, name, TargetKind.Host, keepassEntryId: nodeId, parentPath: parentPath,
                 nodeType: NodeType.Application, lastUpdatedAt: DateTime.Now) { Icon = TargetIconDefaults.ForNodeType(NodeType.Application) };
             siblings.Add(target);
             SelectTargetAndShowProperties(target);
-            StatusText.Text = $"Added application '{baseName}'. Configure credentials on Properties, then run it from its tab.";
+            StatusText.Text = $"Added application '{name}'. Configure credentials on Properties, then run it from its tab.";
         }
 
         /// <summary>
