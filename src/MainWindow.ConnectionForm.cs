@@ -47,7 +47,7 @@ public partial class MainWindow : Window
         && string.Equals(_remoteFilePaths.GetValueOrDefault(sessionKey), path, StringComparison.Ordinal);
 
     /// <summary>
-    /// Unlike GetTargetConnectionSettings, this ignores the launch result and node type. Without a
+    /// Unlike GetTargetConnectionSettings, this ignores the launch settings and node type. Without a
     /// vault entry it picks only between Ssh for Linux and Rds.
     /// </summary>
     private ConnectionSettings GetRemoteFilesConnectionSettings(MonitoringTarget target)
@@ -150,7 +150,7 @@ public partial class MainWindow : Window
         SessionsStatusText.Text = $"Querying sessions on {target.ComputerName}...";
         try
         {
-            // If a launch result exists for this target, honour it
+            // If launch settings exist for this target, honour them
             // over the saved on-disk settings. This ensures that
             // when the user selected a connection method in the
             // modal (e.g. RDP) the Sessions tab uses the same
