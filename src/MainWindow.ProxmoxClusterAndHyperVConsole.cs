@@ -253,7 +253,7 @@ namespace LorneRo
                 // Both handlers use Dispatcher.Invoke so the UI updates run on the window's
                 // thread.
                 console.StatusChanged += (_, status) =>
-                    Dispatcher.Invoke(() => UpdateEmbeddedSessionState(target, sessionKey, status));
+                    Dispatcher.Invoke(() => ShowEmbeddedSessionStatus(target, sessionKey, status));
                 console.SessionClosed += (_, _) =>
                     Dispatcher.Invoke(() => CloseEmbeddedRdpSession(target, sessionKey, console));
                 // The session is registered before the inventory await so the identity check after

@@ -252,7 +252,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void UpdateEmbeddedSessionState(MonitoringTarget target, string sessionKey, string status)
+    private void ShowEmbeddedSessionStatus(MonitoringTarget target, string sessionKey, string status)
     {
         if (ReferenceEquals(_selectedTarget, target))
         {
