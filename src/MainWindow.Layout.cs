@@ -74,7 +74,7 @@ public partial class MainWindow
         nodeMenu.Items.Add(Item("Add to Favorites", ContextAddToFavoritesClick));
         nodeMenu.Items.Add(new Separator());
         nodeMenu.Items.Add(Item("Edit...", ContextEditTargetClick, "EditTarget"));
-        nodeMenu.Items.Add(Item("Properties", ContextHostPropertiesClick, "Properties"));
+        nodeMenu.Items.Add(Item("Properties", ContextPropertiesClick, "Properties"));
         nodeMenu.Items.Add(Item("Rename", ContextRenameClick, "Rename"));
         nodeMenu.Items.Add(Item("Copy host", ContextCopyHostClick, "CopyHost"));
         nodeMenu.Items.Add(Item("Delete", ContextDeleteClick, "Delete"));

@@ -488,7 +488,7 @@ public partial class MainWindow
         ConnectSelectedTarget(useSavedSettings: true);
     }
 
-    private void ContextHostPropertiesClick(object sender, RoutedEventArgs e)
+    private void ContextPropertiesClick(object sender, RoutedEventArgs e)
     {
         var target = GetContextTarget(sender);
         if (target == null)
