@@ -102,55 +102,55 @@ public partial class MainWindow
         };
     }
 
-    private Task RefreshClusterInventoryDetailsAsync(MonitoringTarget selectedTarget)
+    private Task RefreshClusterInventoryDetailsAsync(MonitoringTarget target)
     {
         // Groups pass even when CanMonitorTarget is false; the owning cluster of an inventory
         // folder is checked next.
-        if (!CanMonitorTarget(selectedTarget) && !selectedTarget.IsGroup) return Task.CompletedTask;
-        if (IsClusterInventoryFolder(selectedTarget))
+        if (!CanMonitorTarget(target) && !target.IsGroup) return Task.CompletedTask;
+        if (IsClusterInventoryFolder(target))
         {
-            MonitoringTarget? cluster = FindTargetByPath(selectedTarget.ParentPath);
+            MonitoringTarget? cluster = FindTargetByPath(target.ParentPath);
             if (cluster is not null && !CanMonitorTarget(cluster)) return Task.CompletedTask;
         }
 
         // A standalone host discovers its Guests folder and machines directly.
-        if (IsStandaloneHyperVHost(selectedTarget))
-            return DiscoverStandaloneHyperVGuestsAsync(selectedTarget);
-        if (IsStandaloneProxmoxHost(selectedTarget))
-            return DiscoverStandaloneProxmoxGuestsAsync(selectedTarget);
+        if (IsStandaloneHyperVHost(target))
+            return DiscoverStandaloneHyperVGuestsAsync(target);
+        if (IsStandaloneProxmoxHost(target))
+            return DiscoverStandaloneProxmoxGuestsAsync(target);
 
         // Past this point only cluster inventory folders are handled, and nothing new starts once
         // polling is cancelled.
-        if (!IsClusterInventoryFolder(selectedTarget) || _pollingCancellation.IsCancellationRequested)
+        if (!IsClusterInventoryFolder(target) || _pollingCancellation.IsCancellationRequested)
             return Task.CompletedTask;
 
-        if (string.Equals(selectedTarget.Name, "Guests", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(target.Name, "Guests", StringComparison.OrdinalIgnoreCase))
         {
-            MonitoringTarget? cluster = FindTargetByPath(selectedTarget.ParentPath);
+            MonitoringTarget? cluster = FindTargetByPath(target.ParentPath);
             MonitoringTarget? nodes = cluster?.Children.FirstOrDefault(child =>
                 string.Equals(child.Name, "Nodes", StringComparison.OrdinalIgnoreCase));
             // A Proxmox cluster polls every node under Nodes; with no nodes nothing is polled.
             if (cluster?.HostType == HostType.ProxmoxVECluster)
                 return nodes?.Children is { Count: > 0 }
-                    ? RefreshProxmoxGuestsAsync(selectedTarget, nodes.Children.ToArray())
+                    ? RefreshProxmoxGuestsAsync(target, nodes.Children.ToArray())
                     : Task.CompletedTask;
             if (cluster is not null && IsStandaloneProxmoxHost(cluster))
-                return RefreshProxmoxGuestsAsync(selectedTarget, new[] { cluster });
+                return RefreshProxmoxGuestsAsync(target, new[] { cluster });
             // This call and the per-node calls below are not awaited, so this method returns
             // before Hyper-V inventory finishes.
             if (cluster is not null && IsStandaloneHyperVHost(cluster))
-                RefreshHyperVInventoryAsync(selectedTarget, cluster, cluster);
+                RefreshHyperVInventoryAsync(target, cluster, cluster);
             else if (cluster is not null && nodes?.Children is { Count: > 0 })
             {
                 RefreshEffectiveCredential(cluster);
                 foreach (MonitoringTarget host in nodes.Children.ToArray())
-                    RefreshHyperVInventoryAsync(selectedTarget, cluster, host);
+                    RefreshHyperVInventoryAsync(target, cluster, host);
             }
             else
             {
                 // Without nodes, every guest gets the error text so its row explains why it is
                 // empty.
-                foreach (MonitoringTarget child in selectedTarget.Children)
+                foreach (MonitoringTarget child in target.Children)
                 {
                     _guestInventoryErrors[GetTerminalSessionKey(child)] = "No cluster nodes are available for Hyper-V inventory. Discover the cluster nodes first.";
                     UpdateInventoryRow(child);
@@ -159,7 +159,7 @@ public partial class MainWindow
         }
 
         // Every child also gets its own refresh, started without awaiting.
-        foreach (MonitoringTarget child in selectedTarget.Children.ToArray())
+        foreach (MonitoringTarget child in target.Children.ToArray())
         {
             RefreshInventoryTargetAsync(child);
         }
