@@ -16,7 +16,7 @@ public partial class MainWindow
         return _guestInventoryErrors.ContainsKey(key)
             ? (_virtualMachines.ContainsKey(key) ? "Hyper-V stale (details)" : "Hyper-V failed (details)")
             : _virtualMachines.TryGetValue(key, out var virtualMachine)
-                ? $"Hyper-V {virtualMachine.LastSeenAtUtc:T}"
+                ? $"Hyper-V {virtualMachine.LastSeenAt:T}"
                 : "Waiting for Hyper-V...";
     }
 

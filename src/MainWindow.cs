@@ -38,7 +38,7 @@ public partial class MainWindow : Window
     private readonly SemaphoreSlim _guestInventorySlots = new(4);
     private readonly HashSet<string> _hyperVInventoryPolls = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _proxmoxInventoryPolls = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, (HyperVInventoryService.VirtualMachineInventory Inventory, string HostPath, DateTime LastSeenAtUtc)> _virtualMachines = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (HyperVInventoryService.VirtualMachineInventory Inventory, string HostName, DateTime LastSeenAt)> _virtualMachines = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, ProxmoxApiService.ProxmoxGuestInfo> _proxmoxVirtualMachines = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, string> _guestInventoryErrors = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, string> _clusterDiscoveryErrors = new(StringComparer.OrdinalIgnoreCase);
