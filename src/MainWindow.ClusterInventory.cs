@@ -93,73 +93,73 @@ public partial class MainWindow
                         ? "Failed (hover for details)"
                         : _inventoryUpdated.TryGetValue(target.Name, out DateTime updated) ? $"Updated {updated:T}" : "Waiting...",
             InventoryError = isGuest && target.HostType == HostType.ProxmoxVEGuest
-                ? _hyperVInventoryErrors.GetValueOrDefault(sessionKey)
+                ? _guestInventoryErrors.GetValueOrDefault(sessionKey)
                 : isGuest
-                    ? _hyperVInventoryErrors.GetValueOrDefault(sessionKey) + "\nGuest OS/memory: " +
+                    ? _guestInventoryErrors.GetValueOrDefault(sessionKey) + "\nGuest OS/memory: " +
                     (_inventoryErrors.GetValueOrDefault(target.Name) ?? (_inventoryUpdated.TryGetValue(target.Name, out DateTime updatedAt) ? $"updated {updatedAt:T}" : "not yet available")) +
                     ". Assigned RAM comes from Hyper-V, not guest memory usage."
                     : _inventoryErrors.GetValueOrDefault(target.Name)
         };
     }
 
-    private Task RefreshClusterInventoryDetailsAsync(MonitoringTarget selectedTarget)
+    private Task RefreshClusterInventoryDetailsAsync(MonitoringTarget target)
     {
         // Groups pass even when CanMonitorTarget is false; the owning cluster of an inventory
         // folder is checked next.
-        if (!CanMonitorTarget(selectedTarget) && !selectedTarget.IsGroup) return Task.CompletedTask;
-        if (IsClusterInventoryFolder(selectedTarget))
+        if (!CanMonitorTarget(target) && !target.IsGroup) return Task.CompletedTask;
+        if (IsClusterInventoryFolder(target))
         {
-            MonitoringTarget? cluster = FindTargetByPath(selectedTarget.ParentPath);
+            MonitoringTarget? cluster = FindTargetByPath(target.ParentPath);
             if (cluster is not null && !CanMonitorTarget(cluster)) return Task.CompletedTask;
         }
 
         // A standalone host discovers its Guests folder and machines directly.
-        if (IsStandaloneHyperVHost(selectedTarget))
-            return DiscoverStandaloneGuestsAsync(selectedTarget);
-        if (IsStandaloneProxmoxHost(selectedTarget))
-            return DiscoverStandaloneProxmoxGuestsAsync(selectedTarget);
+        if (IsStandaloneHyperVHost(target))
+            return DiscoverStandaloneHyperVGuestsAsync(target);
+        if (IsStandaloneProxmoxHost(target))
+            return DiscoverStandaloneProxmoxGuestsAsync(target);
 
         // Past this point only cluster inventory folders are handled, and nothing new starts once
         // polling is cancelled.
-        if (!IsClusterInventoryFolder(selectedTarget) || _pollingCancellation.IsCancellationRequested)
+        if (!IsClusterInventoryFolder(target) || _pollingCancellation.IsCancellationRequested)
             return Task.CompletedTask;
 
-        if (string.Equals(selectedTarget.Name, "Guests", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(target.Name, "Guests", StringComparison.OrdinalIgnoreCase))
         {
-            MonitoringTarget? cluster = FindTargetByPath(selectedTarget.ParentPath);
+            MonitoringTarget? cluster = FindTargetByPath(target.ParentPath);
             MonitoringTarget? nodes = cluster?.Children.FirstOrDefault(child =>
                 string.Equals(child.Name, "Nodes", StringComparison.OrdinalIgnoreCase));
             // A Proxmox cluster polls every node under Nodes; with no nodes nothing is polled.
             if (cluster?.HostType == HostType.ProxmoxVECluster)
                 return nodes?.Children is { Count: > 0 }
-                    ? RefreshProxmoxGuestsAsync(selectedTarget, nodes.Children.ToArray())
+                    ? RefreshProxmoxGuestsAsync(target, nodes.Children.ToArray())
                     : Task.CompletedTask;
             if (cluster is not null && IsStandaloneProxmoxHost(cluster))
-                return RefreshProxmoxGuestsAsync(selectedTarget, new[] { cluster });
+                return RefreshProxmoxGuestsAsync(target, new[] { cluster });
             // This call and the per-node calls below are not awaited, so this method returns
             // before Hyper-V inventory finishes.
             if (cluster is not null && IsStandaloneHyperVHost(cluster))
-                RefreshHyperVInventoryAsync(selectedTarget, cluster, cluster);
+                RefreshHyperVInventoryAsync(target, cluster, cluster);
             else if (cluster is not null && nodes?.Children is { Count: > 0 })
             {
                 RefreshEffectiveCredential(cluster);
                 foreach (MonitoringTarget host in nodes.Children.ToArray())
-                    RefreshHyperVInventoryAsync(selectedTarget, cluster, host);
+                    RefreshHyperVInventoryAsync(target, cluster, host);
             }
             else
             {
                 // Without nodes, every guest gets the error text so its row explains why it is
                 // empty.
-                foreach (MonitoringTarget child in selectedTarget.Children)
+                foreach (MonitoringTarget child in target.Children)
                 {
-                    _hyperVInventoryErrors[GetTerminalSessionKey(child)] = "No cluster nodes are available for Hyper-V inventory. Discover the cluster nodes first.";
+                    _guestInventoryErrors[GetTerminalSessionKey(child)] = "No cluster nodes are available for Hyper-V inventory. Discover the cluster nodes first.";
                     UpdateInventoryRow(child);
                 }
             }
         }
 
         // Every child also gets its own refresh, started without awaiting.
-        foreach (MonitoringTarget child in selectedTarget.Children.ToArray())
+        foreach (MonitoringTarget child in target.Children.ToArray())
         {
             RefreshInventoryTargetAsync(child);
         }
@@ -170,7 +170,7 @@ public partial class MainWindow
     /// The Guests folder is created on first discovery under the host's own path and marked as a
     /// protected cluster folder.
     /// </summary>
-    private Task DiscoverStandaloneGuestsAsync(MonitoringTarget host)
+    private Task DiscoverStandaloneHyperVGuestsAsync(MonitoringTarget host)
     {
         if (_pollingCancellation.IsCancellationRequested || !CanMonitorTarget(host) || !IsStandaloneHyperVHost(host))
             return Task.CompletedTask;
@@ -230,10 +230,10 @@ public partial class MainWindow
             bool slotAcquired = false;
             try
             {
-                // Proxmox polls share the Hyper-V inventory slots, so both kinds count against the
+                // Proxmox polls share the guest inventory slots with Hyper-V, so both kinds count against the
                 // same concurrency limit. WaitAsync can throw on cancellation, so slotAcquired
                 // decides whether the finally block releases.
-                await _hyperVInventorySlots.WaitAsync(_pollingCancellation.Token);
+                await _guestInventorySlots.WaitAsync(_pollingCancellation.Token);
                 slotAcquired = true;
                 // The API call goes to the target that FindProxmoxApiTarget returns, or to the
                 // node itself when that returns null.
@@ -291,7 +291,7 @@ public partial class MainWindow
                     guest.VirtualMachineState = machine.Status;
                     guest.AllowUntrustedCertificate = node.AllowUntrustedCertificate;
                     _proxmoxVirtualMachines[GetTerminalSessionKey(guest)] = machine;
-                    _hyperVInventoryErrors.Remove(GetTerminalSessionKey(guest));
+                    _guestInventoryErrors.Remove(GetTerminalSessionKey(guest));
                     _inventoryUpdated[guest.Name] = DateTime.Now;
                     _inventoryErrors.Remove(guest.Name);
                     PersistProxmoxTarget(guest);
@@ -308,14 +308,14 @@ public partial class MainWindow
                     // its name when that is unset) are marked with the error.
                     foreach (MonitoringTarget guest in guestsFolder.Children.Where(guest => HostNamesMatch(guest.OwnerNode ?? string.Empty, node.OwnerNode ?? node.Name)))
                     {
-                        _hyperVInventoryErrors[GetTerminalSessionKey(guest)] = "Proxmox inventory: " + ex.Message;
+                        _guestInventoryErrors[GetTerminalSessionKey(guest)] = "Proxmox inventory: " + ex.Message;
                         UpdateInventoryRow(guest);
                     }
                 }
             }
             finally
             {
-                if (slotAcquired) _hyperVInventorySlots.Release();
+                if (slotAcquired) _guestInventorySlots.Release();
                 _proxmoxInventoryPolls.Remove(nodeKey);
             }
         }

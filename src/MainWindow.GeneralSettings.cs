@@ -511,7 +511,7 @@ public partial class MainWindow
             _ = DiscoverClustersInBackgroundAsync([target]);
         }
         else if (IsStandaloneHyperVHost(target))
-            _ = DiscoverStandaloneGuestsAsync(target);
+            _ = DiscoverStandaloneHyperVGuestsAsync(target);
         else if (IsStandaloneProxmoxHost(target))
             _ = DiscoverStandaloneProxmoxGuestsAsync(target);
     }
@@ -531,7 +531,7 @@ public partial class MainWindow
         return target.OwnerNode!;
     }
 
-    private static async Task SaveCredentialForCmdKeyAsync(string host, TargetCredential credential)
+    private static async Task SaveTermsrvCredentialAsync(string host, TargetCredential credential)
     {
         // Any existing TERMSRV entry for the host is deleted before the new one is added. The new
         // one is written through CredWrite, the same generic entry that cmdkey /generic makes, so

@@ -47,7 +47,7 @@ public partial class MainWindow : Window
             // Credentials are stored before either launch path runs.
             if (target.Credential != null)
             {
-                await SaveCredentialForCmdKeyAsync(target.ComputerName, target.Credential);
+                await SaveTermsrvCredentialAsync(target.ComputerName, target.Credential);
             }
 
             if (gateway != null)
@@ -59,7 +59,7 @@ public partial class MainWindow : Window
                     : target.Credential;
                 if (gatewayCredential != null)
                 {
-                    await SaveCredentialForCmdKeyAsync(gateway.HostName, gatewayCredential);
+                    await SaveTermsrvCredentialAsync(gateway.HostName, gatewayCredential);
                 }
             }
 
@@ -80,7 +80,7 @@ public partial class MainWindow : Window
                 };
                 // This removes only if the key still maps to this control, so a replaced session
                 // cannot tear down its successor.
-                rdpControl.SessionClosed += (_, _) => CloseEmbeddedSession(target, sessionKey, rdpControl);
+                rdpControl.SessionClosed += (_, _) => CloseEmbeddedRdpSession(target, sessionKey, rdpControl);
                 _embeddedRdpSessions.Add(sessionKey, rdpControl);
                 UpdateTargetTerminalConnectionState(sessionKey, true);
                 TerminalEmbedContainer.Children.Add(rdpControl);
@@ -250,7 +250,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void ConnectEmbeddedVnc(MonitoringTarget target, ConnectionSettings settings)
+    private async void LaunchVncSession(MonitoringTarget target, ConnectionSettings settings)
     {
         var sessionKey = GetTerminalSessionKey(target);
         // The existing session is removed even when the external viewer is chosen.

@@ -33,14 +33,14 @@ public partial class MainWindow : Window
     private readonly TargetPropertiesService _targetPropertiesService = new();
     private readonly HyperVInventoryService _hyperVInventoryService = new();
     /// <summary>
-    /// Four slots bound how many Hyper-V inventory queries can hold a slot at once.
+    /// Four slots bound how many Hyper-V and Proxmox guest inventory queries can hold a slot at once.
     /// </summary>
-    private readonly SemaphoreSlim _hyperVInventorySlots = new(4);
+    private readonly SemaphoreSlim _guestInventorySlots = new(4);
     private readonly HashSet<string> _hyperVInventoryPolls = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _proxmoxInventoryPolls = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, (HyperVInventoryService.VirtualMachineInventory Inventory, string HostPath, DateTime LastSeenAtUtc)> _virtualMachines = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (HyperVInventoryService.VirtualMachineInventory Inventory, string HostName, DateTime LastSeenAt)> _virtualMachines = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, ProxmoxApiService.ProxmoxGuestInfo> _proxmoxVirtualMachines = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, string> _hyperVInventoryErrors = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, string> _guestInventoryErrors = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, string> _clusterDiscoveryErrors = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _clusterDiscoveryPolls = new(StringComparer.OrdinalIgnoreCase);
     private readonly ClusterDiscoveryService _clusterDiscovery = new();
@@ -258,7 +258,7 @@ public partial class MainWindow : Window
                 }
                 else
                 {
-                    _ = DiscoverStandaloneGuestsAsync(target);
+                    _ = DiscoverStandaloneHyperVGuestsAsync(target);
                 }
             }
 
@@ -624,7 +624,7 @@ public partial class MainWindow : Window
     {
         var menu = sender is MenuItem mi ? ItemsControl.ItemsControlFromItemContainer(mi) as ContextMenu : null;
         var fromFavoritesTree = menu?.PlacementTarget is TreeView;
-        var nodeFromMenu = (menu as FrameworkElement)?.DataContext as FavoriteTreeNode;
+        var nodeFromMenu = menu?.DataContext as FavoriteTreeNode;
         // Creation is allowed only from the tree's own context menu or from a root node, never
         // from a grid or host node.
         if (!fromFavoritesTree && (nodeFromMenu is null || !nodeFromMenu.IsRoot))
@@ -661,7 +661,7 @@ public partial class MainWindow : Window
     private void FavoriteRenameGridClick(object sender, RoutedEventArgs e)
     {
         var menu = sender is MenuItem item ? ItemsControl.ItemsControlFromItemContainer(item) as ContextMenu : null;
-        if ((menu as FrameworkElement)?.DataContext is not FavoriteTreeNode { Grid: { } grid })
+        if (menu?.DataContext is not FavoriteTreeNode { Grid: { } grid })
         {
             return;
         }
@@ -685,7 +685,7 @@ public partial class MainWindow : Window
     private void FavoriteRemoveHostClick(object sender, RoutedEventArgs e)
     {
         var menu = sender is MenuItem item ? ItemsControl.ItemsControlFromItemContainer(item) as ContextMenu : null;
-        if ((menu as FrameworkElement)?.DataContext is FavoriteTreeNode { Target: { } target })
+        if (menu?.DataContext is FavoriteTreeNode { Target: { } target })
         {
             RemoveFavoriteTarget(target);
         }
@@ -707,7 +707,7 @@ public partial class MainWindow : Window
     private void FavoriteDeleteGridClick(object sender, RoutedEventArgs e)
     {
         var menu = sender is MenuItem item ? ItemsControl.ItemsControlFromItemContainer(item) as ContextMenu : null;
-        if ((menu as FrameworkElement)?.DataContext is FavoriteTreeNode { Grid: { } grid })
+        if (menu?.DataContext is FavoriteTreeNode { Grid: { } grid })
         {
             DeleteFavoriteGrid(grid, removeMembersFromFavorites: true);
         }
